@@ -1,0 +1,6 @@
+/// <summary>
+/// Carries the buffer read from a stream that is being disposed.
+/// </summary>
+class FakeStreamDisposingEventArgs {
+	public byte[] ReadBuffer;
+}

@@ -1,0 +1,11 @@
+namespace Xamarin
+{
+	/// <summary>
+	/// Severity attached to a reported exception.
+	/// </summary>
+	public enum ReportSeverity
+	{
+		Warning,
+		Error
+	}
+}
