@@ -12,6 +12,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
+using FenbeTra.Utilities;
 
 namespace FenbeTra
 {
@@ -58,6 +59,11 @@ namespace FenbeTra
 	public delegate void ReceivedRIDHandler(object sender, ReceivedRIDHandlerArgs args);
 	public delegate void GatewayRestartHandler(object sender, EventArgs args);
 	public delegate void ReceivedCalvonexSystemSettingsHandler(object sender, ReceivedCalvonexSystemSettingsHandlerArgs args);
+	public delegate void NetworkStatusHandler(object sender, NetworkStatusHandlerArgs args);
+	public delegate void ConnectDialogHandler(object sender, ConnectDialogHandlerArgs args);
+	public delegate void ChangeConnectDialogMessageHandler(object sender, ChangeConnectDialogMessageHandlerArgs args);
+	public delegate void FirmwareStatusHandler(object sender, FirmwareStatusHandlerArgs args);
+	public delegate void ServerIdentifiedHandler(object sender, EventArgs args);
 	#endregion
 
 	[Obsolete("Deprecated class. Please use newer network class")]
@@ -573,7 +579,7 @@ namespace FenbeTra
 
         private void SendBroadcastSignalAndReceiveReply(IPAddress ipAddress)
         {
-            IPAddress startIPAllocation = IsEmulator ? ipAddress : IPAddress.Parse("192.168.0.17");
+            IPAddress startIPAllocation = IsEmulator ? ipAddress : IPAddress.Parse(Environment.GetEnvironmentVariable("FENBETRA_BROADCAST_BASE") ?? "192.168.0.17");
             udpClient = new UdpClient();
             udpClient.EnableBroadcast = true;
             udpClient.Client.ReceiveTimeout = AutoDiscoveryTimeout;

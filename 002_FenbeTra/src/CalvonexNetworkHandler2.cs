@@ -95,6 +95,11 @@ namespace FenbeTra
         public string LastDisconnectedCommand { get; set; }
 
         public string ServerTargetSerialNo { get; set; }
+
+        /// <summary>
+        /// New for each StartConnect, to tell connections apart in logs.
+        /// </summary>
+        public string ConnectionTraceID { get; protected set; }
         #endregion
 
         #region Backward Compatibility
@@ -243,9 +248,10 @@ namespace FenbeTra
             // Busy-waits in 1 ms steps until all five workers report stopped. The events are set
             // again on every pass because an AutoResetEvent releases only one waiter per Set, and
             // a worker may block again after the first signal. If a worker never stops, this loop
-            // never ends.
-            while ( BroadcastClientThread.IsRunning || ConnectClientThread.IsRunning || 
-                    ExecuteClientThread.IsRunning || SendClientThread.IsRunning || ReceiveClientThread.IsRunning )
+            // never ends. A worker that called this itself is not waited for: it stops on return.
+            Func<ClientThreadController, bool> busy = worker => worker.IsRunning && !worker.IsCurrentThread;
+            while ( busy(BroadcastClientThread) || busy(ConnectClientThread) || 
+                    busy(ExecuteClientThread) || busy(SendClientThread) || busy(ReceiveClientThread) )
             {
                 Thread.Sleep(1);
                 CalvonexLog.WriteLog(this, "☆", ELogType.Normal);
@@ -365,6 +371,7 @@ namespace FenbeTra
             // starts. SendCommand returns early while the flag is still true.
             Client = new TcpClient(AddressFamily.InterNetwork) { SendTimeout = 5000};
             IsSocketShutDown = false;
+            ConnectionTraceID = Guid.NewGuid().ToString("N");
 
             ConnectClientThread.RunThread();
         }
@@ -643,8 +650,7 @@ namespace FenbeTra
 
         public void SetEmulatorInfo(IDeviceInfo deviceInfo)
         {
-            // IsEmulator takes the value of IsRunningOnDevice() as it stands, without negating it.
-            IsEmulator = deviceInfo.IsRunningOnDevice();
+            IsEmulator = !deviceInfo.IsRunningOnDevice();
         }
 
         public void SetPlatformSubnetMask(IOnSubnetMask subnetMask)
@@ -1047,11 +1053,11 @@ namespace FenbeTra
         public void ErrorStatus(ErrorStatusHandler status)
         {
             // Only these two error kinds are passed on, both as a failed reply. For the queue
-            // limit, the command name is replaced by "MaxOutQueueReached". Other error texts are
-            // ignored.
+            // limit, the command name is replaced by "MaxOutQueueReachedException". Other error
+            // texts are ignored.
             if (status.Value.Contains("MaxOutQueueReached"))
             {
-                EventManager.OnBBReply(new BBReplyHandlerArgs("MaxOutQueueReached", true, false, status.Value));
+                EventManager.OnBBReply(new BBReplyHandlerArgs("MaxOutQueueReachedException", true, false, status.Value));
             } else if (status.Value.StartsWith("Server side error occurred"))
             {
                 EventManager.OnBBReply(new BBReplyHandlerArgs(status.Command, true, false, status.Value));

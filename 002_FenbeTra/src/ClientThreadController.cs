@@ -1,5 +1,6 @@
 using System;
 using Newtonsoft.Json.Linq;
+using FenbeTra.Utilities;
 
 namespace FenbeTra
 {
@@ -13,6 +14,22 @@ namespace FenbeTra
         public bool IsRunning { get; protected set; }
 
         protected CalvonexNetworkHandler2 NetworkComponent { get { return CalvonexGlobalComponents.Client; } }
+
+        /// <summary>
+        /// True on this controller's own thread.
+        /// </summary>
+        public bool IsCurrentThread { get { return System.Threading.Thread.CurrentThread == clientThread; } }
+
+        /// <summary>
+        /// Starts the worker as a named background thread; Main then waits for RunThread.
+        /// </summary>
+        protected ClientThreadController(string threadName)
+        {
+            threadResetEvent = new System.Threading.AutoResetEvent(false);
+            isAlive = true;
+            clientThread = new System.Threading.Thread(Main) { Name = threadName, IsBackground = true };
+            clientThread.Start();
+        }
 
         public abstract void Close();
 
@@ -42,6 +59,10 @@ namespace FenbeTra
         /// per address.
         /// </summary>
         protected int AutoDiscoveryTimeout { get { return 10000; } }
+
+        public BroadcastClientThreadController() : base("BroadcastClientThread")
+        {
+        }
 
         protected override void Main()
         {
@@ -124,7 +145,8 @@ namespace FenbeTra
         private void SendBroadcastSignalAndReceiveReply(System.Net.IPAddress ipAddress)
         {
             // change ip address to broadcast on ir something
-            var localIP = NetworkComponent.IsEmulator ? ipAddress : System.Net.IPAddress.Parse("192.168.0.17");
+            // The fixed base address is the setting FENBETRA_BROADCAST_BASE (default 192.168.0.17).
+            var localIP = NetworkComponent.IsEmulator ? ipAddress : System.Net.IPAddress.Parse(Environment.GetEnvironmentVariable("FENBETRA_BROADCAST_BASE") ?? "192.168.0.17");
 
             // create a new UdpClient on the first run
             if (BroadcastClient == null)

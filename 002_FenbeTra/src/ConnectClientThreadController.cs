@@ -23,6 +23,12 @@ namespace FenbeTra
         // running the connect thread
         protected bool ConnectIsRunning { get; set; }
 
+        public ConnectClientThreadController() : base("ConnectClientThread")
+        {
+            asyncWaitEvent = new AutoResetEvent(false);
+            // The relay server host: the setting FENBETRA_GATEWAY_HOST, by default the cloud host.
+            GatewayHostIP = Environment.GetEnvironmentVariable("FENBETRA_GATEWAY_HOST") ?? "cloudhost.example";
+        }
 
         public override void Close()
         {
@@ -301,7 +307,8 @@ namespace FenbeTra
                 {
                     NetworkComponent.IsUsingCloudServer = false;
 
-                    if (hostNameOrAddress.Contains(GatewayHostIP))
+                    // Only the relay port gets TLS, so a gateway on the relay's host stays plain TCP.
+                    if (port == 8001 && hostNameOrAddress.Contains(GatewayHostIP))
                     {
                         try
                         {

@@ -11,6 +11,10 @@ namespace FenbeTra
         protected string ExecuteData { get; set; }
         protected string HeaderData { get; set; }
 
+        public ExecuteClientThreadController() : base("ExecuteClientThread")
+        {
+        }
+
         public override void Close()
         {
             ExecuteData = string.Empty;

@@ -23,6 +23,12 @@ namespace FenbeTra
 
 		protected int ReceiveByteCount { get; set; }
 
+		public ReceiveClientThreadController() : base("ReceiveClientThread")
+		{
+			this.asyncWaitEvent = new AutoResetEvent(false);
+			this.ReceiveBuffer = new byte[4096];
+		}
+
 		public override void Close()
 		{
 			// Wakes the consumer before the queue is cleared so it does not stay blocked on a
@@ -74,7 +80,9 @@ namespace FenbeTra
 							{
 								this.NetworkComponent.ClientStream.BeginRead(this.ReceiveBuffer, 0, this.ReceiveBuffer.Length, (AsyncCallback)(ar =>
 								{
-									this.ReceiveByteCount = this.NetworkComponent.ClientStream.EndRead(ar);
+									// A read ended by StopConnect (stream closed or cleared) counts as 0 bytes; thrown here it would end the process.
+									try { this.ReceiveByteCount = this.NetworkComponent.ClientStream.EndRead(ar); }
+									catch (Exception) { this.ReceiveByteCount = 0; }
 									this.asyncWaitEvent.Set();
 								}), (object)null);
 								// BeginRead completes on another thread; blocking here keeps TLS
@@ -129,10 +137,10 @@ namespace FenbeTra
 									num = 0;
 							}
 						}
-						else if (errorCode == SocketError.Interrupted || errorCode == SocketError.NoData)
+						else if (errorCode == SocketError.Interrupted)
 						{
-							// A zero-byte read or an interrupted read throws away any partial
-							// command, so it cannot be joined to data from a later connection.
+							// An interrupted read throws away any partial command, so it cannot
+							// be joined to data from a later connection.
 							this.RawData = string.Empty;
 							this.ReceiveByteCount = 0;
 							num = 0;
@@ -140,8 +148,16 @@ namespace FenbeTra
 						else if (errorCode != SocketError.NotConnected && errorCode != SocketError.Success && errorCode == SocketError.TimedOut)
 						{
 							Console.WriteLine("Error Code? " + (object)errorCode);
-							if (this.NetworkComponent.SocketIsStillConnected())
+							if (!this.NetworkComponent.SocketIsStillConnected())
 								this.NetworkComponent.StopConnect();
+						}
+						else if (!this.NetworkComponent.IsSocketShutDown)
+						{
+							// Any other read without data (zero bytes, a reset) means the gateway
+							// closed the connection: it is stopped and reported.
+							this.RawData = string.Empty;
+							this.NetworkComponent.StopConnect();
+							this.NetworkComponent.EventManager.OnDisconnected(new DisconnectedHandlerArgs("Disconnection-type: " + errorCode));
 						}
 					}
 				}

@@ -20,6 +20,12 @@ namespace FenbeTra
 
 		protected string SendData { get; set; }
 
+		public SendClientThreadController() : base("SendClientThread")
+		{
+			this.asyncWaitEvent = new AutoResetEvent(false);
+			this.SendBuffer = new List<byte>();
+		}
+
 		public override void ResetThread()
 		{
 			this.asyncWaitEvent.Set();

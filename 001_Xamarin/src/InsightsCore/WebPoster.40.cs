@@ -151,12 +151,11 @@ namespace Xamarin.InsightsCore
 			{
 				var bytes = System.Text.Encoding.UTF8.GetBytes(content);
 				
-				// The compressing stream must be disposed before the flush, so its trailer gets
-				// written to the underlying stream.
+				// Disposing the compressing stream writes its trailer and closes the request
+				// stream with it, so no flush follows.
 				using (var zipStream = Device.PlatformServices.GetCompressedStream (stream, States.CompressionMode.Compress)) {
 					zipStream.Write (bytes, 0, bytes.Length);
 				}
-				stream.Flush ();
 			}
 				break;
 			default:

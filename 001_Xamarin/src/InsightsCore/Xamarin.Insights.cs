@@ -287,7 +287,7 @@ namespace Xamarin.InsightsCore
 			{
 				throw new InvalidInitialization("ApiKey is empty");
 			}
-			Initialize(new WebApi(apiKey, "https://api.telemetry.example/api"));
+			Initialize(new WebApi(apiKey, System.Environment.GetEnvironmentVariable("INSIGHTS_API_HOST") ?? "https://api.telemetry.example/api"));
 		}
 
 		/// <summary>

@@ -1,0 +1,54 @@
+// Stand-in for Android.App.Application of Mono.Android: the process-wide context and activity lifecycle callbacks.
+using System;
+using System.Collections.Generic;
+using Android.Content;
+using Android.Host;
+using Android.OS;
+using Android.Runtime;
+
+namespace Android.App
+{
+    public partial class Application : ContextWrapper
+    {
+        readonly List<IActivityLifecycleCallbacks> callbacks = new List<IActivityLifecycleCallbacks>();
+
+        public Application() : base((Context)null) { }
+        protected Application(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
+
+        /// <summary>The application context of the running app.</summary>
+        public static Context Context { get { return AndroidHost.Application; } }
+
+        public override Context ApplicationContext { get { return this; } }
+
+        public virtual void OnCreate() { }
+        public virtual void OnTerminate() { }
+
+        public void RegisterActivityLifecycleCallbacks(IActivityLifecycleCallbacks callback)
+        {
+            lock (callbacks) callbacks.Add(callback);
+        }
+
+        public void UnregisterActivityLifecycleCallbacks(IActivityLifecycleCallbacks callback)
+        {
+            lock (callbacks) callbacks.Remove(callback);
+        }
+
+        internal void Dispatch(Action<IActivityLifecycleCallbacks> call)
+        {
+            IActivityLifecycleCallbacks[] list;
+            lock (callbacks) list = callbacks.ToArray();
+            foreach (var c in list) call(c);
+        }
+
+        public partial interface IActivityLifecycleCallbacks : IJavaObject
+        {
+            void OnActivityCreated(Activity activity, Bundle savedInstanceState);
+            void OnActivityStarted(Activity activity);
+            void OnActivityResumed(Activity activity);
+            void OnActivityPaused(Activity activity);
+            void OnActivityStopped(Activity activity);
+            void OnActivitySaveInstanceState(Activity activity, Bundle outState);
+            void OnActivityDestroyed(Activity activity);
+        }
+    }
+}
