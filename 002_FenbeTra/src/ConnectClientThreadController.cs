@@ -443,14 +443,21 @@ namespace FenbeTra
 
             try
             {
+                // A failed handshake is passed to this thread: thrown in the callback it would end the process.
+                Exception handshakeError = null;
                 NetworkComponent.ClientStream.BeginAuthenticateAsClient(GatewayHostIP, ar =>
                     {
-                        NetworkComponent.ClientStream.EndAuthenticateAsClient(ar);
-                        NetworkComponent.ClientStream.Flush();
+                        try
+                        {
+                            NetworkComponent.ClientStream.EndAuthenticateAsClient(ar);
+                            NetworkComponent.ClientStream.Flush();
+                        }
+                        catch (Exception e) { handshakeError = e; }
                         asyncWaitEvent.Set();
                     }, null);
 
                 asyncWaitEvent.WaitOne();
+                if (handshakeError != null) throw handshakeError;
 
                 NetworkComponent.ClientStream.ReadTimeout = 500000;
                 NetworkComponent.ClientStream.WriteTimeout = 500000;
@@ -458,7 +465,7 @@ namespace FenbeTra
             catch (Exception e)
             {
                 CalvonexLog.WriteLog(this, "Error when authenticating server: " + e.Message, ELogType.Normal);
-                CalvonexLog.WriteLog(this, "Error when authenticating server: " + e.InnerException.Message, ELogType.Normal);
+                if (e.InnerException != null) CalvonexLog.WriteLog(this, "Error when authenticating server: " + e.InnerException.Message, ELogType.Normal);
                 return false;
             }
             return true;

@@ -78,6 +78,8 @@ namespace FenbeTra
 						{
 							try
 							{
+								// A Set left by ResetThread or a late callback of the last connection must not end this wait.
+								this.asyncWaitEvent.Reset();
 								this.NetworkComponent.ClientStream.BeginRead(this.ReceiveBuffer, 0, this.ReceiveBuffer.Length, (AsyncCallback)(ar =>
 								{
 									// A read ended by StopConnect (stream closed or cleared) counts as 0 bytes; thrown here it would end the process.

@@ -486,7 +486,7 @@ namespace BraleFen
         {
             var wifiManager = (WifiManager) GetSystemService(WifiService);
             var subnetMask = String.Format("{0}.{1}.{2}.{3}",
-                                           (wifiManager.DhcpInfo.Netmask >> 1) & 0xff,
+                                           wifiManager.DhcpInfo.Netmask & 0xff,
                                            (wifiManager.DhcpInfo.Netmask >> 8) & 0xff,
                                            (wifiManager.DhcpInfo.Netmask >> 16) & 0xff,
                                            (wifiManager.DhcpInfo.Netmask >> 24) & 0xff);

@@ -13,7 +13,7 @@ namespace BraleFen
     /// <summary>
     /// Orientation changes do not recreate the activity, and the screen stays in portrait.
     /// </summary>
-    [Activity(Label = "SStartActivity", ConfigurationChanges = ConfigChanges.Orientation, ScreenOrientation = ScreenOrientation.Portrait)]
+    [Activity(Label = "SStartActivity", MainLauncher = true, ConfigurationChanges = ConfigChanges.Orientation, ScreenOrientation = ScreenOrientation.Portrait)]
     public class SStartActivity : SActivity, IWidgetEvents, INetworkEvents
     {
         /*

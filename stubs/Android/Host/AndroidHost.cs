@@ -172,6 +172,9 @@ namespace Android.Host
         public static void Start(Assembly app, string dataDir)
         {
             if (Application != null) Stop();
+            // The phone sits on the loopback network: the gateway library's fixed addresses default to it.
+            foreach (var setting in new[] { "FENBETRA_BROADCAST_BASE", "FENBETRA_GATEWAY_HOST" })
+                if (Environment.GetEnvironmentVariable(setting) == null) Environment.SetEnvironmentVariable(setting, "127.0.0.1");
             App = app;
             AppRoot = Path.GetDirectoryName(app.Location);
             ResourceTable.App = app;
@@ -179,6 +182,8 @@ namespace Android.Host
             DataDir = Path.GetFullPath(dataDir);
             Directory.CreateDirectory(PersonalDir);
             Environment.SetEnvironmentVariable("HOME", PersonalDir);
+            // .NET maps SpecialFolder.Personal to XDG_DOCUMENTS_DIR (else $HOME/Documents) and gives "" when that is missing.
+            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", PersonalDir);
             var manifestPath = Path.Combine(AppRoot, "Properties", "AndroidManifest.xml");
             Manifest = File.Exists(manifestPath) ? XDocument.Load(manifestPath).Root : null;
             PackageName = (string)Manifest?.Attribute("package") ?? app.GetName().Name.ToLowerInvariant();
@@ -612,8 +617,15 @@ namespace Android.Host
             return view;
         }
 
-        public static void Click(string idName) { Invoke(() => FindView(idName).PerformClick()); }
-        public static void LongClick(string idName) { Invoke(() => FindView(idName).PerformLongClick()); }
+        public static void Click(string idName) { Invoke(() => Touchable(idName).PerformClick()); }
+        public static void LongClick(string idName) { Invoke(() => Touchable(idName).PerformLongClick()); }
+
+        static View Touchable(string idName)
+        {
+            var view = FindView(idName);
+            if (!view.Enabled) throw new ArgumentException(idName + " is disabled");
+            return view;
+        }
 
         public static void Text(string idName, string value)
         {
@@ -718,7 +730,7 @@ namespace Android.Host
         static View FindByText(View view, string text)
         {
             if (view == null || view.Visibility != ViewStates.Visible) return null;
-            if (view is Button b && string.Equals(b.Text, text, StringComparison.OrdinalIgnoreCase)) return b;
+            if (view is Button b && b.Enabled && string.Equals(b.Text, text, StringComparison.OrdinalIgnoreCase)) return b;
             if (view is ViewGroup g)
                 for (var i = 0; i < g.ChildCount; i++)
                 {
