@@ -410,9 +410,10 @@ namespace FenbeTra
 
         public static string SetIOInterfaceCommands_Command(string serialNo, List<string> states) { return Build("SetIOInterfaceCommands", "SerialNo", serialNo, "States", JToken.FromObject(states)); }
 
-        public static string PressPocketRemoteButtonCommand(string serialNo, int button, bool longPress)
+        /// <summary>The app passes true for a tap and false for a long press.</summary>
+        public static string PressPocketRemoteButtonCommand(string serialNo, int button, bool shortPress)
         {
-            return Build("PressPocketRemoteButton", "SerialNo", serialNo, "Button", button, "LongPress", longPress);
+            return Build("PressPocketRemoteButton", "SerialNo", serialNo, "Button", button, "LongPress", !shortPress);
         }
 
         public static string SetPocketRemotePropCommand(string serialNo, string prop, object value) { return Build("SetPocketRemoteProp", "SerialNo", serialNo, prop, RawValue(value)); }

@@ -81,6 +81,10 @@ namespace FenbeTra
 								CalvonexLog.WriteLog((object)this, string.Format("<< {0} :: ( ... ) SendBuffer.count? {1}", (object)this.clientThread.Name, (object)this.SendBuffer.Count), ELogType.Normal);
 								CalvonexLog.WriteLog((object)this, string.Format("<< {0} :: ( ? ) NetworkComponent.IsUsingCloudServer? {1} ? NetworkComponent.ConnectionType? {2}", (object)this.clientThread.Name, (object)this.NetworkComponent.IsUsingCloudServer, (object)this.NetworkComponent.ConnectionType), ELogType.Normal);
 								SocketError errorCode;
+								// The reply event is cleared just before the send: a signal left over
+								// from an earlier reply cannot end this wait early, and a fast reply
+								// to this command is not lost.
+								this.NetworkComponent.TimeoutThreadController.Reset();
 								// TLS is only used when both the cloud flag is set and the
 								// connection type is Server; in every other case the raw socket is
 								// used.
@@ -119,9 +123,6 @@ namespace FenbeTra
 										continue;
 									}
 								}
-								// The reply event is cleared only after the send, so a signal left
-								// over from an earlier reply cannot end this wait early.
-								this.NetworkComponent.TimeoutThreadController.Reset();
 								CalvonexLog.WriteLog((object)this, string.Format("<< {0} :: ( ? ) commandPair.needsPairing? {1}", (object)this.clientThread.Name, (object)commandPair.needsPairing), ELogType.Normal);
 								if (commandPair.needsPairing)
 								{

@@ -427,7 +427,6 @@ namespace BraleFen
 
 		private void ShowRetrievedCommunicationDevice (CalvonexDeviceInfo retrievedDevice)
 		{
-			CommSettingDialog = new SCommSettingDialog (retrievedDevice, isRetrievingComm);
 			if( CommSettingDialog == null )
 			{
 				CommSettingDialog = new SCommSettingDialog (retrievedDevice, isRetrievingComm);
@@ -1389,15 +1388,15 @@ namespace BraleFen
 				if (args.DeviceInfo.Count <= 0) return;
 
 				if( args.DeviceInfo.Exists((info) => {
-					return info.ModelNo == 1 
-					&& info.ModelNo == 4 
-					&& info.ModelNo == 7
-					&& info.ModelNo == 16
-					&& info.ModelNo == 22 
-					&& info.ModelNo == 31 
-					&& info.ModelNo == 37
-					&& info.ModelNo == 38
-					&& info.ModelNo == 39;
+					return !(info.ModelNo == 1 
+					|| info.ModelNo == 4 
+					|| info.ModelNo == 7
+					|| info.ModelNo == 16
+					|| info.ModelNo == 22 
+					|| info.ModelNo == 31 
+					|| info.ModelNo == 37
+					|| info.ModelNo == 38
+					|| info.ModelNo == 39);
 				})) return;
 			
 				// While retrieving settings, a detected device ends the retrieval: the instruction

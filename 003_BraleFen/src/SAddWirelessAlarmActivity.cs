@@ -533,14 +533,11 @@ namespace BraleFen
 		}
 
 		/// <summary>
-		/// Shows the retrieved settings in a new SCommSettingDialog each time. The object created
-		/// on the first line is never null, so the else branch always runs, and a failed update
-		/// falls back to a new dialog.
+		/// Shows the retrieved settings in an SCommSettingDialog, created the first time and
+		/// updated afterwards; a failed update falls back to a new dialog.
 		/// </summary>
 		private void ShowRetrievedCommunicationDevice(CalvonexDeviceInfo retrievedDevice)
 		{
-			this.CommSettingDialog = new SCommSettingDialog(retrievedDevice, this.isRetrievingComm);
-
 			if (this.CommSettingDialog == null)
 			{
 				this.CommSettingDialog = new SCommSettingDialog(retrievedDevice, this.isRetrievingComm);

@@ -733,7 +733,7 @@ namespace BraleFen
                     {
                         dialog.SetTitle("ERROR");
                         dialog.SetMessage(string.Format("{0}. Would you like to retry?", message));
-                        dialog.SetPositiveButton("Retry", (sender, args) => { CalvonexGlobalComponents.Client.SendCommand(CalvonexCommands.StartDetectSensorCommand(DetectNewDeviceSwitch.Checked), true); });
+                        dialog.SetPositiveButton("Retry", (sender, args) => { CalvonexGlobalComponents.Client.SendCommand(CalvonexCommands.StartDetectSirenSensorCommand(DetectNewDeviceSwitch.Checked), true); });
                         dialog.SetNegativeButton("Cancel", (sender, args) =>
                         {
                             Finish();
@@ -805,7 +805,7 @@ namespace BraleFen
                 dialog.SetMessage("Could not getting a reply from Gateway. Would you like to retry?");
                 dialog.SetPositiveButton("Retry", (sender, args) =>
                 {
-                    CalvonexGlobalComponents.Client.SendCommand(CalvonexCommands.StartDetectSensorCommand(DetectNewDeviceSwitch.Checked), true);
+                    CalvonexGlobalComponents.Client.SendCommand(CalvonexCommands.StartDetectSirenSensorCommand(DetectNewDeviceSwitch.Checked), true);
                 });
                 dialog.SetNegativeButton("Cancel", (sender, args) =>
                 {
@@ -833,7 +833,7 @@ namespace BraleFen
                     {
                         dialog.SetTitle("ERROR");
                         dialog.SetMessage(string.Format("{0}. Would you like to retry?", message));
-                        dialog.SetPositiveButton("Retry", (sender, args) => { CalvonexGlobalComponents.Client.SendCommand(CalvonexCommands.StopDetectSensorCommand(), true); });
+                        dialog.SetPositiveButton("Retry", (sender, args) => { CalvonexGlobalComponents.Client.SendCommand(CalvonexCommands.StopDetectSirenSensorCommand(), true); });
                         dialog.SetNegativeButton("Cancel", (sender, args) =>
                         {
                             Finish();
@@ -900,7 +900,7 @@ namespace BraleFen
             {
                 dialog.SetTitle("ERROR");
                 dialog.SetMessage("Could not getting a reply from Gateway. Would you like to retry?");
-                dialog.SetPositiveButton("Retry", (sender, args) => { CalvonexGlobalComponents.Client.SendCommand(CalvonexCommands.StopDetectSensorCommand(), true); });
+                dialog.SetPositiveButton("Retry", (sender, args) => { CalvonexGlobalComponents.Client.SendCommand(CalvonexCommands.StopDetectSirenSensorCommand(), true); });
                 dialog.SetNegativeButton("Cancel", (sender, args) =>
                 {
                     Finish();

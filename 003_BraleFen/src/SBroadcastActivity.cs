@@ -1338,7 +1338,7 @@ namespace BraleFen
 				Name      = item.Name,
 				Port      = item.Port,
 				SerialNo  = item.SerialNo,
-				UserSerialNo = item.SerialNo,
+				UserSerialNo = item.UserSerialNo,
 				SSID = ((WifiManager)GetSystemService (Context.WifiService)).ConnectionInfo.SSID
 			};
 			CalvonexGlobalComponents.UserDataHandler.user.LocalIP = item.GatewayAddress.ToString ();
@@ -1379,8 +1379,8 @@ namespace BraleFen
 
 			CalvonexGlobalComponents.UserDataHandler.user.LocalIP = BroadcastLostHostNameEditText.Text;
 			CalvonexGlobalComponents.UserDataHandler.user.LocalPort = int.Parse (BroadcastPortNumEditText.Text);
-			// No list item is used here. The profile is whatever an earlier tap selected, or null.
-			CalvonexGlobalComponents.UserDataHandler.CurrentProfile = SelectedClient;
+			// No list item is used here. The library connects to CurrentProfile's address, so the typed one goes there.
+			CalvonexGlobalComponents.UserDataHandler.CurrentProfile = new CalvonexProfileClient { IPAddress = BroadcastLostHostNameEditText.Text, Port = int.Parse (BroadcastPortNumEditText.Text), SSID = ((WifiManager)GetSystemService (Context.WifiService)).ConnectionInfo.SSID };
 			// A manual address is connected as REMOTE.
 			CalvonexGlobalComponents.Client.ConnectionType = EGatewayConnectionType.REMOTE;
 
@@ -1408,7 +1408,7 @@ namespace BraleFen
 				Name      = _broadcastClient.Name,
 				Port      = _broadcastClient.Port,
 				SerialNo  = _broadcastClient.SerialNo,
-				UserSerialNo = _broadcastClient.SerialNo,
+				UserSerialNo = _broadcastClient.UserSerialNo,
 				SSID = ((WifiManager)GetSystemService (Context.WifiService)).ConnectionInfo.SSID
 			};
 

@@ -1126,20 +1126,18 @@ namespace BraleFen
             var randomizer = new Random();
             // The upper bound is exclusive, so draws are 2–15. After the remap below, 6 comes up
             // for 3 of the 14 possible draws instead of 1.
-            var num = randomizer.Next(2, 16);
-
-            //these channel numbers are banned
-            if (num == 4 || num == 5)
-                num = 6;
-
-            // The current text must parse as an integer. Redrawing until the value differs
-            // guarantees the channel visibly changes.
-            if (int.Parse(ChangeRFChannelEditText.Text) == num)
+            int num;
+            do
             {
-                //recall itself to generate another channel number
-                GenerateRandomRfChannelButtonOnClick(sender, eventArgs);
-                return;
-            }
+                num = randomizer.Next(2, 16);
+
+                //these channel numbers are banned
+                if (num == 4 || num == 5)
+                    num = 6;
+
+                // The current text must parse as an integer. Redrawing until the value differs
+                // guarantees the channel visibly changes.
+            } while (int.Parse(ChangeRFChannelEditText.Text) == num);
 
             ChangeRFChannelEditText.Text = num.ToString();
         }

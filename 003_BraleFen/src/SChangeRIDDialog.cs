@@ -244,11 +244,8 @@ namespace BraleFen
             // If the draw equals the current field value, it draws again, so the field always
             // changes when it holds a number. For example, current 17 and draw 17 trigger a new
             // draw. Each repeat has a 1 in 2048 chance.
-            if (int.TryParse(ChangeRIDEditText.Text, out currentRid) && currentRid == rid)
-            {
-                GenerateRandomRidButtonOnClick(sender, eventArgs);
-                return;
-            }
+            while (int.TryParse(ChangeRIDEditText.Text, out currentRid) && currentRid == rid)
+                rid = random.Next(0, 2048);
             ChangeRIDEditText.Text = rid.ToString();
         }
     }

@@ -1327,17 +1327,19 @@ namespace BraleFen
             }
 
             string url;
+            // The setting BRALEFEN_FIRMWARE_SITE points the firmware site elsewhere (the stand-in on loopback).
+            var site = System.Environment.GetEnvironmentVariable("BRALEFEN_FIRMWARE_SITE") ?? "http://firmware.example";
             if (CalvonexDevice.GetModelFromSerialNo(DeviceInfo.SerialNo) == 39)
             {
-                url = "http://firmware.example/downloads/latest-st3nf-firmware.txt";
+                url = site + "/downloads/latest-st3nf-firmware.txt";
             }
             else if (CalvonexDevice.GetModelFromSerialNo(DeviceInfo.SerialNo) == 38)
             {
-                url = "http://firmware.example/downloads/latest-st2nf-firmware.txt";
+                url = site + "/downloads/latest-st2nf-firmware.txt";
             }
             else if (CalvonexDevice.GetModelFromSerialNo(DeviceInfo.SerialNo) == 37)
             {
-                url = "http://firmware.example/downloads/latest-st1nf-firmware.txt";
+                url = site + "/downloads/latest-st1nf-firmware.txt";
             }
             else
             {

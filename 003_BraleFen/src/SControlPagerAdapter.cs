@@ -17,7 +17,8 @@ namespace BraleFen
             "SmartSwitch",
             "Sensors",
             "Pocket Remote",
-            "Macro Fragment"
+            "Macro Fragment",
+            "Siren & Alarm"
         };
 
         public SControlPagerAdapter(FragmentManager fm) : base(fm)
@@ -31,7 +32,7 @@ namespace BraleFen
 
         /// <summary>
         /// Each call builds a new fragment, and FragmentStatePagerAdapter saves and restores its
-        /// state. Positions outside 0 to 4 return null.
+        /// state. Positions outside 0 to 5 return null.
         /// </summary>
         public override Fragment GetItem(int position)
         {
@@ -57,18 +58,19 @@ namespace BraleFen
                     {
                         return new SMacroSubFragment();
                     }
+                case 5:
+                    {
+                        return new SSirenAlarmSubFragment();
+                    }
                
                 default:
                     return null;
             }
         }
 
-        /// <summary>
-        /// Titles are built from the position only, not from PageTitle. Position 2 gives "test 2".
-        /// </summary>
         public string GetTitle(int position)
         {
-            return "test " + position;
+            return PageTitle[position];
         }
     }
 }

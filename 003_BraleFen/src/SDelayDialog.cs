@@ -17,7 +17,7 @@ namespace BraleFen
     {
         /// <summary>
         /// Order matters: index 0 must be "ON" and index 1 "OFF", because other code maps picker
-        /// indexes and TimerDelayAction - 1 onto this list.
+        /// indexes and TimerDelayAction onto this list.
         /// </summary>
         public static readonly List<string> ActionList = new List<string> { "ON", "OFF" };
 
@@ -211,17 +211,17 @@ namespace BraleFen
             catch
             {
                 actionTime = default(DateTime);
-                SmartButton.TimerDelayAction = 1; //"ON" by default
+                SmartButton.TimerDelayAction = (int)ETimerDelayAction.On; //"ON" by default
             }
             var dateTimeNow = DateTime.Now;
 
             var delayTimeLeft = actionTime - dateTimeNow;
 
-            // TimerDelayAction is 1-based, so 1 selects index 0 ("ON"). With no active timer, the
+            // TimerDelayAction On (1) selects index 0 ("ON"), Off (0) index 1. With no active timer, the
             // picker suggests the opposite of the current state: a switch that is on (FireLevel >
             // 0) gets "OFF".
             actionPicker.Value = SmartButton.TimerDelay_Enabled
-                ? SmartButton.TimerDelayAction - 1
+                ? (SmartButton.TimerDelayAction == (int)ETimerDelayAction.On ? 0 : 1)
                 : SmartButton.FireLevel > 0 ? 1 : 0;
             // Uses the Hours and Minutes components, not totals, so any whole days in the
             // remaining time are not shown.
@@ -246,14 +246,14 @@ namespace BraleFen
             catch
             {
                 actionTime = default(DateTime);
-                SmartButton.TimerDelayAction = 0;
+                SmartButton.TimerDelayAction = (int)ETimerDelayAction.On;
             }
             var dateTimeNow = DateTime.Now;
 
             var delayTimeLeft = actionTime - dateTimeNow;
             var actionText =
                 ActionList[SmartButton.TimerDelay_Enabled
-                ? SmartButton.TimerDelayAction - 1
+                ? (SmartButton.TimerDelayAction == (int)ETimerDelayAction.On ? 0 : 1)
                 : SmartButton.FireLevel > 0 ? 1 : 0];
 
             // Example: 1 hour 5 minutes left gives "Switch will turn OFF in about 1 hour and 5

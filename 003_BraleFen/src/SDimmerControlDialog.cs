@@ -83,7 +83,7 @@ namespace BraleFen
 
                 // Shows FireLevel when it is above 0, otherwise PrevFireLevel.
                 DimmerTextView.Text = (SmartButton.FireLevel > 0 ? SmartButton.FireLevel.ToString() : SmartButton.PrevFireLevel.ToString());
-                DimmerSeekbar.Progress = SmartButton.FireLevel > 0 ? (SmartButton.FireLevel + 1) > 100 ? 100 : (SmartButton.FireLevel + 1) : (SmartButton.PrevFireLevel + 1) > 100 ? 100 : (SmartButton.PrevFireLevel + 1);
+                DimmerSeekbar.Progress = SmartButton.FireLevel > 0 ? SmartButton.FireLevel - 1 : SmartButton.PrevFireLevel - 1;
 
                 builder.SetView(view);
                 // AlertDialog buttons dismiss the dialog on their own; Close sends no command.

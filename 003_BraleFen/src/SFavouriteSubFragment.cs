@@ -76,11 +76,12 @@ namespace BraleFen
             Activity.RunOnUiThread(() =>
             {
                 FavouriteData.Clear();
-                FavouriteData.Add(SMacroDataItem.Create(gatewayPosition, SMacroCommand.Config.ALLOFF, "Turn All On"));
+                FavouriteData.Add(SMacroDataItem.Create(gatewayPosition, SMacroCommand.Config.ALLOFF, "Turn All Off"));
                 FavouriteData.Add(SMacroDataItem.Create(gatewayPosition, SMacroCommand.Config.ALLON, null));
-                // Assumes at least one smart switch holding at least one switch; an empty list
-                // throws here.
-                FavouriteData.Add(SSwitchDataItem.Create(CalvonexGlobalComponents.Client.SmartData.SmartSwitchList[0].SwitchList[0], gatewayPosition, 0, 0));
+                // The first switch, when the gateway has one.
+                var smartSwitches = CalvonexGlobalComponents.Client.SmartData.SmartSwitchList;
+                if (smartSwitches.Count > 0 && smartSwitches[0].SwitchList.Count > 0)
+                    FavouriteData.Add(SSwitchDataItem.Create(CalvonexGlobalComponents.Client.SmartData.SmartSwitchList[0].SwitchList[0], gatewayPosition, 0, 0));
 
                 // A new adapter replaces the old one on every event, so the list always reflects
                 // the latest rebuild.

@@ -52,7 +52,7 @@ namespace BraleFen
         /// no SSID matches.
         /// </summary>
         private List<CalvonexProfileClient> ClientsUnderSameSSID { get; set; }
-        private BackdoorLoginInfo BackdoorInfo { get; set; }
+        private BackdoorLoginInfo BackdoorInfo { get; set; } = new BackdoorLoginInfo();
         private Button DemoConnectButton { get { return FindViewById<Button>(Resource.Id.BDLogInActivity_LogInButton); } }
         private ImageButton DemoSettingsButton { get { return FindViewById<ImageButton>(Resource.Id.BDLogInActivity_SettingsButton); } }
         private CalvonexProfileClient SelectedProfile { get; set; }

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Linq;
 using Android.App;
 using Android.Content;
 using Android.Content.PM;
@@ -442,8 +443,7 @@ namespace BraleFen
                 confirmationDialog.Show();
                 return;
             }
-            if (!newValue.Contains("1") && !newValue.Contains("2") && !newValue.Contains("3") &&
-                !newValue.Contains("4") && !newValue.Contains("5"))
+            if (newValue.Any(c => c < '1' || c > '5'))
             {
                 confirmationDialog.SetTitle("ERROR");
                 confirmationDialog.SetMessage(

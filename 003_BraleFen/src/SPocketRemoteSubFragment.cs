@@ -195,6 +195,9 @@ namespace BraleFen
 				return;
 			}
 
+			// The adapter holds a copy of the first list: a new device list (an added or deleted remote) is copied in.
+			((ArrayAdapter)PocketRemoteSpinner.Adapter).Clear();
+			((ArrayAdapter)PocketRemoteSpinner.Adapter).AddAll(smartData.PocketRemoteList);
 			((ArrayAdapter)PocketRemoteSpinner.Adapter).NotifyDataSetInvalidated();
 			((ArrayAdapter)PocketRemoteSpinner.Adapter).NotifyDataSetChanged();
 		}

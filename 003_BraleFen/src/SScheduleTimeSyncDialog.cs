@@ -189,8 +189,7 @@ namespace BraleFen
                 // Needs DialogPositiveButton set first, because AddWidgetEvents subscribes to it.
                 ReRegisterEvents();
 
-                // Hidden, so its state is neither shown nor sent. The set command always passes
-                // true as its first argument.
+                // Hidden, so its state is not shown; the set command sends back the value loaded.
                 SyncWhenStartCheckedText.Visibility = ViewStates.Gone;
 
                 // Asks the gateway for its current schedule. The reply arrives through
@@ -213,7 +212,7 @@ namespace BraleFen
             // The time is sent as 24-hour "HH:mm", so 2:05 PM becomes "14:05". The date part is
             // not sent.
             CalvonexGlobalComponents.Client.SendCommand(CalvonexCommands.SetScheduleDeviceRTCSyncCommand(
-                true,
+                SyncWhenStartCheckedText.Checked,
                 (int)ScheduleType,
                 ScheduleTime.ToString("HH:mm")), true, -1, 0);
         }

@@ -45,11 +45,8 @@ namespace BraleFen
                                         string.Format("{0}", MenuItem.PrevFirelevel);
 
                 // Seekbar progress is the level minus one, so progress 0 shows as 1 and a level of
-                // 100 maps to progress 99. The +1 here is clamped at 100, which can differ from
-                // the -1 mapping used by the step buttons.
-                DimmerSeekbar.Progress = MenuItem.Firelevel > 0 ?
-                                            (MenuItem.Firelevel + 1 > 100 ? 100 : MenuItem.Firelevel + 1) :
-                                            (MenuItem.PrevFirelevel + 1 > 100 ? 100 : MenuItem.PrevFirelevel + 1);
+                // 100 maps to progress 99.
+                DimmerSeekbar.Progress = MenuItem.Firelevel > 0 ? MenuItem.Firelevel - 1 : MenuItem.PrevFirelevel - 1;
 
                 builder.SetView(dialogView);
 

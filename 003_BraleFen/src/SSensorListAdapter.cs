@@ -1,4 +1,6 @@
 using Android.App;
+using Android.Content;
+using Newtonsoft.Json;
 using Android.Widget;
 using Android.Views;
 using Newict.Xamarin.Android.v17.Widget;
@@ -8,7 +10,7 @@ namespace BraleFen
 {
 	/// <summary>
 	/// Adapter for the wireless sensor list; each row shows the sensor's state icons and a button
-	/// that opens the sensor's log.
+	/// that opens the sensor's menu (log, commands, properties).
 	/// </summary>
 	public class SSensorListAdapter : AdvancedAdapter
 	{
@@ -92,7 +94,8 @@ namespace BraleFen
 		}
 
 		/// <summary>
-		/// Opens the log of the tapped row's sensor.
+		/// The tapped row's menu: its log, its command builder or its properties; the last two get
+		/// the sensor as JSON under "jsonData", as the siren page does.
 		/// </summary>
 		void MoreOverflowButtonOnClick(object sender, System.EventArgs eventArgs)
 		{
@@ -101,8 +104,29 @@ namespace BraleFen
 			var data = items[(int)btn.Tag] as SSensorDataItem;
 			if (data == null) return;
 
-			new SSensorLogDialog(data.GatewayPosition, data.WirelessSensor)
-				.Show((context as Activity).FragmentManager, string.Empty);
+			var activity = context as Activity;
+			var popupMenu = new PopupMenu(activity, btn);
+			popupMenu.Menu.Add("Sensor Log");
+			popupMenu.Menu.Add("Commands");
+			popupMenu.Menu.Add("Properties");
+			popupMenu.MenuItemClick += (o, args) =>
+			{
+				switch (args.Item.TitleFormatted.ToString())
+				{
+					case "Sensor Log":
+						new SSensorLogDialog(data.GatewayPosition, data.WirelessSensor)
+							.Show(activity.FragmentManager, string.Empty);
+						break;
+					case "Commands":
+					case "Properties":
+						var intent = new Intent(activity, args.Item.TitleFormatted.ToString() == "Commands"
+							? typeof(SCommandBuilderActivity) : typeof(SWSPropPreferenceActivity));
+						intent.PutExtra("jsonData", JsonConvert.SerializeObject(data.WirelessSensor));
+						activity.StartActivity(intent);
+						break;
+				}
+			};
+			popupMenu.Show();
 		}
 	}
 }

@@ -32,6 +32,8 @@ namespace BraleFen
         private Preference CommunicationSettingsPref { get { return FindPreference("communication_settings"); } }
         private Preference TimeSettingsPref { get { return FindPreference("time_settings"); } }
         private Preference UpdateFirmwarePref { get { return FindPreference("update_firmware"); } }
+        private Preference WebSettingsPref { get { return FindPreference("web_settings"); } }
+        private Preference DisplaySettingsPref { get { return FindPreference("display_settings"); } }
 
         public override void OnCreate(Bundle savedInstanceState)
         {
@@ -63,6 +65,8 @@ namespace BraleFen
             CommunicationSettingsPref.PreferenceClick -= CommunicationSettingsPrefOnPreferenceClick;
             TimeSettingsPref.PreferenceClick -= TimeSettingsPrefOnPreferenceClick;
             UpdateFirmwarePref.PreferenceClick -= UpdateFirmwarePrefOnPreferenceClick;
+            WebSettingsPref.PreferenceClick -= WebSettingsPrefOnPreferenceClick;
+            DisplaySettingsPref.PreferenceClick -= DisplaySettingsPrefOnPreferenceClick;
         }
         private void AddPreferenceEvents()
         {
@@ -70,6 +74,8 @@ namespace BraleFen
             CommunicationSettingsPref.PreferenceClick += CommunicationSettingsPrefOnPreferenceClick;
             TimeSettingsPref.PreferenceClick += TimeSettingsPrefOnPreferenceClick;
             UpdateFirmwarePref.PreferenceClick += UpdateFirmwarePrefOnPreferenceClick;
+            WebSettingsPref.PreferenceClick += WebSettingsPrefOnPreferenceClick;
+            DisplaySettingsPref.PreferenceClick += DisplaySettingsPrefOnPreferenceClick;
         }
 
         private void UpdateFirmwarePrefOnPreferenceClick(object sender, Preference.PreferenceClickEventArgs preferenceClickEventArgs)
@@ -93,10 +99,6 @@ namespace BraleFen
             StartActivity(intent);
         }
 
-        /// <summary>
-        /// This handler and DisplaySettingsPrefOnPreferenceClick are not attached in
-        /// AddPreferenceEvents, so they never run from this page.
-        /// </summary>
         private void WebSettingsPrefOnPreferenceClick(object sender, Preference.PreferenceClickEventArgs preferenceClickEventArgs)
         {
             var preference = sender as Preference;

@@ -59,6 +59,8 @@ namespace BraleFen
                 {
                     NetworkStateReceiver.Initialize(this);
                 }
+
+                CheckProfileLists();
             }
             catch (Exception e) // Open a fail safe activity if there are unexpected crash.
             {

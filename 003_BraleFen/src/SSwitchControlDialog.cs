@@ -315,7 +315,6 @@ namespace BraleFen
                 widget.Hour24Layout.Click -= Hour24ButtonOnClick;
             }
 
-            CalvonexGlobalComponents.Client.EventManager.UpdateData -= ClientOnUpdateData;
             NeutralButton.Click -= OnNeutralButtonOnClick;
         }
 
@@ -329,7 +328,6 @@ namespace BraleFen
                 widget.Hour24Layout.Click += Hour24ButtonOnClick;
             }
 
-            CalvonexGlobalComponents.Client.EventManager.UpdateData += ClientOnUpdateData;
             NeutralButton.Click += OnNeutralButtonOnClick;
         }
 

@@ -20,10 +20,12 @@ namespace BraleFen
         Theme = "@style/Theme.Senzostyle")]
     public class SUpdateFirmwarePreferenceActivity : SPreferenceActivity, INetworkEvents, IEvents
     {
-        public const string TargetSoftwareUrl = "https://www.gateway-vendor.example/downloads/latest-gateway-software.txt";
-        public const string TargetSoftwareListUrl = "https://www.gateway-vendor.example/downloads/gateway-software.txt";
-        public const string TargetFirmwareListUrl = "https://www.gateway-vendor.example/downloads/gateway-firmware.txt";
-        public const string TargetFirmwareUrl = "https://www.gateway-vendor.example/downloads/latest-gateway-firmware.txt";
+        // The vendor's site; the setting BRALEFEN_VENDOR_SITE points it elsewhere (the stand-in on loopback).
+        private static readonly string VendorSite = System.Environment.GetEnvironmentVariable("BRALEFEN_VENDOR_SITE") ?? "https://www.gateway-vendor.example";
+        public static readonly string TargetSoftwareUrl = VendorSite + "/downloads/latest-gateway-software.txt";
+        public static readonly string TargetSoftwareListUrl = VendorSite + "/downloads/gateway-software.txt";
+        public static readonly string TargetFirmwareListUrl = VendorSite + "/downloads/gateway-firmware.txt";
+        public static readonly string TargetFirmwareUrl = VendorSite + "/downloads/latest-gateway-firmware.txt";
 
         #region Variables
 

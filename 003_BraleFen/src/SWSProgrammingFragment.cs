@@ -334,7 +334,7 @@ namespace BraleFen
 
             var ctw = new ContextThemeWrapper(Activity, Android.Resource.Style.ThemeHoloLightDialog);
             var alertDialogBuilder = new AlertDialog.Builder(ctw);
-            if (!reply)
+            if (!reply || status == false)
             {
                 alertDialogBuilder.SetTitle("ERROR");
                 // A gateway message is shown only for an explicit false status. A missing reply or

@@ -683,12 +683,9 @@ namespace BraleFen
                     OpenValidDurationPref.Suffix = "miliseconds";
                     // Value is the stored duration times 4 divided by 1000, in integer arithmetic.
                     // For example, a stored 5000 becomes 5000*4/1000 = 20 and a stored 100 becomes
-                    // 0, which is below MinValue 1. The same conversion is not applied in reverse
-                    // when the value is sent back.
+                    // 0, which is below MinValue 1. The change handler converts back (*1000/4).
                     OpenValidDurationPref.Value = WirelessSensor.SensorOpenValidDuration*4/1000;
-                    // The clamp applies only above 63750, a bound far above MaxValue 250. Results
-                    // from 251 to 63750 are kept as they are.
-                    if (OpenValidDurationPref.Value > 63750)
+                    if (OpenValidDurationPref.Value > OpenValidDurationPref.MaxValue)
                         OpenValidDurationPref.Value = OpenValidDurationPref.MaxValue;
                 }
 
@@ -702,7 +699,7 @@ namespace BraleFen
                         // This uses the same *4/1000 integer conversion as the open duration. A
                         // stored 250000 gives 1000.
                         CloseValidDurationPref.Value = WirelessSensor.SensorCloseValidDuration*4/1000;
-                        if (CloseValidDurationPref.Value > 63750)
+                        if (CloseValidDurationPref.Value > CloseValidDurationPref.MaxValue)
                             CloseValidDurationPref.Value = CloseValidDurationPref.MaxValue;
                     }
                 }
@@ -1254,7 +1251,7 @@ namespace BraleFen
             // Sensor-side settings set NeedSensorUpdate. The SetSensorProp reply then asks the
             // user to wake the sensor through its tamper switch.
             NeedSensorUpdate = true;
-            CalvonexGlobalComponents.Client.SendCommand(CalvonexCommands.SetSensorPropCommand(WirelessSensor.SerialNo, "SensorOpenValidDuration", preferenceChangeEventArgs.NewValue));
+            CalvonexGlobalComponents.Client.SendCommand(CalvonexCommands.SetSensorPropCommand(WirelessSensor.SerialNo, "SensorOpenValidDuration", int.Parse(preferenceChangeEventArgs.NewValue.ToString())*1000/4));
         }
 
         private void CloseValidDurationOnPreferenceChange(object sender, Preference.PreferenceChangeEventArgs preferenceChangeEventArgs)
@@ -1263,7 +1260,7 @@ namespace BraleFen
             if (pickerPref == null || AndroidModalHandler.HasMultiClick(pickerPref))
                 return;
             NeedSensorUpdate = true;
-            CalvonexGlobalComponents.Client.SendCommand(CalvonexCommands.SetSensorPropCommand(WirelessSensor.SerialNo, "SensorCloseValidDuration", preferenceChangeEventArgs.NewValue));
+            CalvonexGlobalComponents.Client.SendCommand(CalvonexCommands.SetSensorPropCommand(WirelessSensor.SerialNo, "SensorCloseValidDuration", int.Parse(preferenceChangeEventArgs.NewValue.ToString())*1000/4));
         }
 
         private void InactiveDurationOnPreferenceChange(object sender, Preference.PreferenceChangeEventArgs preferenceChangeEventArgs)

@@ -321,7 +321,7 @@ namespace BraleFen
             var contextThemeWrapper = new ContextThemeWrapper(Activity, Android.Resource.Style.ThemeHoloLightDialog);
             var builder = new AlertDialog.Builder(contextThemeWrapper);
 
-            if (!reply)
+            if (!reply || status == false)
             {
                 builder.SetTitle("ERROR");
 

@@ -21,18 +21,26 @@ namespace Gateway
         const string TimeFormat = "yyyy-MM-ddTHH:mm:ss";
 
         /// <summary>Answered before login; every other command needs a logged-in connection.</summary>
+        /// <summary>SetSensorProp names kept in a sensor's TimerLightProps[0] (CalvonexSensorLightSettings).</summary>
+        static readonly HashSet<string> LightSettings = new HashSet<string>
+        {
+            "TimerMode", "AmbientLightThreshold", "DarkAmbientLightThreshold", "BrightAmbientLightThreshold", "SamplingInterval"
+        };
+
         static readonly HashSet<string> OpenCommands = new HashSet<string> { "Ping", "Login", "EnterSetupMode", "ExitSetupMode", "AddUsers" };
 
         readonly List<Connection> connections = new List<Connection>();
         readonly HashSet<string> ignored = new HashSet<string>();
+        readonly HashSet<string> failing = new HashSet<string>();
         TcpListener listener;
         UdpClient discovery;
         Timer clock;
-        TimeSpan clockOffset;
         HashSet<string> waitingRemotes;
         string pendingRemoteRFID;
         int pendingRemoteRFChannel;
         bool buttonPressed;
+        bool detectNewOnly;
+        bool retrievingComm;
 
         /// <summary>Where received and sent messages are printed; null prints nothing.</summary>
         public TextWriter Log = Console.Out;
@@ -44,6 +52,9 @@ namespace Gateway
         }
 
         public int Port { get; }
+
+        /// <summary>How far the device's clock is from this machine's; SyncTimeNow sets it.</summary>
+        public TimeSpan ClockOffset { get; set; }
 
         /// <summary>The device's state; lock Sync while reading or changing it.</summary>
         public GatewayState State { get; }
@@ -93,6 +104,15 @@ namespace Gateway
             }
         }
 
+        /// <summary>Answers a command with Status false (the device refusing it) and changes nothing, or stops doing so.</summary>
+        public void Fail(string command, bool fail = true)
+        {
+            lock (failing)
+            {
+                if (fail) failing.Add(command); else failing.Remove(command);
+            }
+        }
+
         /// <summary>The setup button: in setup mode the gateway reports its own EIDev (ModelNo 229).</summary>
         public string PressSetupButton()
         {
@@ -112,23 +132,41 @@ namespace Gateway
             return "EIDev reported";
         }
 
-        /// <summary>A device in range shows up; it is reported while its kind is being detected.</summary>
+        /// <summary>
+        /// A device in range shows up (its button pressed); it is reported while its kind is being detected. A device
+        /// already added is reported too, unless detection asked for new devices only.
+        /// </summary>
         public string DeviceAppears(string serialNo, int model = 0)
         {
             JObject detect;
             lock (Sync)
             {
                 var device = State.Nearby.Find(d => d.SerialNo == serialNo);
-                if (device == null)
+                var added = State.FindDevice(serialNo);
+                if (device == null && added != null)
+                {
+                    if (detectNewOnly)
+                        return serialNo + " is already added and only new devices are detected: nothing sent";
+                    device = new NearbyDevice
+                    {
+                        SerialNo = serialNo, UserSerialNo = added.UserSerialNo, ModelNo = added.Model, ModelName = added.Name,
+                        TotalSW = (added as SmartSwitch)?.SwitchList.Count ?? 0, SensorType = (added as Sensor)?.SensorType ?? 0, Version = 1
+                    };
+                }
+                else if (device == null)
                 {
                     if (model == 0)
                         return "no device " + serialNo + " nearby (give a model number to add one)";
                     device = new NearbyDevice { SerialNo = serialNo, UserSerialNo = serialNo, ModelNo = model, TotalSW = model < 128 ? 1 : 0, Version = 1 };
                     State.Nearby.Add(device);
                 }
-                if (Detecting != GatewayState.KindOf(device.ModelNo))
+                // While the communication settings are retrieved, the device reports its own radio settings.
+                if (retrievingComm)
+                    detect = DeviceDetect(device, added?.RFID ?? device.RFID ?? State.RFID, added != null ? added.RFChannel : device.RFChannel);
+                else if (Detecting != GatewayState.KindOf(device.ModelNo))
                     return "not detecting " + GatewayState.KindOf(device.ModelNo) + ": nothing sent";
-                detect = DeviceDetect(device, "0.0.0.0", 0);
+                else
+                    detect = DeviceDetect(device, "0.0.0.0", 0);
             }
             Push(detect, true);
             return "reported " + serialNo;
@@ -340,6 +378,14 @@ namespace Gateway
                 }
             }
             List<JObject> replies;
+            lock (failing)
+            {
+                if (failing.Contains(command))
+                {
+                    Send(connection, Ack(command, false, "The device refused " + command));
+                    return;
+                }
+            }
             lock (Sync)
             {
                 if (!connection.LoggedIn && !OpenCommands.Contains(command))
@@ -455,7 +501,7 @@ namespace Gateway
                         {
                             button.TimerDelay_Enabled = command == "SetDelayTimer";
                             button.TimerDelayAction = command == "SetDelayTimer" ? (int)r["Action"] : 0;
-                            button.TimerDelayActionTime = command == "SetDelayTimer" ? Now().AddMinutes((int)r["Minutes"]) : (DateTime?)null;
+                            button.TimerDelayActionTime = command == "SetDelayTimer" ? TimerClock().AddMinutes((int)r["Minutes"]) : (DateTime?)null;
                         }
                     }
                     return One(SwitchReply(command, serialNo));
@@ -478,6 +524,7 @@ namespace Gateway
                 case "StartDetectPocketRemote":
                 case "StartDetectAlarmInterface":
                     Detecting = command.Substring("StartDetect".Length);
+                    detectNewOnly = (bool?)r["NewDevice"] ?? false;
                     return One(Ack(command));
                 case "StopDetectSmartSwitch":
                 case "StopDetectSensor":
@@ -490,9 +537,11 @@ namespace Gateway
                     return One(AddDevice(serialNo));
                 case "DeleteDevice":
                     return One(DeleteDevice(serialNo));
-                case "BBUpdateIDev":
                 case "StartRetrieveComm":
                 case "StopRetrieveComm":
+                    retrievingComm = command == "StartRetrieveComm";
+                    return One(Ack(command));
+                case "BBUpdateIDev":
                 case "EnterBootloaderMode":
                     return One(Ack(command));
 
@@ -525,6 +574,15 @@ namespace Gateway
                     if (device == null)
                         return One(Ack(command, false, "Device " + serialNo + " not found"));
                     var props = new JObject(r.Properties().Where(p => p.Name != "Command" && p.Name != "SerialNo"));
+                    // A sensor's light and timer settings live in its TimerLightProps[0], as the app reads them.
+                    if (device is Sensor lightSensor)
+                        foreach (var p in props.Properties().Where(p => LightSettings.Contains(p.Name)).ToList())
+                        {
+                            if (lightSensor.TimerLightProps.Count == 0)
+                                lightSensor.TimerLightProps.Add(new JObject());
+                            lightSensor.TimerLightProps[0][p.Name] = p.Value;
+                            p.Remove();
+                        }
                     JsonConvert.PopulateObject(props.ToString(), device);
                     return One(Ack(command));
                 }
@@ -589,8 +647,10 @@ namespace Gateway
                     int button = (int)r["Button"];
                     if (remote == null || button < 1 || button > 5)
                         return One(Ack(command, false, "No such pocket remote button"));
+                    bool longPress = (bool?)r["LongPress"] ?? false;
+                    remote.Presses.Add(button + (longPress ? " long" : " short"));
                     var replies = One(Ack(command));
-                    replies.AddRange(RunScript(RemoteScript(remote, button, (bool?)r["LongPress"] ?? false)));
+                    replies.AddRange(RunScript(RemoteScript(remote, button, longPress)));
                     return replies;
                 }
 
@@ -637,9 +697,28 @@ namespace Gateway
                 case "SetDeviceCommSetting":
                 {
                     var device = State.FindDevice(serialNo);
-                    if (device == null)
+                    var nearby = State.Nearby.Find(d => d.SerialNo == serialNo);
+                    if (device == null && nearby == null)
                         return One(Ack(command, false, "Device " + serialNo + " not found"));
+                    if (device == null)
+                    {
+                        // A device in range that is not added yet takes the setting over the radio as well.
+                        int follow = (int)r["FollowComm"];
+                        if (follow != 2)
+                        {
+                            nearby.RFID = follow == 1 ? State.RFID : null;
+                            nearby.RFChannel = follow == 1 ? State.RFChannel : 0;
+                        }
+                        return One(Ack(command));
+                    }
+                    // 0 resets the device's radio to its factory settings, 1 gives it the gateway's; with 2 (follow the
+                    // device) the app then moves the gateway and the other devices to the device's (the RHC chain).
                     device.FollowComm = (int)r["FollowComm"];
+                    if (device.FollowComm != 2)
+                    {
+                        device.RFID = device.FollowComm == 1 ? State.RFID : null;
+                        device.RFChannel = device.FollowComm == 1 ? State.RFChannel : 0;
+                    }
                     return One(Ack(command));
                 }
                 case "GetRID":
@@ -652,7 +731,7 @@ namespace Gateway
                 {
                     var time = DateTime.ParseExact((string)r["Time"], "yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture,
                         DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
-                    clockOffset = time - DateTime.UtcNow;
+                    ClockOffset = time - DateTime.UtcNow;
                     return One(Ack(command));
                 }
                 case "GetScheduleDeviceRTCSync":
@@ -672,9 +751,16 @@ namespace Gateway
                 case "UpdateGatewayFirmware":
                 case "UpdateDaemonSoftware":
                 case "UpdateFirmware":
+                {
                     if (command == "UpdateFirmware" && State.FindDevice(serialNo) == null)
                         return One(Ack(command, false, "Device " + serialNo + " not found"));
-                    return One(Ack(command, !string.IsNullOrEmpty((string)r["Url"]), string.IsNullOrEmpty((string)r["Url"]) ? "No download address" : "OK"));
+                    // Images are fetched only from 127.0.0.1/8 (the stand-in download site).
+                    if (!Uri.TryCreate((string)r["Url"], UriKind.Absolute, out Uri url) || !IPAddress.TryParse(url.Host, out IPAddress host)
+                        || host.AddressFamily != AddressFamily.InterNetwork || !IPAddress.IsLoopback(host))
+                        return One(Ack(command, false, "No download address"));
+                    new Thread(() => Update(command, serialNo, url)) { IsBackground = true, Name = "Gateway update" }.Start();
+                    return new List<JObject>();
+                }
             }
             return null;
         }
@@ -706,6 +792,8 @@ namespace Gateway
         JObject AddDevice(string serialNo)
         {
             var nearby = State.Nearby.Find(d => d.SerialNo == serialNo);
+            if (!InSetupMode)
+                return Ack("AddDevice", false, "The gateway is not in setup mode");
             if (State.FindDevice(serialNo) != null)
                 return Ack("AddDevice", false, "Device " + serialNo + " is already added");
             if (nearby == null)
@@ -722,7 +810,7 @@ namespace Gateway
                 case "AlarmInterface":
                     if (State.AlarmData != null)
                         return Ack("AddDevice", false, "An alarm interface is already added");
-                    State.AlarmData = new Alarm { SerialNo = serialNo, UserSerialNo = nearby.UserSerialNo, Name = name, Model = nearby.ModelNo, SensorOpenValidDuration = 4, SensorCloseValidDuration = 2 };
+                    State.AlarmData = new Alarm { SerialNo = serialNo, UserSerialNo = nearby.UserSerialNo, Name = name, Model = nearby.ModelNo, SensorOpenValidDuration = 32, SensorCloseValidDuration = 16 };
                     break;
                 case "PocketRemote":
                     var remote = new PocketRemote { SerialNo = serialNo, UserSerialNo = nearby.UserSerialNo, Name = name, Model = nearby.ModelNo, Version = (decimal)nearby.Version };
@@ -734,6 +822,8 @@ namespace Gateway
                     State.SensorList.Add(new Sensor { SerialNo = serialNo, UserSerialNo = nearby.UserSerialNo, Name = name, Model = nearby.ModelNo, SensorType = nearby.SensorType });
                     break;
             }
+            State.FindDevice(serialNo).RFID = nearby.RFID;
+            State.FindDevice(serialNo).RFChannel = nearby.RFChannel;
             State.Nearby.Remove(nearby);
             return Ack("AddDevice");
         }
@@ -821,7 +911,8 @@ namespace Gateway
                     {
                         var button = FindButton(serialNo, i + 1);
                         int value;
-                        if (button == null || !(int.TryParse(words[3 + i], out value) || int.TryParse(words[3 + i], NumberStyles.HexNumber, null, out value)) || value == 255)
+                        // 255 leaves a switch alone; so does a level below 0 (the app writes -1 for "no change").
+                        if (button == null || !(int.TryParse(words[3 + i], out value) || int.TryParse(words[3 + i], NumberStyles.HexNumber, null, out value)) || value == 255 || value < 0)
                             continue;
                         if (words[0] == "toggleallswitches")
                             value = value == 1 ? (button.PrevFireLevel > 0 ? button.PrevFireLevel : 100) : 0;
@@ -846,7 +937,7 @@ namespace Gateway
             {
                 foreach (var smartSwitch in State.SmartSwitchList)
                 {
-                    var due = smartSwitch.SwitchList.Where(b => b.TimerDelay_Enabled && b.TimerDelayActionTime <= Now()).ToList();
+                    var due = smartSwitch.SwitchList.Where(b => b.TimerDelay_Enabled && b.TimerDelayActionTime <= TimerClock()).ToList();
                     foreach (var button in due)
                     {
                         SetFireLevel(button, button.TimerDelayAction == 1 ? (button.PrevFireLevel > 0 ? button.PrevFireLevel : 100) : 0);
@@ -863,8 +954,61 @@ namespace Gateway
 
         DateTime Now()
         {
-            return DateTime.Now + clockOffset;
+            return DateTime.Now + ClockOffset;
         }
+
+        /// <summary>The switches' delay timers run on UTC+8 wall-clock time, as the app reads TimerDelayActionTime.</summary>
+        DateTime TimerClock()
+        {
+            return DateTime.SpecifyKind(DateTime.UtcNow + ClockOffset + TimeSpan.FromHours(8), DateTimeKind.Unspecified);
+        }
+
+        /// <summary>Downloads the image ({"Version":n}), reports the steps as FirmwareStatus, takes the version, answers the
+        /// request; the gateway's own firmware or software then restarts it.</summary>
+        void Update(string command, string serialNo, Uri url)
+        {
+            bool own = command != "UpdateFirmware";
+            string[] steps = own ? new[] { "Start", "Prepare", "Connected", "Transfer", "Progress", "ProgramNVM", "Reboot", "Success" }
+                : new[] { "ReceivingPacketCodeBeingWritten", "ReceivingPacketCompleted" };
+            decimal version;
+            try
+            {
+                using (var http = new System.Net.Http.HttpClient())
+                    version = (decimal)JObject.Parse(http.GetStringAsync(url).Result)["Version"];
+            }
+            catch (Exception e)
+            {
+                Push(Ack(command, false, "Download failed: " + (e.InnerException ?? e).Message), true);
+                return;
+            }
+            lock (Sync)
+            {
+                if (command == "UpdateGatewayFirmware")
+                    State.SystemInfo.EIDevVersion = version;
+                else if (command == "UpdateDaemonSoftware")
+                    State.SystemInfo.Software = version;
+                else if (State.FindDevice(serialNo) is Device device)
+                    device.Extra["Version"] = version;
+            }
+            foreach (var step in steps)
+            {
+                Push(new JObject { { "Command", "FirmwareStatus" }, { "SerialNo", serialNo ?? State.SerialNo }, { "Reply", true }, { "Status", step }, { "Message", "" } }, true);
+                Thread.Sleep(100);
+            }
+            Push(Ack(command), true);
+            if (!own)
+                return;
+            Thread.Sleep(200);
+            Push(new JObject { { "Command", "Restart" } }, true);
+            Thread.Sleep(200);
+            Stop();
+            Thread.Sleep(RestartMillis);
+            Start();
+            Print("restarted");
+        }
+
+        /// <summary>How long the gateway is away while it restarts after an update.</summary>
+        public int RestartMillis = 2000;
 
         static List<JObject> One(JObject reply)
         {

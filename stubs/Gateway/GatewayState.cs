@@ -57,6 +57,9 @@ namespace Gateway
         public bool TimerDelay_Enabled;
         public int TimerDelayAction;
         public DateTime? TimerDelayActionTime;
+        /// <summary>The button's two 24-hour timers (OnTimeEnabled, OnTime "HH:mm", OnMon..OnSun, the same for Off).</summary>
+        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
+        public List<JObject> Timer24H = new List<JObject> { new JObject(), new JObject() };
 
         [JsonExtensionData]
         public IDictionary<string, JToken> Extra = new Dictionary<string, JToken>();
@@ -93,6 +96,9 @@ namespace Gateway
         public string Password;
         /// <summary>5 buttons, each [short press script, long press script].</summary>
         public List<List<string>> PRStates = new List<List<string>>();
+        /// <summary>The presses the app sent, oldest first: "button short|long" (kept by the device, not reported).</summary>
+        [JsonIgnore]
+        public List<string> Presses = new List<string>();
     }
 
     /// <summary>A device within radio range that is not paired: what it reports when detected.</summary>
@@ -105,6 +111,9 @@ namespace Gateway
         public int TotalSW;
         public int SensorType;
         public float Version;
+        /// <summary>Its own radio settings ("8 hex", channel), reported while communication settings are retrieved.</summary>
+        public string RFID;
+        public int RFChannel;
     }
 
     public class SensorLogEntry

@@ -11,7 +11,7 @@ namespace Gateway
     {
         const string Help =
             "commands: button | appear SERIAL [MODEL] | open SERIAL | close SERIAL | remote SERIAL 1-5 [long] | level SERIAL SWITCH 0-100\n" +
-            "          siren on|off | ignore COMMAND | answer COMMAND | send JSON | state | help | quit";
+            "          siren on|off | ignore COMMAND | answer COMMAND | fail COMMAND | send JSON | state | help | quit";
 
         /// <summary>Options: --port N (else GATEWAY_PORT, else 8000), --data FILE (else GATEWAY_DATA, else gateway.json beside the program).</summary>
         static void Main(string[] args)
@@ -57,7 +57,8 @@ namespace Gateway
                 case "level": return device.SetLevel(w[0], int.Parse(w[1]), int.Parse(w[2]));
                 case "siren": return device.SetSiren(w[0] == "on");
                 case "ignore": device.Ignore(w[0]); return "not answering " + w[0];
-                case "answer": device.Ignore(w[0], false); return "answering " + w[0];
+                case "answer": device.Ignore(w[0], false); device.Fail(w[0], false); return "answering " + w[0];
+                case "fail": device.Fail(w[0]); return "refusing " + w[0];
                 case "send": device.Push(JObject.Parse(rest), false); return "sent";
                 case "state":
                     lock (device.Sync)

@@ -1,7 +1,7 @@
 // Stand-in for the Calvonex cloud relay server: TLS on 127.0.0.1 with a self-signed certificate made at start. It answers
 // ServerInfo, checks ServerIdentity by logging in to the named gateway (TCP, address per serial from a setting) with the
-// given user and password, then passes each command (its "Target" removed) to that gateway and each gateway message back
-// behind a text header. Sends only to 127.0.0.1/8.
+// given user and password (the demo login's serial "UNKNOWN" names the first gateway), then passes each command (its
+// "Target" removed) to that gateway and each gateway message back behind a text header. Sends only to 127.0.0.1/8.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,6 +23,8 @@ namespace Relay
         public const int DefaultPort = 8001;
         /// <summary>The relay's own replies; gateway messages go behind "Gateway SERIAL ".</summary>
         const string ServerHeader = "Server ";
+        /// <summary>The serial the app's demo login identifies with; it reaches the first gateway unless the setting names it.</summary>
+        const string DemoSerial = "UNKNOWN";
 
         readonly Dictionary<string, IPEndPoint> gateways = new Dictionary<string, IPEndPoint>();
         readonly List<Link> links = new List<Link>();
@@ -32,7 +34,7 @@ namespace Relay
         /// <summary>Where received and sent messages are printed; null prints nothing.</summary>
         public TextWriter Log = Console.Out;
 
-        /// <param name="gatewaySetting">"SERIAL=HOST:PORT;..." (loopback hosts only)</param>
+        /// <param name="gatewaySetting">"SERIAL=HOST:PORT;..." (loopback hosts only; "UNKNOWN=..." sets the demo gateway)</param>
         public RelayServer(string gatewaySetting, int port = DefaultPort)
         {
             Port = port;
@@ -43,6 +45,7 @@ namespace Relay
                 if (!IPAddress.IsLoopback(address.Address))
                     throw new ArgumentException("gateway address must be on 127.0.0.1/8: " + entry);
                 gateways[parts[0]] = address;
+                gateways.TryAdd(DemoSerial, address);
             }
         }
 

@@ -157,7 +157,8 @@ namespace Android.App
         internal void PerformStart() { IsStartedState = true; OnStart(); FragmentManager.ExecutePendingTransactions(); FragmentManager.MoveToState(FragmentManager.Started); }
         internal void PerformResume() { IsResumedState = true; OnResume(); FragmentManager.MoveToState(FragmentManager.Resumed); }
         internal void PerformPause() { FragmentManager.MoveToState(FragmentManager.Started); IsResumedState = false; OnPause(); }
-        internal void PerformStop() { FragmentManager.MoveToState(FragmentManager.Created); IsStartedState = false; OnStop(); }
+        // Stopped fragments keep their views (Android destroys them only when the activity or fragment goes).
+        internal void PerformStop() { FragmentManager.MoveToState(FragmentManager.ActivityCreated); IsStartedState = false; OnStop(); }
         internal void PerformDestroy() { FragmentManager.MoveToState(FragmentManager.Initializing); IsDestroyed = true; OnDestroy(); }
     }
 

@@ -172,9 +172,11 @@ namespace Android.Host
         public static void Start(Assembly app, string dataDir)
         {
             if (Application != null) Stop();
-            // The phone sits on the loopback network: the gateway library's fixed addresses default to it.
-            foreach (var setting in new[] { "FENBETRA_BROADCAST_BASE", "FENBETRA_GATEWAY_HOST" })
-                if (Environment.GetEnvironmentVariable(setting) == null) Environment.SetEnvironmentVariable(setting, "127.0.0.1");
+            // The phone sits on the loopback network: the app's fixed addresses default to the stand-ins there.
+            foreach (var setting in new[] { "FENBETRA_BROADCAST_BASE=127.0.0.1", "FENBETRA_GATEWAY_HOST=127.0.0.1",
+                "BRALEFEN_VENDOR_SITE=http://127.0.0.1:8002", "BRALEFEN_FIRMWARE_SITE=http://127.0.0.1:8002" })
+                if (Environment.GetEnvironmentVariable(setting.Split('=')[0]) == null)
+                    Environment.SetEnvironmentVariable(setting.Split('=')[0], setting.Split('=')[1]);
             App = app;
             AppRoot = Path.GetDirectoryName(app.Location);
             ResourceTable.App = app;
@@ -351,6 +353,7 @@ namespace Android.Host
             activity.Intent = intent;
             if (top != null && top.IsResumedState) top.PerformPause();
             lock (stack) stack.Add(activity);
+            AppClosed = false; // FinishAffinity then StartActivity empties the stack only for a moment
             activity.PerformCreate(null);
             activity.PerformStart();
             activity.PerformPostCreate(null);
@@ -572,6 +575,7 @@ namespace Android.Host
             line.Append(IdName(view.Id) ?? "-").Append(' ').Append(view.GetType().Name);
             if (view is TextView tv && tv.Text != null) line.Append(" \"").Append(tv.Text.Replace("\n", "\\n")).Append('"');
             if (view is ICheckable c) line.Append(c.Checked ? " [x]" : " [ ]");
+            if (view is ImageView iv && iv.ResourceId > 0 && ResourceTable.NameOf(iv.ResourceId) != null) line.Append(" @").Append(ResourceTable.NameOf(iv.ResourceId));
             if (view is NumberPicker np) line.Append(" value=").Append(np.Value);
             else if (view is ProgressBar pb && !pb.Indeterminate) line.Append(" progress=").Append(pb.Progress);
             if (!view.Enabled) line.Append(" (disabled)");
@@ -606,15 +610,39 @@ namespace Android.Host
             if (top?.ContentView != null) yield return top.ContentView;
         }
 
-        /// <summary>The view with this id name, looked up in the top dialog first, then the activity.</summary>
+        /// <summary>The view with this id name, looked up in the top dialog first, then the activity; the shown one first
+        /// (a pager's current page). "id#n" is the n-th shown view with that id (0-based, e.g. the row n of a list).</summary>
         public static View FindView(string idName)
         {
+            var hash = idName.LastIndexOf('#');
+            var nth = hash > 0 ? int.Parse(idName.Substring(hash + 1)) : -1;
+            if (hash > 0) idName = idName.Substring(0, hash);
             var id = ResourceTable.IdOf("id", idName);
             if (id == 0) id = ResourceTable.IdOf("android:id", idName);
             if (id == 0) throw new ArgumentException("unknown id " + idName);
-            var view = Roots().Select(r => r.FindViewById(id)).FirstOrDefault(v => v != null);
+            var shown = Roots().SelectMany(Shown).Where(v => v.Id == id);
+            var view = nth >= 0 ? shown.Skip(nth).FirstOrDefault()
+                : shown.FirstOrDefault() ?? Roots().Select(r => r.FindViewById(id)).FirstOrDefault(v => v != null);
             if (view == null) throw new ArgumentException("no view " + idName + " on screen");
             return view;
+        }
+
+        /// <summary>The views on screen, in the order Screen() prints them.</summary>
+        static IEnumerable<View> Shown(View view)
+        {
+            if (view == null || view.Visibility != ViewStates.Visible) yield break;
+            yield return view;
+            IEnumerable<View> children = Enumerable.Empty<View>();
+            if (view is Android.Support.V4.View.ViewPager pager) children = new[] { pager.CurrentPageView };
+            else if (view is ViewGroup group && !(view is NumberPicker))
+            {
+                var drawers = view as Android.Support.V4.Widget.DrawerLayout;
+                children = Enumerable.Range(0, group.ChildCount).Select(group.GetChildAt)
+                    .Where(child => drawers == null || !drawers.IsDrawerView(child) || drawers.IsDrawerOpen(child));
+            }
+            foreach (var child in children.ToList())
+                foreach (var v in Shown(child))
+                    yield return v;
         }
 
         public static void Click(string idName) { Invoke(() => Touchable(idName).PerformClick()); }
@@ -637,7 +665,8 @@ namespace Android.Host
                     tp.UpdateTime(int.Parse(parts[0]), int.Parse(parts[1]));
                     return;
                 }
-                var view = FindView(idName);
+                // "picker": a dialog's number picker that has no id.
+                var view = idName == "picker" ? Roots().SelectMany(Shown).OfType<NumberPicker>().First() : FindView(idName);
                 if (view is NumberPicker np) np.Pick(int.Parse(value));
                 else if (view is SeekBar seekBar) seekBar.Slide(int.Parse(value));
                 else if (view is ProgressBar pb) pb.Progress = int.Parse(value);

@@ -6,7 +6,7 @@ using Android.Host;
 
 static class Program
 {
-    const string Help = "commands: click <id> | longclick <id> | text <id> <value> | item <id> <row> | swipe <id> +1|-1 | menu <title> | pref <key> [value] | button <text> | back | network wifi|mobile|off | wait <ms> | show | quit";
+    const string Help = "commands: click <id> | longclick <id> | text <id> <value> | item <id> <row> | swipe <id> +1|-1 | menu <title> | pref <key> [value] | button <text> | back | network wifi [SSID]|mobile|off | wait <ms> | show | quit";
 
     static int Main(string[] args)
     {
@@ -55,6 +55,7 @@ static class Program
             case "button": AndroidHost.Button(rest); break;
             case "back": AndroidHost.Back(); break;
             case "network":
+                if (two.Length > 1 && two[0] == "wifi") AndroidHost.Ssid = two[1];
                 AndroidHost.SetNetwork(rest == "off" ? HostNetwork.Off : rest == "mobile" ? HostNetwork.Mobile : HostNetwork.Wifi);
                 break;
             case "wait": AndroidHost.Wait(int.Parse(rest)); break;

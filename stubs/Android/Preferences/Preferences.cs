@@ -154,7 +154,21 @@ namespace Android.Preferences
         internal virtual string DisplayValue { get { return null; } }
 
         /// <summary>Sets a value as the user would through the preference's own dialog (host use).</summary>
-        internal virtual void SetValueFromUser(string value) { PerformClick(); }
+        /// <summary>A value slides a seek bar in the row (a custom preference's own bar); else a tap.</summary>
+        internal virtual void SetValueFromUser(string value)
+        {
+            var bar = value == null ? null : SeekBarIn(GetView(null, null));
+            if (bar != null && bar.Enabled) bar.Slide(int.Parse(value)); else PerformClick();
+        }
+
+        static SeekBar SeekBarIn(View view)
+        {
+            if (view is SeekBar bar) return bar;
+            var group = view as ViewGroup;
+            for (var i = 0; group != null && i < group.ChildCount; i++)
+                if ((bar = SeekBarIn(group.GetChildAt(i))) != null) return bar;
+            return null;
+        }
 
         public partial class PreferenceClickEventArgs : EventArgs
         {
