@@ -80,6 +80,8 @@ namespace FenbeTra
 							{
 								// A Set left by ResetThread or a late callback of the last connection must not end this wait.
 								this.asyncWaitEvent.Reset();
+								// Woken by ResetThread before the read ends, the last read's count must not be taken again.
+								this.ReceiveByteCount = 0;
 								this.NetworkComponent.ClientStream.BeginRead(this.ReceiveBuffer, 0, this.ReceiveBuffer.Length, (AsyncCallback)(ar =>
 								{
 									// A read ended by StopConnect (stream closed or cleared) counts as 0 bytes; thrown here it would end the process.

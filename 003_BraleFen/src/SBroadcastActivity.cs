@@ -1117,6 +1117,10 @@ namespace BraleFen
 						// The profile is saved before login, so the credentials stay on file even
 						// if the login fails.
 						UpdateProfileList(args.UserId, args.Username, args.Password);
+						// The current profile logs in again after a reconnect, so it takes the credentials too.
+						CalvonexGlobalComponents.UserDataHandler.CurrentProfile.UserName = args.Username;
+						CalvonexGlobalComponents.UserDataHandler.CurrentProfile.Password = args.Password;
+						CalvonexGlobalComponents.UserDataHandler.CurrentProfile.UserID = args.UserId;
 						CalvonexGlobalComponents.Client.SendCommand (CalvonexCommands.LoginCommand (CalvonexGlobalComponents.GatewayInfo.Seed, args.Username, args.Password));
 					} 
 					else 

@@ -697,7 +697,7 @@ namespace BraleFen
                         CloseValidDurationPref.MinValue = 1;
                         CloseValidDurationPref.Suffix = "miliseconds";
                         // This uses the same *4/1000 integer conversion as the open duration. A
-                        // stored 250000 gives 1000.
+                        // stored 250000 gives 1000, clamped to MaxValue 250.
                         CloseValidDurationPref.Value = WirelessSensor.SensorCloseValidDuration*4/1000;
                         if (CloseValidDurationPref.Value > CloseValidDurationPref.MaxValue)
                             CloseValidDurationPref.Value = CloseValidDurationPref.MaxValue;

@@ -304,7 +304,7 @@ namespace BraleFen
         }
 
         /// <summary>
-        /// When there is no reply, an error is shown and Dialog stays null. Otherwise the
+        /// When there is no reply or status is false, an error is shown and Dialog stays null. Otherwise the
         /// non-cancelable prompt is kept in Dialog, so the next SetSensorCommands or EnterSetupMode
         /// reply can close it.
         /// </summary>

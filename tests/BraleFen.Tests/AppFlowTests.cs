@@ -67,6 +67,14 @@ namespace BraleFen.Tests
                 var profile = Assert.Single(app.Profiles());
                 Assert.Equal(new[] { "carol", "pw3", "E5A00001", "CG-100001" }, new[] { profile.UserName, profile.Password, profile.SerialNo, profile.UserSerialNo });
                 Assert.DoesNotContain("carol", File.ReadAllText(app.ProfilePath));
+
+                // The paired profile logs in again when the network comes back.
+                AndroidHost.SetNetwork(HostNetwork.Off);
+                app.WaitScreen("Please connect Wifi or turn on Data connection.");
+                AndroidHost.SetNetwork(HostNetwork.Wifi);
+                Assert.True(AndroidHost.WaitFor(() => CalvonexGlobalComponents.Client.LoginStatus == ELoginState.Success, 15000));
+                Assert.True(AndroidHost.WaitFor(() => !AndroidHost.Screen().Contains("Please connect Wifi")));
+                Assert.DoesNotContain("Invalid user name", AndroidHost.Screen());
             }
         }
 
