@@ -354,6 +354,9 @@ namespace Gateway
             Print("connection closed");
         }
 
+        /// <summary>How long the device takes to answer a command.</summary>
+        public int AnswerMillis = 30;
+
         void Receive(Connection connection, string line)
         {
             Print("<< " + line);
@@ -377,6 +380,8 @@ namespace Gateway
                     return;
                 }
             }
+            // A device takes a moment to answer; the app's screens subscribe to a reply just after sending its command.
+            Thread.Sleep(AnswerMillis);
             List<JObject> replies;
             lock (failing)
             {
