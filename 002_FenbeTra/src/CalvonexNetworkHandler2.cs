@@ -249,7 +249,7 @@ namespace FenbeTra
             // again on every pass because an AutoResetEvent releases only one waiter per Set, and
             // a worker may block again after the first signal. If a worker never stops, this loop
             // never ends. A worker that called this itself is not waited for: it stops on return.
-            Func<ClientThreadController, bool> busy = worker => worker.IsRunning && !worker.IsCurrentThread;
+            Func<ClientThreadController, bool> busy = worker => worker.IsRunning && !worker.IsCurrentThread && !worker.IsWaitingToStop;
             while ( busy(BroadcastClientThread) || busy(ConnectClientThread) || 
                     busy(ExecuteClientThread) || busy(SendClientThread) || busy(ReceiveClientThread) )
             {
@@ -423,11 +423,22 @@ namespace FenbeTra
         /// </code>
         public void StopConnect()
         {
+            // A worker that stops the connection while another thread is stopping it waits for the
+            // lock; that stop must not wait for the worker, and the worker then has nothing to stop.
+            var worker = System.Linq.Enumerable.FirstOrDefault(new ClientThreadController[] { BroadcastClientThread, ConnectClientThread, ExecuteClientThread, SendClientThread, ReceiveClientThread },
+                w => w != null && w.IsCurrentThread);
+            if (worker != null) worker.IsWaitingToStop = true;
+            try { StopConnect(worker); } finally { if (worker != null) worker.IsWaitingToStop = false; }
+        }
+
+        private void StopConnect(ClientThreadController worker)
+        {
             // Shares mylockObject with SendCommand. SendCommand calls StopConnect while it holds
             // the lock, and that works only because Monitor locks are re-entrant on the same
             // thread.
             lock (mylockObject)
             {
+                if (worker != null && worker.IsWaitingToStop && IsSocketShutDown && !isStopping) return;
                 try
                 {
                     // Guards against stopping again from the same thread while a stop is in

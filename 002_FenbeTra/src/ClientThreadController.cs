@@ -20,6 +20,9 @@ namespace FenbeTra
         /// </summary>
         public bool IsCurrentThread { get { return System.Threading.Thread.CurrentThread == clientThread; } }
 
+        /// <summary>True while this worker waits to stop the connection itself.</summary>
+        public bool IsWaitingToStop { get; set; }
+
         /// <summary>
         /// Starts the worker as a named background thread; Main then waits for RunThread.
         /// </summary>
