@@ -355,7 +355,7 @@ namespace Gateway
         }
 
         /// <summary>How long the device takes to answer a command.</summary>
-        public int AnswerMillis = 80;
+        public int AnswerMillis = 30;
 
         void Receive(Connection connection, string line)
         {
