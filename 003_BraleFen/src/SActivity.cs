@@ -14,27 +14,44 @@ namespace BraleFen
         {
             base.OnResume();
 
-            var application = Application as SApplication;
-            if (application == null)
-                return;
-            var wasInBackground = application.WasInBackground;
-            application.StopActivityTransitionTimer();
-
-            OnApplicationBackgrounded(wasInBackground);
+            bool wasInBackground;
+            if (Resumed(Application, out wasInBackground))
+                OnApplicationBackgrounded(wasInBackground);
         }
 
         protected override void OnPause()
         {
             base.OnPause();
+            Paused(Application, GetType());
+        }
 
-            var application = Application as SApplication;
+        /// <summary>
+        /// Stops the transition timer on a resume; false when the app is not an SApplication.
+        /// Shared with SPreferenceActivity.
+        /// </summary>
+        internal static bool Resumed(Application app, out bool wasInBackground)
+        {
+            var application = app as SApplication;
+            wasInBackground = application != null && application.WasInBackground;
+            if (application == null)
+                return false;
+            application.StopActivityTransitionTimer();
+            return true;
+        }
+
+        /// <summary>
+        /// Starts the transition timer on a pause. Shared with SPreferenceActivity.
+        /// </summary>
+        internal static void Paused(Application app, Type screen)
+        {
+            var application = app as SApplication;
             if (application == null)
                 return;
             // A timer still running from an earlier pause is stopped first; its callback would
             // otherwise find the handler already used.
             application.StopActivityTransitionTimer();
             application.StartActivityTransitionTimer(
-                () => Console.WriteLine("████ {0}:Application went to background", GetType().Name));
+                () => Console.WriteLine("████ {0}:Application went to background", screen.Name));
         }
 
         /// <summary>

@@ -1,4 +1,4 @@
-using System;
+using Android.App;
 using Android.Preferences;
 
 namespace BraleFen
@@ -12,27 +12,15 @@ namespace BraleFen
         {
             base.OnResume();
 
-            var application = Application as SApplication;
-            if (application == null)
-                return;
-            var wasInBackground = application.WasInBackground;
-            application.StopActivityTransitionTimer();
-
-            OnApplicationBackgrounded(wasInBackground);
+            bool wasInBackground;
+            if (SActivity.Resumed(Application, out wasInBackground))
+                OnApplicationBackgrounded(wasInBackground);
         }
 
         protected override void OnPause()
         {
             base.OnPause();
-
-            var application = Application as SApplication;
-            if (application == null)
-                return;
-            // A timer still running from an earlier pause is stopped first; its callback would
-            // otherwise find the handler already used.
-            application.StopActivityTransitionTimer();
-            application.StartActivityTransitionTimer(
-                () => Console.WriteLine("████ {0}:Application went to background", GetType().Name));
+            SActivity.Paused(Application, GetType());
         }
 
         /// <summary>
