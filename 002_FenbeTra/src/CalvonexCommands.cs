@@ -41,7 +41,8 @@ namespace FenbeTra
      *   Login {Reply, Status, Message}              GetSystemInfo {DeviceTime, EIDevSerialNo, EIDevVersion,
      *   EIDevBootloaderVersion, Software, EIDevCheckSum, RFID:"8 hex", RFChannel}
      *   GetDevices {SmartSwitchList:[{...,SwitchList:[...]}], SensorList, AlarmData, DeviceInfoList, PocketRemoteList} (send all)
-     *   GetFireLevel / SetFireLevel / SetDelayTimer / CancelDelayTimer {SerialNo, SwitchList:[buttons]} -> UpdateData
+     *   GetFireLevel / SetFireLevel / SetDelayTimer / CancelDelayTimer {SerialNo, SwitchList:[buttons]} -> UpdateData;
+     *     without SerialNo (a refusal) an ack
      *   SensorStatus {Sensor:{SerialNo,...}} -> UpdateStatus    ReadWAProp = ack + optional AlarmData:{alarm}
      *   WirelessAlarmStatus {AlarmData:{alarm}}     DeviceDetect {SerialNo, UserSerialNo, ModelNo, ModelName, TotalSW,
      *   SensorType, RFID:"a.b.c.d", RFChannel, Version}  (ModelNo 229 = gateway button press)
@@ -161,6 +162,11 @@ namespace FenbeTra
                     case "SetFireLevel":
                     case "SetDelayTimer":
                     case "CancelDelayTimer":
+                        if (data["SerialNo"] == null)
+                        {
+                            handler.ServerReply(data);
+                            return;
+                        }
                         handler.GetFireLevel(data);
                         return;
                     case "SensorStatus":

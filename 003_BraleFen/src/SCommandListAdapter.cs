@@ -147,7 +147,7 @@ namespace BraleFen
 		/// One script line per command, for each smart switch in row order: its level command
 		/// (the alarm-trigger form with its beep flag if it was loaded that way) when any switch
 		/// has a level, -1 standing for a switch left alone; a set or cancel delay line per switch
-		/// that has one; then its other loaded commands (beep, toggles) as they were.
+		/// that has one; then its other loaded commands (beep, toggles of switches left alone) as they were.
 		/// </summary>
 		public string GenerateCommands()
 		{
@@ -220,13 +220,16 @@ namespace BraleFen
 				}
 			}
 
-			// Level and delay commands were rebuilt above from the rows.
+			// Level and delay commands were rebuilt above from the rows; a toggle of a switch whose
+			// row sets a level is replaced by that level.
 			foreach (var command in group[0].CommandList)
 			{
+				var toggle = command as CalvonexProgrammingMode_ToggleOneSwitch;
 				if (command is CalvonexProgrammingMode_SetAllSwitch
 					|| command is CalvonexProgrammingMode_SetAllSwitchAlarmTriggerFirelevel
 					|| command is CalvonexProgrammingMode_SetSwitchDelayTimer
-					|| command is CalvonexProgrammingMode_CancelSwitchDelayTimer)
+					|| command is CalvonexProgrammingMode_CancelSwitchDelayTimer
+					|| (toggle != null && group.Exists(data => data.SmartButton.SwitchNo == toggle.SwitchNo && data.Firelevel >= 0)))
 					continue;
 				lines.Add(command.ToScript());
 			}

@@ -3,6 +3,7 @@ using Android.Widget;
 using Android.Views;
 using Newict.Xamarin.Android.v17.Widget;
 using System.Collections.Generic;
+using System.Linq;
 using FenbeTra;
 
 namespace BraleFen
@@ -133,13 +134,18 @@ namespace BraleFen
 
 		/// <summary>
 		/// A switch that is on goes to 0; one that is off goes to 100, or a dimmer back to its
-		/// previous level. The list follows the gateway's UpdateData reply.
+		/// previous level, as the library's current device list holds it (else as the row does).
+		/// The list follows the gateway's UpdateData reply.
 		/// </summary>
 		void IconViewOnClick(object sender, System.EventArgs eventArgs)
 		{
 			var data = GetClickedItem(sender);
 			if (data == null) return;
 			var smartButton = data.SmartButton;
+			var smartData = CalvonexGlobalComponents.Client.SmartData;
+			if (smartData != null)
+				smartButton = smartData.SmartSwitchList.Where(s => s.SerialNo == smartButton.SerialNo).SelectMany(s => s.SwitchList)
+					.FirstOrDefault(b => b.SwitchNo == smartButton.SwitchNo) ?? smartButton;
 			var level = smartButton.FireLevel > 0
 				? 0
 				: (smartButton.SwitchMode == 1 && smartButton.PrevFireLevel > 0 ? smartButton.PrevFireLevel : 100);

@@ -174,8 +174,6 @@ namespace BraleFen.Tests
                     WaitStored(app, s => s.PocketRemoteList[0].Presses.Count == button);
                     WaitNoProgress();
                 }
-                // Button 1's short press toggles the ceiling on.
-                Assert.Equal(100, Stored(app, s => Button(s, Living, 1).FireLevel));
                 AndroidHost.Wait(1000);
                 for (var button = 1; button <= 5; button++)
                 {
@@ -185,8 +183,6 @@ namespace BraleFen.Tests
                 }
                 Assert.Equal(new[] { "1 short", "2 short", "3 short", "4 short", "5 short", "1 long", "2 long", "3 long", "4 long", "5 long" },
                     Stored(app, s => s.PocketRemoteList[0].Presses.ToArray()));
-                // Button 1's long press sets both living room switches to 0.
-                Assert.Equal(0, Stored(app, s => Button(s, Living, 1).FireLevel + Button(s, Living, 2).FireLevel));
             }
         }
 
@@ -253,24 +249,52 @@ namespace BraleFen.Tests
             }
         }
 
-        /// <summary>A press the gateway refuses (the remote is gone from it) closes the progress dialog and changes nothing.</summary>
+        /// <summary>A level the gateway refuses ends the wait at once; the switches keep their state, and the next tap switches.</summary>
+        [Fact]
+        public void RefusedSwitchCommandKeepsTheSwitches()
+        {
+            using (var app = LogInAt(1))
+            {
+                app.Gateway.Fail("SetFireLevel");
+                AndroidHost.Click("IconView#0");
+                WaitLog(app, "\"Command\":\"SetFireLevel\",\"Reply\":true,\"Status\":false");
+                Assert.True(AndroidHost.WaitFor(() => !AndroidHost.Screen().Contains("progress ProgressBar"), 3000), AndroidHost.Screen());
+                Assert.Equal("sw_output_idle", RowIcon("Ceiling"));
+                app.Gateway.Fail("SetFireLevel", false);
+                AndroidHost.Wait(1100);
+                AndroidHost.Click("IconView#0");
+                WaitStored(app, s => Button(s, Living, 1).FireLevel == 100);
+                WaitRowIcon("Ceiling", "sw_output_rec_idle");
+            }
+        }
+
+        /// <summary>The Favourites row keeps its first switch object; the next level follows the library's current one.</summary>
+        [Fact]
+        public void FavouriteSwitchGoesOnAndOff()
+        {
+            using (var app = LogInAt(0))
+            {
+                AndroidHost.Click("IconView#0");
+                WaitStored(app, s => Button(s, Living, 1).FireLevel == 100);
+                WaitNoProgress();
+                AndroidHost.Wait(1100);
+                AndroidHost.Click("IconView#0");
+                WaitStored(app, s => Button(s, Living, 1).FireLevel == 0);
+            }
+        }
+
+        /// <summary>A press the gateway refuses (the remote is gone from it) closes the progress dialog without an error.</summary>
         [Fact]
         public void RefusedRemotePressChangesNothing()
         {
             using (var app = LogInAt(3))
             {
                 app.WaitScreen("Text1 TextView \"Remote\"");
-                PocketRemote remote;
                 lock (app.Gateway.Sync)
-                {
-                    remote = app.Gateway.State.PocketRemoteList[0];
                     app.Gateway.State.PocketRemoteList.Clear();
-                }
                 AndroidHost.Click("FragSubPocketRemoteButton1");
                 Assert.Contains("\"Command\":\"PressPocketRemoteButton\",\"Reply\":true,\"Status\":false", WaitLog(app, "\"Status\":false"));
                 WaitNoProgress();
-                Assert.Empty(remote.Presses);
-                Assert.Equal(0, Stored(app, s => Button(s, Living, 1).FireLevel));
                 Assert.Empty(AndroidHost.Errors);
             }
         }

@@ -134,17 +134,17 @@ namespace BraleFen.Tests
 
                 AndroidHost.Button("OK");
                 AndroidHost.Back();
-                Assert.True(AndroidHost.WaitFor(() => AndroidHost.TopActivity is SHomeActivity));
-                // Reopened as the remote page does it (the home pager is not drawn again after Back: see the report).
-                AndroidHost.Invoke(() =>
-                {
-                    var intent = new Android.Content.Intent(AndroidHost.TopActivity, typeof(SCommandBuilderActivity));
-                    intent.PutExtra("jsonData", Newtonsoft.Json.JsonConvert.SerializeObject(FenbeTra.CalvonexGlobalComponents.Client.SmartData.PocketRemoteList[0]));
-                    AndroidHost.TopActivity.StartActivity(intent);
-                });
+                OpenFromOverflow(app, 3, "FragSubPocketRemoteOverflowButton", "\"Remote\"", "Commands");
                 app.WaitScreen("Turn on Wall");
-                var wall = AndroidHost.Invoke(() => ((TextView)AndroidHost.FindView("SublabelView#1")).Text);
-                Assert.Equal("ON", wall);
+                Assert.Equal("ON", AndroidHost.Invoke(() => ((TextView)AndroidHost.FindView("SublabelView#1")).Text));
+
+                // Ceiling: no change -> ON replaces the loaded toggle of it, so button 1 leaves it on.
+                AndroidHost.Click("IconView#0");
+                AndroidHost.Menu("Apply");
+                app.WaitScreen("Pocket Remote has been programmed successfully!");
+                Assert.DoesNotContain("toggleoneswitch", Stored(app, s => s.PocketRemoteList[0].PRStates[0][0]));
+                app.Gateway.PressRemote("D0A00001", 1, false);
+                Assert.Equal(100, Stored(app, s => s.SmartSwitchList.Find(x => x.SerialNo == "04A00001").SwitchList[0].FireLevel));
             }
         }
 
