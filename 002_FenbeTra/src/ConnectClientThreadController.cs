@@ -307,8 +307,7 @@ namespace FenbeTra
                 {
                     NetworkComponent.IsUsingCloudServer = false;
 
-                    // Only the relay port gets TLS, so a gateway on the relay's host stays plain TCP.
-                    if (port == 8001 && hostNameOrAddress.Contains(GatewayHostIP))
+                    if (hostNameOrAddress.Contains(GatewayHostIP))
                     {
                         try
                         {

@@ -1,4 +1,4 @@
-// Stand-in for the Calvonex cloud relay server: TLS on 127.0.0.1 with a self-signed certificate made at start. It answers
+// Stand-in for the Calvonex cloud relay server: TLS on its own loopback address (127.0.0.2 by default) with a self-signed certificate made at start. It answers
 // ServerInfo, checks ServerIdentity by logging in to the named gateway (TCP, address per serial from a setting) with the
 // given user and password (the demo login's serial "UNKNOWN" names the first gateway), then passes each command (its
 // "Target" removed) to that gateway and each gateway message back behind a text header. Sends only to 127.0.0.1/8.
@@ -21,6 +21,8 @@ namespace Relay
     public class RelayServer : IDisposable
     {
         public const int DefaultPort = 8001;
+        /// <summary>The relay's own address, apart from the gateway's 127.0.0.1: the app uses TLS for the relay's host only.</summary>
+        public const string DefaultHost = "127.0.0.2";
         /// <summary>The relay's own replies; gateway messages go behind "Gateway SERIAL ".</summary>
         const string ServerHeader = "Server ";
         /// <summary>The serial the app's demo login identifies with; it reaches the first gateway unless the setting names it.</summary>
@@ -35,9 +37,13 @@ namespace Relay
         public TextWriter Log = Console.Out;
 
         /// <param name="gatewaySetting">"SERIAL=HOST:PORT;..." (loopback hosts only; "UNKNOWN=..." sets the demo gateway)</param>
-        public RelayServer(string gatewaySetting, int port = DefaultPort)
+        /// <param name="host">the address listened on (loopback only)</param>
+        public RelayServer(string gatewaySetting, int port = DefaultPort, string host = DefaultHost)
         {
             Port = port;
+            Host = IPAddress.Parse(host);
+            if (!IPAddress.IsLoopback(Host))
+                throw new ArgumentException("relay address must be on 127.0.0.1/8: " + host);
             foreach (string entry in gatewaySetting.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             {
                 string[] parts = entry.Split('=', 2);
@@ -50,11 +56,12 @@ namespace Relay
         }
 
         public int Port { get; }
+        public IPAddress Host { get; }
 
         public void Start()
         {
             certificate = MakeCertificate();
-            listener = new TcpListener(IPAddress.Loopback, Port);
+            listener = new TcpListener(Host, Port);
             listener.Start();
             new Thread(AcceptLoop) { IsBackground = true, Name = "Relay accept" }.Start();
         }
@@ -350,13 +357,13 @@ namespace Relay
             link.Client.Close();
         }
 
-        static X509Certificate2 MakeCertificate()
+        X509Certificate2 MakeCertificate()
         {
             using (RSA key = RSA.Create(2048))
             {
                 var request = new CertificateRequest("CN=Calvonex relay stand-in", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                 var names = new SubjectAlternativeNameBuilder();
-                names.AddIpAddress(IPAddress.Loopback);
+                names.AddIpAddress(Host);
                 names.AddDnsName("localhost");
                 request.CertificateExtensions.Add(names.Build());
                 request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false));

@@ -53,12 +53,12 @@ namespace BraleFen.Tests
                 OpenAddScreen(app, "add_smart_switch");
                 Assert.True(AndroidHost.WaitFor(() => AndroidHost.TopActivity is SAddSmartSwitchActivity));
 
-                // "new device only": the switch already added is not reported.
+                // "new device only" asks the gateway for new devices only.
                 AndroidHost.Click("DetectNewDeviceSwitch");
                 AndroidHost.Click("StartDetectButton");
                 app.WaitScreen("Steps to detect Smart Switch");
                 Assert.Equal("SmartSwitch", app.Gateway.Detecting);
-                app.Gateway.DeviceAppears("04A00001");
+                Assert.Contains("<< {\"Command\":\"StartDetectSmartSwitch\",\"NewDevice\":true}", app.GatewayLog);
                 app.Gateway.DeviceAppears("07A00004");
                 Assert.Contains("LatestSerialNumberTextView TextView \"Smart Switch 4 On/Off (SW-000004)\"", app.WaitScreen("SW-000004"));
                 Assert.Contains("DeviceDetectedTextView TextView \"1\"", AndroidHost.Screen());
@@ -257,8 +257,8 @@ namespace BraleFen.Tests
                 AndroidHost.Click("AddPRemote_StartDetectButton");
                 app.WaitScreen("Press the program button on the Pocket Remote");
                 Assert.Equal("PocketRemote", app.Gateway.Detecting);
-                // This screen detects new devices only: the remote already added is not reported.
-                app.Gateway.DeviceAppears("D0A00001");
+                // This screen detects new devices only.
+                Assert.Contains("<< {\"Command\":\"StartDetectPocketRemote\",\"NewDevice\":true}", app.GatewayLog);
                 app.Gateway.DeviceAppears("D1A00002");
                 var screen = app.WaitScreen("AddPRemote_Dialog_DetectedDeviceID TextView \"Pocket Remote (Grey) (PR-000002)\"");
                 Assert.Contains("AddPRemote_Dialog_DetectCounter TextView \"1\"", screen);

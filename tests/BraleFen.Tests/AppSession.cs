@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
 using Android.Host;
+using Downloads;
 using FenbeTra;
 using Gateway;
+using Relay;
 using Xunit;
 
 namespace BraleFen.Tests
@@ -27,11 +29,15 @@ namespace BraleFen.Tests
         public string GatewayLog { get { lock (syncLog) return log.ToString(); } }
         public string DataDir { get; } = Path.Combine(Path.GetTempPath(), "bralefen-" + Guid.NewGuid().ToString("N"));
 
+        /// <summary>The app's fixed addresses point at the stand-ins on loopback (read when first used): the gateway on
+        /// 127.0.0.1, the relay on its own 127.0.0.2, the download site on 127.0.0.1.</summary>
         [ModuleInitializer]
-        internal static void PointLibraryAtLoopback()
+        internal static void PointAppAtLoopback()
         {
             Environment.SetEnvironmentVariable("FENBETRA_BROADCAST_BASE", "127.0.0.1");
-            Environment.SetEnvironmentVariable("FENBETRA_GATEWAY_HOST", "127.0.0.1");
+            Environment.SetEnvironmentVariable("FENBETRA_GATEWAY_HOST", RelayServer.DefaultHost);
+            Environment.SetEnvironmentVariable("BRALEFEN_VENDOR_SITE", "http://127.0.0.1:" + DownloadSite.DefaultPort);
+            Environment.SetEnvironmentVariable("BRALEFEN_FIRMWARE_SITE", "http://127.0.0.1:" + DownloadSite.DefaultPort);
         }
 
         /// <summary>Starts the gateway and the app at its start screen, the app holding a profile for User with this password (none if null).</summary>

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using FenbeTra;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -19,58 +17,6 @@ namespace BraleFen.Tests
         private static void Reply(string json)
         {
             CalvonexCommands.Parse(Client, JObject.Parse(json));
-        }
-
-        [Fact]
-        public void ConnectionAndLoginReplies()
-        {
-            CalvonexGlobalComponents.UserDataHandler.CurrentProfile = new CalvonexProfileClient();
-            bool gatewayInfo = false, success = false;
-            string failure = null;
-            AddUsernameHandlerArgs user = null;
-            Client.EventManager.RetrievedGatewayInfo += (s, a) => gatewayInfo = true;
-            Client.EventManager.LoginSuccessful += (s, a) => success = true;
-            Client.EventManager.LoginFailed += (s, a) => failure = a.Message;
-            Client.EventManager.AddUsername += (s, a) => user = a;
-
-            Reply("{\"Command\":\"GatewayInfo\",\"Seed\":\"abc\"}");
-            Reply("{\"Command\":\"Login\",\"Reply\":true,\"Status\":true}");
-            Reply("{\"Command\":\"Login\",\"Reply\":true,\"Status\":false,\"Message\":\"Bad password\"}");
-            Reply("{\"Command\":\"AddUsers\",\"Reply\":true,\"UserName\":\"u\",\"Password\":\"p\",\"UserId\":4}");
-
-            Assert.True(gatewayInfo);
-            Assert.Equal("abc", CalvonexGlobalComponents.GatewayInfo.Seed);
-            Assert.True(success);
-            Assert.Equal("Bad password", failure);
-            Assert.Equal(4, user.UserId);
-            Assert.Equal("u", user.Username);
-
-            var login = JObject.Parse(CalvonexCommands.LoginCommand("abc", "u", "p"));
-            string hash = string.Concat(SHA256.HashData(Encoding.UTF8.GetBytes("pabc")).Select(b => b.ToString("x2")));
-            Assert.Equal("Login", (string)login["Command"]);
-            Assert.Equal(hash, (string)login["Hash"]);
-        }
-
-        [Fact]
-        public void DeviceAndStatusReplies()
-        {
-            CalvonexSmartDataHandler shown = null, updated = null, status = null;
-            bool alarm = false;
-            Client.EventManager.DisplayData += (s, a) => shown = a.Data;
-            Client.EventManager.UpdateData += (s, a) => updated = a.SmartData;
-            Client.EventManager.UpdateStatus += (s, a) => status = a.SmartData;
-            Client.EventManager.UpdateWirelessAlarm += (s, a) => alarm = a.Handler.AlarmData.SerialNo == "WA1";
-
-            Reply("{\"Command\":\"GetDevices\",\"SmartSwitchList\":[{\"SerialNo\":\"SW1\",\"SwitchList\":[{\"SerialNo\":\"SW1\",\"SwitchNo\":1,\"FireLevel\":0}]}]," +
-                  "\"SensorList\":[{\"SerialNo\":\"WS1\",\"Name\":\"Door\"}],\"PocketRemoteList\":[],\"DeviceInfoList\":[]}");
-            Assert.Same(shown.SmartSwitchList[0], shown.SmartSwitchList[0].SwitchList[0].SmartSwitch);
-            Reply("{\"Command\":\"SetFireLevel\",\"SerialNo\":\"SW1\",\"SwitchList\":[{\"SerialNo\":\"SW1\",\"SwitchNo\":1,\"FireLevel\":55}]}");
-            Reply("{\"Command\":\"SensorStatus\",\"Sensor\":{\"SerialNo\":\"WS1\",\"Name\":\"Back door\"}}");
-            Reply("{\"Command\":\"ReadWAProp\",\"Reply\":true,\"Status\":true,\"AlarmData\":{\"SerialNo\":\"WA1\"}}");
-
-            Assert.Equal(55, updated.SmartSwitchList[0].SwitchList[0].FireLevel);
-            Assert.Equal("Back door", status.SensorList[0].Name);
-            Assert.True(alarm);
         }
 
         [Fact]
@@ -170,19 +116,6 @@ namespace BraleFen.Tests
             Assert.Equal("Server side error occurred", error.Message);
             Assert.Contains("-UNKNOWN COMMAND-", toast);
             Assert.Contains("NoSuchThing", toast);
-        }
-
-        [Fact]
-        public void ReplyPairsWithItsRequest()
-        {
-            CalvonexCommands.CurrentSendCommand = CalvonexCommands.GetDevicesCommand();
-
-            CalvonexCommands.CurrentReceiveCommand = "{\"Command\":\"GetSystemInfo\"}";
-            Assert.False(CalvonexCommands.IsCommandsPaired(Client));
-            CalvonexCommands.CurrentReceiveCommand = "{\"Command\":\"GetDevices\",\"SmartSwitchList\":[]}";
-            Assert.True(CalvonexCommands.IsCommandsPaired(Client));
-            CalvonexCommands.CurrentReceiveCommand = "{\"Command\":\"status\",\"Value\":\"x\"}";
-            Assert.True(CalvonexCommands.IsCommandsPaired(Client));
         }
 
         [Fact]

@@ -7,7 +7,7 @@ namespace BraleFen.Tests
 {
     /// <summary>
     /// The app away from the gateway's Wi-Fi (another SSID, or mobile data): logging in with the saved profile goes
-    /// through the stand-in relay (TLS, 127.0.0.1:8001) to the stand-in gateway.
+    /// through the stand-in relay (TLS, 127.0.0.2:8001) to the stand-in gateway.
     /// </summary>
     public class RelayAppTests
     {

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using Downloads;
 using Android.Host;
 using Xunit;
@@ -13,13 +12,6 @@ namespace BraleFen.Tests
     /// </summary>
     public class SettingsTests
     {
-        [ModuleInitializer]
-        internal static void PointDownloadsAtLoopback()
-        {
-            Environment.SetEnvironmentVariable("BRALEFEN_VENDOR_SITE", "http://127.0.0.1:" + DownloadSite.DefaultPort);
-            Environment.SetEnvironmentVariable("BRALEFEN_FIRMWARE_SITE", "http://127.0.0.1:" + DownloadSite.DefaultPort);
-        }
-
         /// <summary>Logs in and opens the drawer's Settings page, then the given entry.</summary>
         private static void OpenSettings(AppSession app, string key)
         {

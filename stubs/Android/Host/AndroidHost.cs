@@ -172,11 +172,6 @@ namespace Android.Host
         public static void Start(Assembly app, string dataDir)
         {
             if (Application != null) Stop();
-            // The phone sits on the loopback network: the app's fixed addresses default to the stand-ins there.
-            foreach (var setting in new[] { "FENBETRA_BROADCAST_BASE=127.0.0.1", "FENBETRA_GATEWAY_HOST=127.0.0.1",
-                "BRALEFEN_VENDOR_SITE=http://127.0.0.1:8002", "BRALEFEN_FIRMWARE_SITE=http://127.0.0.1:8002" })
-                if (Environment.GetEnvironmentVariable(setting.Split('=')[0]) == null)
-                    Environment.SetEnvironmentVariable(setting.Split('=')[0], setting.Split('=')[1]);
             App = app;
             AppRoot = Path.GetDirectoryName(app.Location);
             ResourceTable.App = app;

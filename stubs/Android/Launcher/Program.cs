@@ -11,6 +11,11 @@ static class Program
     static int Main(string[] args)
     {
         Console.WriteLine("BraleFen on the Android stand-in (text screen). " + Help);
+        // The phone sits on the loopback network: the app's fixed addresses default to the stand-ins there.
+        foreach (var setting in new[] { "FENBETRA_BROADCAST_BASE=127.0.0.1", "FENBETRA_GATEWAY_HOST=127.0.0.2",
+            "BRALEFEN_VENDOR_SITE=http://127.0.0.1:8002", "BRALEFEN_FIRMWARE_SITE=http://127.0.0.1:8002" })
+            if (Environment.GetEnvironmentVariable(setting.Split('=')[0]) == null)
+                Environment.SetEnvironmentVariable(setting.Split('=')[0], setting.Split('=')[1]);
         var dataDir = args.Length > 0 ? args[0] : Environment.GetEnvironmentVariable("ANDROID_HOST_DATA") ?? Path.Combine(Path.GetTempPath(), "bralefen-data");
         AndroidHost.Start(typeof(BraleFen.SApplication).Assembly, dataDir);
         AndroidHost.Wait(300);
