@@ -40,6 +40,9 @@ namespace Collector
 
         public int Port { get; }
 
+        /// <summary>While true, the ping answer asks the library to send its device info.</summary>
+        public volatile bool RequestDeviceInfo;
+
         /// <summary>The value for the library's INSIGHTS_API_HOST setting.</summary>
         public string ApiHost { get { return "http://127.0.0.1:" + Port + "/api"; } }
 
@@ -68,6 +71,8 @@ namespace Collector
             if (request.HttpMethod == "GET" && path == "/api/ping")
             {
                 response.Headers["X-Pong"] = "1";
+                if (RequestDeviceInfo)
+                    response.Headers["X-Request-DeviceInfo"] = "1";
                 return 200;
             }
             if (request.HttpMethod != "POST" || path != "/api/collected")

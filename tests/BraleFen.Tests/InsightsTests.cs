@@ -85,6 +85,35 @@ namespace BraleFen.Tests
             Assert.Equal("on", Get(item, "data", "state"));
         }
 
+        /// <summary>
+        /// With HardwareInfo disabled, an event is sent whole, and the device info (which the collector asks for) without
+        /// its manufacturer and model.
+        /// </summary>
+        [Fact]
+        public void TrackWithHardwareInfoDisabled()
+        {
+            Insights.DisableCollectionTypes = Insights.CollectionTypes.HardwareInfo;
+            fixture.Collector.RequestDeviceInfo = true;
+            try
+            {
+                Insights.Track("Dimmed", "device", "Lamp");
+
+                var item = WaitFor("track", i => Get(i, "trackIdentifier") == "Dimmed");
+                Assert.NotNull(item);
+                Assert.Equal("Lamp", Get(item, "data", "device"));
+                Assert.True(item.Json.TryGetProperty("timestamp", out _));
+                var device = WaitFor("device", i => !i.Payload.Contains("manufacturer"));
+                Assert.NotNull(device);
+                Assert.Equal("Android", Get(device, "info", "os"));
+                Assert.False(device.Json.GetProperty("info").TryGetProperty("model", out _));
+            }
+            finally
+            {
+                fixture.Collector.RequestDeviceInfo = false;
+                Insights.DisableCollectionTypes = Insights.CollectionTypes.None;
+            }
+        }
+
         [Fact]
         public void TrackTime()
         {
@@ -161,16 +190,29 @@ namespace BraleFen.Tests
         }
 
         /// <summary>
-        /// A crash on the UI thread, which the host passes to the runtime's hook as Android does.
+        /// A crash on the UI thread, which the host passes to the runtime's hook as Android does; its report is in the
+        /// saved journal when the handler returns, even when the journal is full and set aside as the crash comes in.
         /// </summary>
         [Fact]
         public void UnhandledException()
         {
             var crash = new InvalidOperationException("crash in test");
-            new Android.OS.Handler(Android.OS.Looper.MainLooper).Post(() => throw crash);
-            Android.Host.AndroidHost.WaitIdle();
-            lock (Android.Host.AndroidHost.Errors)
-                Android.Host.AndroidHost.Errors.Remove(crash);
+            Insights.DisableDataTransmission = true;
+            try
+            {
+                // Past the size limit and a second old, the journal is set aside by the "Crashed" event's queueing.
+                Insights.Track("Backlog", "log", new string('x', 300000));
+                Thread.Sleep(1100);
+                new Android.OS.Handler(Android.OS.Looper.MainLooper).Post(() => throw crash);
+                Android.Host.AndroidHost.WaitIdle();
+                lock (Android.Host.AndroidHost.Errors)
+                    Android.Host.AndroidHost.Errors.Remove(crash);
+                Assert.Contains("crash in test", ReadJournals());
+            }
+            finally
+            {
+                Insights.DisableDataTransmission = false;
+            }
 
             Assert.NotNull(WaitFor("track", i => Get(i, "trackIdentifier") == "X-App-State" && Get(i, "data", "status") == "Crashed"));
             var item = WaitFor("crash", i => Get(i, "message") == "crash in test");

@@ -117,17 +117,15 @@ namespace Xamarin.InsightsCore
             if (Device.DisabledCollectionTypes == DataCollectionType.None)
                 return readableProperties;
 
-            // When some collection types are disabled, only properties carrying a JsonFieldType
-            // attribute whose IgnoredType does not overlap the disabled set are kept. A property
-            // without the attribute is dropped, and one with several matching attributes is added
-            // once per match, giving duplicate keys.
+            // When some collection types are disabled, a property is left out if one of its
+            // JsonFieldType attributes has an IgnoredType in the disabled set; a property without
+            // the attribute is kept.
             var disabledTypeProperties = new List<PropertyInfo>();
             foreach (var prop in readableProperties)
             {
                 var attributes = prop.GetCustomAttributes(true).OfType<JsonFieldType>();
-                foreach (var attribute in attributes)
-                    if ((attribute.IgnoredType & Device.DisabledCollectionTypes) == DataCollectionType.None)
-                        disabledTypeProperties.Add(prop);
+                if (attributes.All(attribute => (attribute.IgnoredType & Device.DisabledCollectionTypes) == DataCollectionType.None))
+                    disabledTypeProperties.Add(prop);
             }
             return disabledTypeProperties;
         }
@@ -149,9 +147,8 @@ namespace Xamarin.InsightsCore
             foreach (var prop in readableProperties)
             {
                 var attributes = prop.GetCustomAttributes(true).OfType<JsonFieldType>();
-                foreach(var attribute in attributes)
-                    if ((attribute.IgnoredType & Device.DisabledCollectionTypes) == DataCollectionType.None)
-                        disabledTypeProperties.Add(prop);
+                if (attributes.All(attribute => (attribute.IgnoredType & Device.DisabledCollectionTypes) == DataCollectionType.None))
+                    disabledTypeProperties.Add(prop);
             }
             return disabledTypeProperties;
         }

@@ -81,7 +81,7 @@ namespace Xamarin.InsightsCore
 				var crash = RawException.GetRawException (LinkedIdentity, exception, warningLevel);
 				crash.Source = Source;
 				
-				LazyPost ("crash", crash.ApiRevision, crash.ToString ());
+				LazyPost ("crash", crash.ApiRevision, crash.ToString ()).Wait ();
 				// Blocks until the journal is on disk, so the report survives if the process ends
 				// right after.
 				Save ().Wait ();
