@@ -17,7 +17,6 @@ namespace Android.Net
     public partial class ConnectivityManager : Java.Lang.Object
     {
         public const string ConnectivityAction = "android.net.conn.CONNECTIVITY_CHANGE";
-        public const string ExtraNetworkInfo = "networkInfo";
         public const string ExtraNoConnectivity = "noConnectivity";
 
         /// <summary>The connected network, or null when the host's network is off.</summary>
@@ -49,10 +48,7 @@ namespace Android.Net
         }
 
         public ConnectivityType Type { get; }
-        public string TypeName { get { return Type == ConnectivityType.Wifi ? "WIFI" : "MOBILE"; } }
         public bool IsConnected { get { return connected; } }
-        public bool IsConnectedOrConnecting { get { return connected; } }
-        public bool IsAvailable { get { return true; } }
 
         public State GetState() { return connected ? State.Connected : State.Disconnected; }
 
@@ -63,12 +59,8 @@ namespace Android.Net
 
             State(string name) { this.name = name; }
 
-            public static readonly State Connecting = new State("CONNECTING");
             public static readonly State Connected = new State("CONNECTED");
-            public static readonly State Suspended = new State("SUSPENDED");
-            public static readonly State Disconnecting = new State("DISCONNECTING");
             public static readonly State Disconnected = new State("DISCONNECTED");
-            public static readonly State Unknown = new State("UNKNOWN");
 
             public override string ToString() { return name; }
         }
@@ -100,7 +92,6 @@ namespace Android.Net.Wifi
         public string SSID { get; }
         public string BSSID { get; }
         public int IpAddress { get; }
-        public string MacAddress { get { return "02:00:00:00:00:00"; } }
     }
 
     /// <summary>DHCP result, ints in network order read little-endian as Android gives them: 127.0.0.1 mask 255.0.0.0.</summary>
@@ -121,9 +112,6 @@ namespace Android.Net.Wifi
         public int Netmask;
         public int Gateway;
         public int Dns1;
-        public int Dns2;
-        public int ServerAddress;
-        public int LeaseDuration;
     }
 }
 
@@ -131,9 +119,5 @@ namespace Android.Provider
 {
     public static partial class Settings
     {
-        public static partial class Secure
-        {
-            public const string AndroidId = "android_id";
-        }
     }
 }

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Android.Content;
 using Android.Host;
 using Android.OS;
-using Android.Runtime;
 using Android.Views;
 
 namespace Android.App
@@ -16,7 +15,6 @@ namespace Android.App
         ActionBar actionBar;
 
         public Activity() { }
-        protected Activity(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
         public Intent Intent { get; set; }
         public Application Application { get { return AndroidHost.Application; } }
@@ -39,9 +37,7 @@ namespace Android.App
             set { title = value; }
         }
 
-        public void SetTitle(int titleId) { Title = Resources.GetString(titleId); }
-
-        public ActionBar ActionBar { get { return actionBar ?? (actionBar = new ActionBar(this)); } }
+        public ActionBar ActionBar { get { return actionBar ?? (actionBar = new ActionBar()); } }
         public FragmentManager FragmentManager { get { return fragmentManager ?? (fragmentManager = new FragmentManager(this)); } }
         public LayoutInflater LayoutInflater { get { return LayoutInflater.From(this); } }
         public MenuInflater MenuInflater { get { return new MenuInflater(this); } }
@@ -75,11 +71,6 @@ namespace Android.App
         public void RunOnUiThread(Action action)
         {
             if (AndroidHost.IsUiThread) action(); else AndroidHost.Post(action);
-        }
-
-        public void RunOnUiThread(Java.Lang.IRunnable action)
-        {
-            RunOnUiThread(action.Run);
         }
 
         public virtual void Finish() { AndroidHost.Finish(this); }
@@ -162,25 +153,17 @@ namespace Android.App
         internal void PerformDestroy() { FragmentManager.MoveToState(FragmentManager.Initializing); IsDestroyed = true; OnDestroy(); }
     }
 
-    /// <summary>The action bar: title and home/up flags only.</summary>
+    /// <summary>The action bar: home/up flags only.</summary>
     public partial class ActionBar : Java.Lang.Object
     {
-        readonly Activity activity;
-
-        internal ActionBar(Activity activity) { this.activity = activity; }
+        internal ActionBar() { }
 
         public bool DisplayHomeAsUpEnabled { get; private set; }
         public bool DisplayShowHomeEnabled { get; private set; } = true;
         public bool HomeButtonEnabled { get; private set; }
-        public bool IsShowing { get; private set; } = true;
-
-        public string Title { get { return activity.Title; } set { activity.Title = value; } }
-        public string Subtitle { get; set; }
 
         public void SetDisplayHomeAsUpEnabled(bool showHomeAsUp) { DisplayHomeAsUpEnabled = showHomeAsUp; }
         public void SetDisplayShowHomeEnabled(bool showHome) { DisplayShowHomeEnabled = showHome; }
         public void SetHomeButtonEnabled(bool enabled) { HomeButtonEnabled = enabled; }
-        public void Show() { IsShowing = true; }
-        public void Hide() { IsShowing = false; }
     }
 }

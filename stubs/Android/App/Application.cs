@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using Android.Content;
-using Android.Host;
 using Android.OS;
 using Android.Runtime;
 
@@ -15,22 +14,13 @@ namespace Android.App
         public Application() : base((Context)null) { }
         protected Application(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
-        /// <summary>The application context of the running app.</summary>
-        public static Context Context { get { return AndroidHost.Application; } }
-
         public override Context ApplicationContext { get { return this; } }
 
         public virtual void OnCreate() { }
-        public virtual void OnTerminate() { }
 
         public void RegisterActivityLifecycleCallbacks(IActivityLifecycleCallbacks callback)
         {
             lock (callbacks) callbacks.Add(callback);
-        }
-
-        public void UnregisterActivityLifecycleCallbacks(IActivityLifecycleCallbacks callback)
-        {
-            lock (callbacks) callbacks.Remove(callback);
         }
 
         internal void Dispatch(Action<IActivityLifecycleCallbacks> call)

@@ -14,8 +14,6 @@ namespace Android.App
     {
         bool created;
 
-        public Dialog(Context context) : this(context, 0) { }
-
         public Dialog(Context context, int theme)
         {
             Context = context;
@@ -34,9 +32,6 @@ namespace Android.App
         internal View ContentView { get; private set; }
 
         public event EventHandler<DialogKeyEventArgs> KeyPress;
-        public event EventHandler CancelEvent;
-        public event EventHandler DismissEvent;
-        public event EventHandler ShowEvent;
 
         internal IDialogInterfaceOnDismissListener DismissListener { get; set; }
         internal IDialogInterfaceOnCancelListener CancelListener { get; set; }
@@ -45,14 +40,10 @@ namespace Android.App
         public void SetOnCancelListener(IDialogInterfaceOnCancelListener listener) { CancelListener = listener; }
 
         public virtual void SetTitle(string title) { Title = title; }
-        public void SetTitle(int titleId) { SetTitle(Context.Resources.GetString(titleId)); }
         public virtual void SetCancelable(bool flag) { Cancelable = flag; }
-        public virtual void SetCanceledOnTouchOutside(bool cancel) { }
 
-        public void SetContentView(int layoutResID) { SetContentView(LayoutInflater.From(Context).Inflate(layoutResID, null)); }
         public void SetContentView(View view) { ContentView = view; }
 
-        public View FindViewById(int id) { EnsureCreated(); return ContentView?.FindViewById(id); }
         public T FindViewById<T>(int id) where T : View { EnsureCreated(); return ContentView?.FindViewById<T>(id); }
 
         protected virtual void OnCreate(Bundle savedInstanceState) { }
@@ -75,7 +66,6 @@ namespace Android.App
                 IsShowing = true;
                 OnStart();
                 AndroidHost.AddDialog(this);
-                ShowEvent?.Invoke(this, EventArgs.Empty);
             });
         }
 
@@ -97,7 +87,6 @@ namespace Android.App
                 IsShowing = false;
                 AndroidHost.RemoveDialog(this);
                 OnStop();
-                DismissEvent?.Invoke(this, EventArgs.Empty);
                 DismissListener?.OnDismiss(this);
             });
         }
@@ -106,7 +95,6 @@ namespace Android.App
         {
             AndroidHost.RunNowOrPost(() =>
             {
-                CancelEvent?.Invoke(this, EventArgs.Empty);
                 CancelListener?.OnCancel(this);
                 Dismiss();
             });
@@ -156,7 +144,6 @@ namespace Android.App
 
         public void SetCustomTitle(View view) { customTitle = view; }
         public void SetView(View view) { customView = view; }
-        public void SetIcon(int iconId) { }
 
         public void SetButton(int whichButton, string text, EventHandler<DialogClickEventArgs> handler)
         {
@@ -255,14 +242,10 @@ namespace Android.App
             Builder Step(Action<AlertDialog> step) { steps.Add(step); return this; }
 
             public Builder SetTitle(string title) { return Step(d => d.SetTitle(title)); }
-            public Builder SetTitle(int titleId) { return Step(d => d.SetTitle(titleId)); }
             public Builder SetMessage(string message) { return Step(d => d.SetMessage(message)); }
-            public Builder SetIcon(int iconId) { return Step(d => d.SetIcon(iconId)); }
             public Builder SetCustomTitle(View customTitleView) { return Step(d => d.SetCustomTitle(customTitleView)); }
             public Builder SetView(View view) { return Step(d => d.SetView(view)); }
             public Builder SetCancelable(bool cancelable) { this.cancelable = cancelable; return this; }
-            public Builder SetOnCancelListener(IDialogInterfaceOnCancelListener listener) { return Step(d => d.SetOnCancelListener(listener)); }
-            public Builder SetOnDismissListener(IDialogInterfaceOnDismissListener listener) { return Step(d => d.SetOnDismissListener(listener)); }
 
             public Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler) { return Step(d => d.SetButton((int)DialogButtonType.Positive, text, handler)); }
             public Builder SetPositiveButton(string text, IDialogInterfaceOnClickListener listener) { return Step(d => d.SetButton((int)DialogButtonType.Positive, text, listener)); }
@@ -306,27 +289,6 @@ namespace Android.App
     public partial class ProgressDialog : AlertDialog
     {
         public ProgressDialog(Context context) : base(context) { }
-        public ProgressDialog(Context context, int theme) : base(context, theme) { }
-
-        public bool Indeterminate { get; set; } = true;
-        public int Progress { get; set; }
-        public int Max { get; set; } = 100;
-
-        public static ProgressDialog Show(Context context, string title, string message)
-        {
-            return Show(context, title, message, true, false);
-        }
-
-        public static ProgressDialog Show(Context context, string title, string message, bool indeterminate, bool cancelable)
-        {
-            var dialog = new ProgressDialog(context);
-            dialog.SetTitle(title);
-            dialog.SetMessage(message);
-            dialog.Indeterminate = indeterminate;
-            dialog.SetCancelable(cancelable);
-            dialog.Show();
-            return dialog;
-        }
     }
 
     /// <summary>Time picker dialog: the host's "text time HH:mm" sets the time, its Done button reports it.</summary>
@@ -340,7 +302,7 @@ namespace Android.App
             this.callBack = callBack;
             HourOfDay = hourOfDay;
             Minute = minute;
-            SetButton((int)DialogButtonType.Positive, "Done", (s, e) => this.callBack?.Invoke(this, new TimeSetEventArgs(null, HourOfDay, Minute)));
+            SetButton((int)DialogButtonType.Positive, "Done", (s, e) => this.callBack?.Invoke(this, new TimeSetEventArgs(HourOfDay, Minute)));
             SetButton((int)DialogButtonType.Negative, "Cancel", (EventHandler<DialogClickEventArgs>)null);
         }
 
@@ -362,12 +324,11 @@ namespace Android.App
 
         public partial class TimeSetEventArgs : EventArgs
         {
-            public TimeSetEventArgs(TimePicker view, int hourOfDay, int minute)
+            public TimeSetEventArgs(int hourOfDay, int minute)
             {
-                View = view; HourOfDay = hourOfDay; Minute = minute;
+                HourOfDay = hourOfDay; Minute = minute;
             }
 
-            public TimePicker View { get; }
             public int HourOfDay { get; }
             public int Minute { get; }
         }

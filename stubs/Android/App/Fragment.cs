@@ -5,7 +5,6 @@ using System.Linq;
 using Android.Content;
 using Android.Host;
 using Android.OS;
-using Android.Runtime;
 using Android.Views;
 
 namespace Android.App
@@ -13,7 +12,6 @@ namespace Android.App
     public partial class Fragment : Java.Lang.Object
     {
         public Fragment() { }
-        protected Fragment(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
         internal int State { get; set; }
         internal ViewGroup Container { get; set; }
@@ -26,9 +24,7 @@ namespace Android.App
         public int Id { get; internal set; }
         public bool HasOptionsMenu { get; private set; }
         public bool IsAdded { get { return Activity != null && State > FragmentManager.Initializing; } }
-        public bool IsResumed { get { return State >= FragmentManager.Resumed; } }
         public bool IsVisible { get { return IsAdded && View != null && View.Visibility == ViewStates.Visible; } }
-        public bool IsDetached { get { return Activity == null; } }
         public bool IsRemoving { get; internal set; }
         public bool UserVisibleHint { get; set; } = true;
         public bool RetainInstance { get; set; }
@@ -40,7 +36,6 @@ namespace Android.App
             if (Activity != null) Activity.InvalidateOptionsMenu();
         }
 
-        public string GetString(int resId) { return Resources.GetString(resId); }
         public string GetText(int resId) { return Resources.GetText(resId); }
 
         public void StartActivity(Intent intent) { Activity.StartActivity(intent); }
@@ -57,7 +52,6 @@ namespace Android.App
         public virtual void OnDestroyView() { }
         public virtual void OnDestroy() { }
         public virtual void OnDetach() { }
-        public virtual void OnConfigurationChanged(Android.Content.Res.Configuration newConfig) { }
 
         public virtual void OnCreateOptionsMenu(IMenu menu, MenuInflater inflater) { }
         public virtual void OnPrepareOptionsMenu(IMenu menu) { }
@@ -89,30 +83,20 @@ namespace Android.App
         bool dismissed;
 
         public DialogFragment() { }
-        protected DialogFragment(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
         public Dialog Dialog { get; private set; }
         public bool ShowsDialog { get; set; } = true;
         public bool Cancelable { get; set; } = true;
-        public int Theme { get; private set; }
-
-        public void SetStyle(int style, int theme) { Theme = theme; }
 
         public virtual Dialog OnCreateDialog(Bundle savedInstanceState)
         {
-            return new Dialog(Activity, Theme);
+            return new Dialog(Activity, 0);
         }
 
         public virtual void Show(FragmentManager manager, string tag)
         {
             dismissed = false;
             manager.BeginTransaction().Add(this, tag).Commit();
-        }
-
-        public virtual int Show(FragmentTransaction transaction, string tag)
-        {
-            dismissed = false;
-            return transaction.Add(this, tag).Commit();
         }
 
         public virtual void Dismiss()
@@ -122,8 +106,6 @@ namespace Android.App
             if (Dialog != null) Dialog.Dismiss();
             if (FragmentManager != null) FragmentManager.BeginTransaction().Remove(this).Commit();
         }
-
-        public void DismissAllowingStateLoss() { Dismiss(); }
 
         public virtual void OnCancel(IDialogInterface dialog) { }
 
@@ -188,7 +170,6 @@ namespace Android.App
         readonly Activity activity;
         readonly List<Fragment> added = new List<Fragment>();
         readonly List<FragmentTransaction> pending = new List<FragmentTransaction>();
-        readonly Stack<FragmentTransaction> backStack = new Stack<FragmentTransaction>();
         int state;
 
         internal FragmentManager(Activity activity) { this.activity = activity; }
@@ -197,19 +178,7 @@ namespace Android.App
 
         public FragmentTransaction BeginTransaction() { return new FragmentTransaction(this); }
 
-        public Fragment FindFragmentById(int id) { return added.LastOrDefault(f => f.Id == id); }
         public Fragment FindFragmentByTag(string tag) { return added.LastOrDefault(f => f.Tag == tag); }
-
-        public int BackStackEntryCount { get { return backStack.Count; } }
-
-        public bool PopBackStackImmediate()
-        {
-            if (backStack.Count == 0) return false;
-            backStack.Pop().Revert();
-            return true;
-        }
-
-        public void PopBackStack() { AndroidHost.Post(() => PopBackStackImmediate()); }
 
         internal void Enqueue(FragmentTransaction transaction)
         {
@@ -225,7 +194,6 @@ namespace Android.App
                 var t = pending[0];
                 pending.RemoveAt(0);
                 t.Run();
-                if (t.OnBackStack) backStack.Push(t);
                 any = true;
             }
             return any;
@@ -315,19 +283,16 @@ namespace Android.App
     {
         readonly FragmentManager manager;
         readonly List<Action> ops = new List<Action>();
-        readonly List<Action> undo = new List<Action>();
         bool committed;
 
         internal FragmentTransaction(FragmentManager manager) { this.manager = manager; }
-
-        internal bool OnBackStack { get; private set; }
 
         public FragmentTransaction Add(Fragment fragment, string tag) { return Add(0, fragment, tag); }
         public FragmentTransaction Add(int containerViewId, Fragment fragment) { return Add(containerViewId, fragment, null); }
 
         public FragmentTransaction Add(int containerViewId, Fragment fragment, string tag)
         {
-            ops.Add(() => { manager.AddFragment(fragment, containerViewId, tag); undo.Insert(0, () => manager.RemoveFragment(fragment)); });
+            ops.Add(() => manager.AddFragment(fragment, containerViewId, tag));
             return this;
         }
 
@@ -338,31 +303,17 @@ namespace Android.App
             ops.Add(() =>
             {
                 foreach (var old in manager.Added.Where(f => f.Id == containerViewId && f != fragment).ToArray())
-                {
                     manager.RemoveFragment(old);
-                    var o = old;
-                    undo.Insert(0, () => manager.AddFragment(o, containerViewId, o.Tag));
-                }
                 manager.AddFragment(fragment, containerViewId, tag);
-                undo.Insert(0, () => manager.RemoveFragment(fragment));
             });
             return this;
         }
 
         public FragmentTransaction Remove(Fragment fragment)
         {
-            ops.Add(() =>
-            {
-                var id = fragment.Id;
-                var tag = fragment.Tag;
-                manager.RemoveFragment(fragment);
-                undo.Insert(0, () => manager.AddFragment(fragment, id, tag));
-            });
+            ops.Add(() => manager.RemoveFragment(fragment));
             return this;
         }
-
-        public FragmentTransaction AddToBackStack(string name) { OnBackStack = true; return this; }
-        public FragmentTransaction SetTransition(int transit) { return this; }
 
         public int Commit()
         {
@@ -375,6 +326,5 @@ namespace Android.App
         public int CommitAllowingStateLoss() { return Commit(); }
 
         internal void Run() { foreach (var op in ops) op(); }
-        internal void Revert() { foreach (var u in undo.ToArray()) u(); }
     }
 }

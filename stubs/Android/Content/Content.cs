@@ -26,9 +26,6 @@ namespace Android.Content
         public const string ConnectivityService = "connectivity";
         public const string WifiService = "wifi";
         public const string LayoutInflaterService = "layout_inflater";
-        public const string InputMethodService = "input_method";
-        public const string ActivityService = "activity";
-        public const string AudioService = "audio";
 
         protected Context() { }
         protected Context(IntPtr javaReference, Android.Runtime.JniHandleOwnership transfer) : base(javaReference, transfer) { }
@@ -45,10 +42,8 @@ namespace Android.Content
 
         public virtual Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter) { return AndroidHost.RegisterReceiver(this, receiver, filter); }
         public virtual void UnregisterReceiver(BroadcastReceiver receiver) { AndroidHost.UnregisterReceiver(receiver); }
-        public virtual void SendBroadcast(Intent intent) { AndroidHost.SendBroadcast(intent); }
 
         public virtual void StartActivity(Intent intent) { AndroidHost.StartActivity(this, intent); }
-        public void StartActivity(Type type) { StartActivity(new Intent(this, type)); }
 
         public virtual ISharedPreferences GetSharedPreferences(string name, FileCreationMode mode) { return SharedPreferences.Get(name); }
 
@@ -61,8 +56,6 @@ namespace Android.Content
         protected ContextWrapper(IntPtr javaReference, Android.Runtime.JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
         public Context BaseContext { get; private set; }
-
-        protected virtual void AttachBaseContext(Context @base) { BaseContext = @base; }
 
         public override Context ApplicationContext { get { return BaseContext != null ? BaseContext.ApplicationContext : base.ApplicationContext; } }
     }
@@ -85,7 +78,6 @@ namespace Android.Content
         public const string ActionView = "android.intent.action.VIEW";
         public const string ActionMain = "android.intent.action.MAIN";
 
-        public Intent() { }
         public Intent(string action) { Action = action; }
         public Intent(Context packageContext, Type type) { ComponentType = type; }
         public Intent(Intent o)
@@ -105,24 +97,13 @@ namespace Android.Content
         Bundle Ext { get { return extras ?? (extras = new Bundle()); } }
 
         public Intent SetAction(string action) { Action = action; return this; }
-        public Intent SetClass(Context packageContext, Type type) { ComponentType = type; return this; }
         public Intent AddFlags(ActivityFlags flags) { Flags |= flags; return this; }
-        public Intent SetFlags(ActivityFlags flags) { Flags = flags; return this; }
 
         public Intent PutExtra(string name, string value) { Ext.PutString(name, value); return this; }
         public Intent PutExtra(string name, int value) { Ext.PutInt(name, value); return this; }
-        public Intent PutExtra(string name, long value) { Ext.PutLong(name, value); return this; }
         public Intent PutExtra(string name, bool value) { Ext.PutBoolean(name, value); return this; }
-        public Intent PutExtra(string name, double value) { Ext.PutDouble(name, value); return this; }
-        public Intent PutExtra(string name, Bundle value) { Ext.PutBundle(name, value); return this; }
-        public Intent PutExtras(Bundle extras) { Ext.PutAll(extras); return this; }
-        public bool HasExtra(string name) { return extras != null && extras.ContainsKey(name); }
 
         public string GetStringExtra(string name) { return extras?.GetString(name); }
-        public int GetIntExtra(string name, int defaultValue) { return extras == null ? defaultValue : extras.GetInt(name, defaultValue); }
-        public long GetLongExtra(string name, long defaultValue) { return extras == null ? defaultValue : extras.GetLong(name, defaultValue); }
-        public bool GetBooleanExtra(string name, bool defaultValue) { return extras == null ? defaultValue : extras.GetBoolean(name, defaultValue); }
-        public Bundle GetBundleExtra(string name) { return extras?.GetBundle(name); }
 
         public override string ToString() { return "Intent { act=" + Action + " cmp=" + ComponentType?.Name + " }"; }
     }
@@ -131,30 +112,23 @@ namespace Android.Content
     {
         readonly List<string> actions = new List<string>();
 
-        public IntentFilter() { }
         public IntentFilter(string action) { actions.Add(action); }
 
-        public void AddAction(string action) { actions.Add(action); }
         public bool HasAction(string action) { return actions.Contains(action); }
-        public int CountActions() { return actions.Count; }
     }
 
     public abstract partial class BroadcastReceiver : Java.Lang.Object
     {
         protected BroadcastReceiver() { }
-        protected BroadcastReceiver(IntPtr javaReference, Android.Runtime.JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
         public abstract void OnReceive(Context context, Intent intent);
     }
 
     public partial interface ISharedPreferences : Android.Runtime.IJavaObject
     {
-        IDictionary<string, object> All { get; }
         bool Contains(string key);
         string GetString(string key, string defValue);
         int GetInt(string key, int defValue);
-        long GetLong(string key, long defValue);
-        float GetFloat(string key, float defValue);
         bool GetBoolean(string key, bool defValue);
         ISharedPreferencesEditor Edit();
     }
@@ -163,13 +137,9 @@ namespace Android.Content
     {
         ISharedPreferencesEditor PutString(string key, string value);
         ISharedPreferencesEditor PutInt(string key, int value);
-        ISharedPreferencesEditor PutLong(string key, long value);
-        ISharedPreferencesEditor PutFloat(string key, float value);
         ISharedPreferencesEditor PutBoolean(string key, bool value);
-        ISharedPreferencesEditor Remove(string key);
         ISharedPreferencesEditor Clear();
         bool Commit();
-        void Apply();
     }
 
     /// <summary>Shared preferences kept as Android does: one XML map per name under the data folder's shared_prefs.</summary>
@@ -211,9 +181,6 @@ namespace Android.Content
             }
         }
 
-        internal static void Forget() { lock (open) open.Clear(); }
-
-        public IDictionary<string, object> All { get { lock (values) return new Dictionary<string, object>(values); } }
         public bool Contains(string key) { lock (values) return values.ContainsKey(key); }
 
         T Get<T>(string key, T defValue)
@@ -229,8 +196,6 @@ namespace Android.Content
 
         public string GetString(string key, string defValue) { return Get(key, defValue); }
         public int GetInt(string key, int defValue) { return Get(key, defValue); }
-        public long GetLong(string key, long defValue) { return Get(key, defValue); }
-        public float GetFloat(string key, float defValue) { return Get(key, defValue); }
         public bool GetBoolean(string key, bool defValue) { return Get(key, defValue); }
 
         public ISharedPreferencesEditor Edit() { return new Editor(this); }
@@ -262,10 +227,7 @@ namespace Android.Content
 
             public ISharedPreferencesEditor PutString(string key, string value) { return Put(key, value); }
             public ISharedPreferencesEditor PutInt(string key, int value) { return Put(key, value); }
-            public ISharedPreferencesEditor PutLong(string key, long value) { return Put(key, value); }
-            public ISharedPreferencesEditor PutFloat(string key, float value) { return Put(key, value); }
             public ISharedPreferencesEditor PutBoolean(string key, bool value) { return Put(key, value); }
-            public ISharedPreferencesEditor Remove(string key) { return Put(key, null); }
             public ISharedPreferencesEditor Clear() { clear = true; return this; }
 
             public bool Commit()
@@ -281,8 +243,6 @@ namespace Android.Content
                 }
                 return true;
             }
-
-            public void Apply() { Commit(); }
         }
     }
 
@@ -295,8 +255,6 @@ namespace Android.Content
 
     public partial interface IDialogInterface : Android.Runtime.IJavaObject
     {
-        void Cancel();
-        void Dismiss();
     }
 
     public partial interface IDialogInterfaceOnClickListener : Android.Runtime.IJavaObject
@@ -319,14 +277,6 @@ namespace Android.Content
         public DialogClickEventArgs(int which) { Which = which; }
 
         public int Which { get; }
-    }
-
-    public partial class DialogMultiChoiceClickEventArgs : EventArgs
-    {
-        public DialogMultiChoiceClickEventArgs(int which, bool isChecked) { Which = which; IsChecked = isChecked; }
-
-        public int Which { get; }
-        public bool IsChecked { get; }
     }
 
     public partial class DialogKeyEventArgs : EventArgs

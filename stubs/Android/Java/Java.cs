@@ -35,17 +35,10 @@ namespace Java.Lang
 
         public static implicit operator Object(int value) { return new Integer(value); }
         public static implicit operator Object(bool value) { return new Boolean(value); }
-        public static implicit operator Object(long value) { return new Long(value); }
-        public static implicit operator Object(float value) { return new Float(value); }
-        public static implicit operator Object(double value) { return new Double(value); }
         public static implicit operator Object(string value) { return value == null ? null : new String(value); }
 
         public static explicit operator int(Object value) { return ((Integer)value).IntValue(); }
         public static explicit operator bool(Object value) { return ((Boolean)value).BooleanValue(); }
-        public static explicit operator long(Object value) { return ((Long)value).LongValue(); }
-        public static explicit operator float(Object value) { return ((Float)value).FloatValue(); }
-        public static explicit operator double(Object value) { return ((Double)value).DoubleValue(); }
-        public static explicit operator string(Object value) { return value == null ? null : value.ToString(); }
     }
 
     /// <summary>Java class of an object: Name is the full .NET name, SimpleName the short one.</summary>
@@ -69,9 +62,6 @@ namespace Java.Lang
         protected Number(object value) { this.value = value; }
 
         public int IntValue() { return Convert.ToInt32(value); }
-        public long LongValue() { return Convert.ToInt64(value); }
-        public float FloatValue() { return Convert.ToSingle(value); }
-        public double DoubleValue() { return Convert.ToDouble(value); }
 
         public override string ToString() { return Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture); }
         public override bool Equals(object obj) { return obj is Number n && Equals(n.value, value); }
@@ -79,9 +69,6 @@ namespace Java.Lang
     }
 
     public partial class Integer : Number { public Integer(int value) : base(value) { } }
-    public partial class Long : Number { public Long(long value) : base(value) { } }
-    public partial class Float : Number { public Float(float value) : base(value) { } }
-    public partial class Double : Number { public Double(double value) : base(value) { } }
 
     public partial class Boolean : Object
     {
@@ -127,26 +114,10 @@ namespace Java.Lang
         public Exception(string message) : base(message) { }
     }
 
-    public partial interface IRunnable : IJavaObject
-    {
-        void Run();
-    }
-
-    public partial class Runnable : Object, IRunnable
-    {
-        readonly Action action;
-
-        public Runnable(Action action) { this.action = action; }
-
-        public virtual void Run() { action?.Invoke(); }
-    }
-
     /// <summary>Java thread: only the default uncaught-exception handler is used; the host calls it for crashes on its UI thread.</summary>
     public partial class Thread : Object
     {
         public static IUncaughtExceptionHandler DefaultUncaughtExceptionHandler { get; set; }
-
-        public static Thread CurrentThread() { return new Thread(); }
 
         public partial interface IUncaughtExceptionHandler : IJavaObject
         {
@@ -159,7 +130,6 @@ namespace Java.Util
 {
     public partial class ConcurrentModificationException : Java.Lang.Exception
     {
-        public ConcurrentModificationException() { }
     }
 }
 
@@ -167,7 +137,6 @@ namespace Java.Net
 {
     public partial class UnknownHostException : Java.Lang.Exception
     {
-        public UnknownHostException(string host) : base(host) { }
     }
 }
 
@@ -175,10 +144,6 @@ namespace Java.Interop
 {
     public static partial class JavaObjectExtensions
     {
-        public static T JavaCast<T>(this Android.Runtime.IJavaObject instance) where T : class
-        {
-            return instance as T;
-        }
     }
 }
 
@@ -186,6 +151,5 @@ namespace Org.Json
 {
     public partial class JSONException : Java.Lang.Exception
     {
-        public JSONException(string message) : base(message) { }
     }
 }

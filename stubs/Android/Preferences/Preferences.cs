@@ -47,7 +47,6 @@ namespace Android.Preferences
         public string Title { get; set; }
         public virtual string Summary { get; set; }
         public bool Persistent { get; set; }
-        public int Order { get; set; }
         internal Java.Lang.Object DefaultValue { get; set; }
         internal PreferenceGroup Parent { get; set; }
 
@@ -57,20 +56,17 @@ namespace Android.Preferences
             set { enabled = value; }
         }
 
-        public PreferenceManager PreferenceManager { get { return PreferenceManager.Instance; } }
         public ISharedPreferences SharedPreferences { get { return PreferenceManager.GetDefaultSharedPreferences(Context); } }
 
         public event EventHandler<PreferenceClickEventArgs> PreferenceClick;
         public event EventHandler<PreferenceChangeEventArgs> PreferenceChange;
-
-        public void SetDefaultValue(Java.Lang.Object defaultValue) { DefaultValue = defaultValue; }
 
         /// <summary>Asks the change listener; true (store the value) when there is none or it accepts.</summary>
         protected bool CallChangeListener(Java.Lang.Object newValue)
         {
             var handler = PreferenceChange;
             if (handler == null) return true;
-            var args = new PreferenceChangeEventArgs(true, this, newValue);
+            var args = new PreferenceChangeEventArgs(true, newValue);
             handler(this, args);
             return args.Handled;
         }
@@ -80,7 +76,7 @@ namespace Android.Preferences
         {
             if (!Enabled) return;
             OnClick();
-            PreferenceClick?.Invoke(this, new PreferenceClickEventArgs(true, this));
+            PreferenceClick?.Invoke(this, new PreferenceClickEventArgs());
         }
 
         protected virtual void OnClick() { }
@@ -172,21 +168,16 @@ namespace Android.Preferences
 
         public partial class PreferenceClickEventArgs : EventArgs
         {
-            public PreferenceClickEventArgs(bool handled, Preference preference) { Handled = handled; Preference = preference; }
-
-            public bool Handled { get; set; }
-            public Preference Preference { get; }
         }
 
         public partial class PreferenceChangeEventArgs : EventArgs
         {
-            public PreferenceChangeEventArgs(bool handled, Preference preference, Java.Lang.Object newValue)
+            public PreferenceChangeEventArgs(bool handled, Java.Lang.Object newValue)
             {
-                Handled = handled; Preference = preference; NewValue = newValue;
+                Handled = handled; NewValue = newValue;
             }
 
             public bool Handled { get; set; }
-            public Preference Preference { get; }
             public Java.Lang.Object NewValue { get; }
         }
     }
@@ -197,9 +188,6 @@ namespace Android.Preferences
 
         protected PreferenceGroup(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
         protected PreferenceGroup(Context context, IAttributeSet attrs) : base(context, attrs) { }
-
-        public int PreferenceCount { get { return children.Count; } }
-        public Preference GetPreference(int index) { return children[index]; }
 
         public bool AddPreference(Preference preference)
         {
@@ -217,8 +205,6 @@ namespace Android.Preferences
             preference.Parent = null;
             return true;
         }
-
-        public void RemoveAll() { children.Clear(); }
 
         public Preference FindPreference(string key)
         {
@@ -293,8 +279,6 @@ namespace Android.Preferences
 
     public partial class SwitchPreference : TwoStatePreference
     {
-        protected SwitchPreference(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
-        public SwitchPreference(Context context) : base(context, null) { }
         public SwitchPreference(Context context, IAttributeSet attrs) : base(context, attrs) { }
     }
 
@@ -519,7 +503,6 @@ namespace Android.Preferences
     public partial class PreferenceActivity : ListActivity
     {
         public PreferenceActivity() { }
-        protected PreferenceActivity(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
         PreferenceScreen preferenceScreen;
         public PreferenceScreen PreferenceScreen
@@ -545,10 +528,8 @@ namespace Android.Preferences
     public abstract partial class PreferenceFragment : Fragment
     {
         protected PreferenceFragment() { }
-        protected PreferenceFragment(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
         public PreferenceScreen PreferenceScreen { get; set; }
-        public PreferenceManager PreferenceManager { get { return PreferenceManager.Instance; } }
 
         public void AddPreferencesFromResource(int preferencesResId)
         {
@@ -641,6 +622,5 @@ namespace Android.App
     public partial class ListActivity : Activity
     {
         public ListActivity() { }
-        protected ListActivity(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
     }
 }

@@ -16,22 +16,9 @@ namespace Android.Runtime
     }
 
     [AttributeUsage(AttributeTargets.All, AllowMultiple = false)]
-    public sealed partial class RegisterAttribute : Attribute
-    {
-        public RegisterAttribute(string name) { Name = name; }
-        public RegisterAttribute(string name, string signature, string connector) { Name = name; Signature = signature; Connector = connector; }
-
-        public string Name { get; }
-        public string Signature { get; set; }
-        public string Connector { get; set; }
-        public bool DoNotGenerateAcw { get; set; }
-    }
-
-    [AttributeUsage(AttributeTargets.All, AllowMultiple = false)]
     public sealed partial class PreserveAttribute : Attribute
     {
         public bool AllMembers { get; set; }
-        public bool Conditional { get; set; }
     }
 
     public partial class RaiseThrowableEventArgs : EventArgs

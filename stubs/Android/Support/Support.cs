@@ -18,7 +18,6 @@ namespace Android.Support.V4.View
 	{
 		public const int PositionUnchanged = -1;
 		public const int PositionNone = -2;
-		public const int POSITION_UNCHANGED = -1;
 		public const int POSITION_NONE = -2;
 
 		readonly List<DataSetObserver> observers = new List<DataSetObserver> ();
@@ -64,11 +63,6 @@ namespace Android.Support.V4.View
 			return PositionUnchanged;
 		}
 
-		public virtual Java.Lang.ICharSequence GetPageTitleFormatted (int position)
-		{
-			return null;
-		}
-
 		public virtual void NotifyDataSetChanged ()
 		{
 			DataSetObserver[] copy;
@@ -101,36 +95,6 @@ namespace Android.Support.V4.View
 			void OnPageScrollStateChanged (int state);
 		}
 
-		public class PageSelectedEventArgs : EventArgs
-		{
-			public PageSelectedEventArgs (int position)
-			{
-				Position = position;
-			}
-
-			public int Position { get; private set; }
-		}
-
-		class Observer : DataSetObserver
-		{
-			readonly ViewPager pager;
-
-			public Observer (ViewPager pager)
-			{
-				this.pager = pager;
-			}
-
-			public override void OnChanged ()
-			{
-				pager.DataSetChanged ();
-			}
-
-			public override void OnInvalidated ()
-			{
-				pager.DataSetChanged ();
-			}
-		}
-
 		class Item
 		{
 			public int Position;
@@ -138,8 +102,7 @@ namespace Android.Support.V4.View
 		}
 
 		readonly List<Item> items = new List<Item> ();
-		readonly List<IOnPageChangeListener> listeners = new List<IOnPageChangeListener> ();
-		readonly Observer observer;
+		readonly ChangeObserver observer;
 		PagerAdapter adapter;
 		IOnPageChangeListener listener;
 		int current;
@@ -148,15 +111,13 @@ namespace Android.Support.V4.View
 
 		public ViewPager (Context context) : base (context)
 		{
-			observer = new Observer (this);
+			observer = new ChangeObserver (DataSetChanged);
 		}
 
 		public ViewPager (Context context, IAttributeSet attrs) : base (context, attrs)
 		{
-			observer = new Observer (this);
+			observer = new ChangeObserver (DataSetChanged);
 		}
-
-		public event EventHandler<PageSelectedEventArgs> PageSelected;
 
 		public PagerAdapter Adapter {
 			get { return adapter; }
@@ -213,60 +174,12 @@ namespace Android.Support.V4.View
 			current = item;
 			Populate ();
 			if (changed)
-				DispatchPageSelected (item);
-		}
-
-		public void SetCurrentItem (int item)
-		{
-			SetCurrentItem (item, true);
-		}
-
-		public override bool OnInterceptTouchEvent (MotionEvent ev)
-		{
-			return adapter != null && adapter.Count > 1;
-		}
-
-		public override bool OnTouchEvent (MotionEvent e)
-		{
-			return adapter != null && adapter.Count > 0;
-		}
-
-		/// <summary>The user swipes one page on (+1) or back (-1): the pager takes the gesture only when its touch handlers accept it.</summary>
-		public bool Swipe (int direction)
-		{
-			var down = MotionEvent.Obtain (0, 0, MotionEventActions.Down, 0, 0, 0);
-			if (!OnInterceptTouchEvent (down) || !OnTouchEvent (down))
-				return false;
-			int target = current + Math.Sign (direction);
-			if (target < 0 || target >= adapter.Count)
-				return false;
-			listener?.OnPageScrollStateChanged (1);
-			SetCurrentItem (target, true);
-			listener?.OnPageScrollStateChanged (0);
-			return true;
+				listener?.OnPageSelected (item);
 		}
 
 		public void SetOnPageChangeListener (IOnPageChangeListener listener)
 		{
 			this.listener = listener;
-		}
-
-		public void AddOnPageChangeListener (IOnPageChangeListener listener)
-		{
-			listeners.Add (listener);
-		}
-
-		public void RemoveOnPageChangeListener (IOnPageChangeListener listener)
-		{
-			listeners.Remove (listener);
-		}
-
-		void DispatchPageSelected (int position)
-		{
-			listener?.OnPageSelected (position);
-			foreach (var l in listeners.ToArray ())
-				l.OnPageSelected (position);
-			PageSelected?.Invoke (this, new PageSelectedEventArgs (position));
 		}
 
 		void DataSetChanged ()
@@ -419,28 +332,10 @@ namespace Android.Support.V4.Widget
 		{
 			void OnDrawerClosed (View drawerView);
 			void OnDrawerOpened (View drawerView);
-			void OnDrawerSlide (View drawerView, float slideOffset);
-			void OnDrawerStateChanged (int newState);
 		}
 
 		public class DrawerOpenedEventArgs : EventArgs
 		{
-			public DrawerOpenedEventArgs (View drawerView)
-			{
-				DrawerView = drawerView;
-			}
-
-			public View DrawerView { get; private set; }
-		}
-
-		public class DrawerClosedEventArgs : EventArgs
-		{
-			public DrawerClosedEventArgs (View drawerView)
-			{
-				DrawerView = drawerView;
-			}
-
-			public View DrawerView { get; private set; }
 		}
 
 		readonly HashSet<View> open = new HashSet<View> ();
@@ -455,8 +350,6 @@ namespace Android.Support.V4.Widget
 		}
 
 		public event EventHandler<DrawerOpenedEventArgs> DrawerOpened;
-
-		public event EventHandler<DrawerClosedEventArgs> DrawerClosed;
 
 		public void SetDrawerListener (IDrawerListener listener)
 		{
@@ -474,35 +367,9 @@ namespace Android.Support.V4.Widget
 			return g != 0;
 		}
 
-		View DrawerFor (int gravity)
-		{
-			for (int i = 0; i < ChildCount; i++) {
-				var c = GetChildAt (i);
-				if (IsDrawerView (c) && ((int)c.LayoutGravity & gravity & 7) == (gravity & 7))
-					return c;
-			}
-			return null;
-		}
-
 		public bool IsDrawerOpen (View drawer)
 		{
 			return open.Contains (drawer);
-		}
-
-		public bool IsDrawerOpen (int drawerGravity)
-		{
-			var d = DrawerFor (drawerGravity);
-			return d != null && IsDrawerOpen (d);
-		}
-
-		public bool IsDrawerVisible (View drawer)
-		{
-			return IsDrawerOpen (drawer);
-		}
-
-		public bool IsDrawerVisible (int drawerGravity)
-		{
-			return IsDrawerOpen (drawerGravity);
 		}
 
 		public void OpenDrawer (View drawerView)
@@ -510,15 +377,7 @@ namespace Android.Support.V4.Widget
 			if (!open.Add (drawerView))
 				return;
 			listener?.OnDrawerOpened (drawerView);
-			DrawerOpened?.Invoke (this, new DrawerOpenedEventArgs (drawerView));
-		}
-
-		public void OpenDrawer (int gravity)
-		{
-			var d = DrawerFor (gravity);
-			if (d == null)
-				throw new ArgumentException ("No drawer view found with gravity " + gravity);
-			OpenDrawer (d);
+			DrawerOpened?.Invoke (this, new DrawerOpenedEventArgs ());
 		}
 
 		public void CloseDrawer (View drawerView)
@@ -526,21 +385,6 @@ namespace Android.Support.V4.Widget
 			if (!open.Remove (drawerView))
 				return;
 			listener?.OnDrawerClosed (drawerView);
-			DrawerClosed?.Invoke (this, new DrawerClosedEventArgs (drawerView));
-		}
-
-		public void CloseDrawer (int gravity)
-		{
-			var d = DrawerFor (gravity);
-			if (d == null)
-				throw new ArgumentException ("No drawer view found with gravity " + gravity);
-			CloseDrawer (d);
-		}
-
-		public void CloseDrawers ()
-		{
-			foreach (var d in open.ToArray ())
-				CloseDrawer (d);
 		}
 	}
 }
@@ -550,19 +394,12 @@ namespace Android.Support.V4.App
 	using View = Android.Views.View;
 	using DrawerLayout = Android.Support.V4.Widget.DrawerLayout;
 
-	/// <summary>Links the action bar's home button to a drawer: Home opens or closes it.</summary>
+	/// <summary>The action bar's drawer toggle: the drawer's listener; it draws nothing, the app opens and closes the drawer.</summary>
 	public partial class ActionBarDrawerToggle : Java.Lang.Object, DrawerLayout.IDrawerListener
 	{
-		readonly Activity activity;
-		readonly DrawerLayout drawerLayout;
-
 		public ActionBarDrawerToggle (Activity activity, DrawerLayout drawerLayout, int drawerImageRes, int openDrawerContentDescRes, int closeDrawerContentDescRes)
 		{
-			this.activity = activity;
-			this.drawerLayout = drawerLayout;
 		}
-
-		public bool DrawerIndicatorEnabled { get; set; } = true;
 
 		public void SyncState ()
 		{
@@ -573,30 +410,11 @@ namespace Android.Support.V4.App
 			SyncState ();
 		}
 
-		public bool OnOptionsItemSelected (IMenuItem item)
-		{
-			if (item == null || item.ItemId != global::Android.Resource.Id.Home || !DrawerIndicatorEnabled)
-				return false;
-			if (drawerLayout.IsDrawerVisible ((int)GravityFlags.Start))
-				drawerLayout.CloseDrawer ((int)GravityFlags.Start);
-			else
-				drawerLayout.OpenDrawer ((int)GravityFlags.Start);
-			return true;
-		}
-
 		public virtual void OnDrawerOpened (View drawerView)
 		{
 		}
 
 		public virtual void OnDrawerClosed (View drawerView)
-		{
-		}
-
-		public virtual void OnDrawerSlide (View drawerView, float slideOffset)
-		{
-		}
-
-		public virtual void OnDrawerStateChanged (int newState)
 		{
 		}
 	}

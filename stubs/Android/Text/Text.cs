@@ -1,4 +1,4 @@
-// Stand-in for Android.Text (text change events, ITextWatcher, input filters and types, Html.FromHtml): plain strings.
+// Stand-in for Android.Text (text change events, input filters and types, Html.FromHtml): plain strings.
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -23,29 +23,13 @@ namespace Android.Text
 
 	public partial class TextChangedEventArgs : EventArgs
 	{
-		public TextChangedEventArgs (IEnumerable<char> text, int start, int before, int after)
+		public TextChangedEventArgs (IEnumerable<char> text)
 		{
 			Text = text;
-			Start = start;
-			BeforeCount = before;
-			AfterCount = after;
 		}
 
 		/// <summary>The whole text after the change (a string, so ToString() gives it back).</summary>
 		public IEnumerable<char> Text { get; private set; }
-		public int Start { get; private set; }
-		public int BeforeCount { get; private set; }
-		public int AfterCount { get; private set; }
-	}
-
-	public partial class AfterTextChangedEventArgs : EventArgs
-	{
-		public AfterTextChangedEventArgs (IEditable editable)
-		{
-			Editable = editable;
-		}
-
-		public IEditable Editable { get; private set; }
 	}
 
 	public partial interface ISpanned : Java.Lang.ICharSequence
@@ -62,13 +46,6 @@ namespace Android.Text
 		public SpannableStringBuilder (string text) : base (text)
 		{
 		}
-	}
-
-	public partial interface ITextWatcher : Android.Runtime.IJavaObject
-	{
-		void AfterTextChanged (IEditable s);
-		void BeforeTextChanged (Java.Lang.ICharSequence s, int start, int count, int after);
-		void OnTextChanged (Java.Lang.ICharSequence s, int start, int before, int count);
 	}
 
 	public partial interface IInputFilter : Android.Runtime.IJavaObject

@@ -13,24 +13,16 @@ namespace Android.Util
             return 0;
         }
 
-        public static int Verbose(string tag, string msg) { return Write("V", tag, msg); }
         public static int Debug(string tag, string msg) { return Write("D", tag, msg); }
-        public static int Info(string tag, string msg) { return Write("I", tag, msg); }
-        public static int Warn(string tag, string msg) { return Write("W", tag, msg); }
         public static int Error(string tag, string msg) { return Write("E", tag, msg); }
-        public static int Error(string tag, string msg, Exception e) { return Write("E", tag, msg + " " + e); }
     }
 
     /// <summary>Attributes of one XML element, looked up by namespace URI and local name.</summary>
     public partial interface IAttributeSet
     {
-        int AttributeCount { get; }
-        string GetAttributeName(int index);
-        string GetAttributeValue(int index);
         string GetAttributeValue(string namespaceUri, string name);
         int GetAttributeIntValue(string namespaceUri, string name, int defaultValue);
         bool GetAttributeBooleanValue(string namespaceUri, string name, bool defaultValue);
-        float GetAttributeFloatValue(string namespaceUri, string name, float defaultValue);
         int GetAttributeResourceValue(string namespaceUri, string name, int defaultValue);
     }
 
@@ -48,11 +40,6 @@ namespace Android.Util
         {
             attributes.Add(Tuple.Create(namespaceUri ?? "", name, value));
         }
-
-        public int AttributeCount { get { return attributes.Count; } }
-        public string GetAttributeName(int index) { return attributes[index].Item2; }
-        public string GetAttributeValue(int index) { return attributes[index].Item3; }
-        public string GetAttributeNamespace(int index) { return attributes[index].Item1; }
 
         public string GetAttributeValue(string namespaceUri, string name)
         {
@@ -76,12 +63,6 @@ namespace Android.Util
         {
             bool b;
             return bool.TryParse(GetAttributeValue(namespaceUri, name), out b) ? b : defaultValue;
-        }
-
-        public float GetAttributeFloatValue(string namespaceUri, string name, float defaultValue)
-        {
-            float f;
-            return float.TryParse(GetAttributeValue(namespaceUri, name), NumberStyles.Float, CultureInfo.InvariantCulture, out f) ? f : defaultValue;
         }
 
         public int GetAttributeResourceValue(string namespaceUri, string name, int defaultValue)

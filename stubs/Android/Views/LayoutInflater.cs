@@ -112,14 +112,8 @@ namespace Android.Views
 		{
 			if (string.IsNullOrEmpty (value) || !value.StartsWith ("@"))
 				return 0;
-			string r = value.TrimStart ('@').Replace ("+", "");
-			string prefix = "";
-			if (r.StartsWith ("android:")) {
-				prefix = "android:";
-				r = r.Substring (8);
-			}
-			int slash = r.IndexOf ('/');
-			return slash < 0 ? 0 : ResourceTable.IdOf (prefix + r.Substring (0, slash), r.Substring (slash + 1));
+			var (prefix, type, name) = ResourceTable.Split (value);
+			return type == null ? 0 : ResourceTable.IdOf (prefix + type, name);
 		}
 
 		static XmlAttributeSet Attributes (XElement element)

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using Android.Content;
 using Android.Graphics;
-using Android.Graphics.Drawables;
 using Android.Util;
 
 namespace Android.Views
@@ -28,16 +27,6 @@ namespace Android.Views
 
 	public partial class View : Java.Lang.Object
 	{
-		public interface IOnClickListener
-		{
-			void OnClick (View v);
-		}
-
-		public interface IOnLongClickListener
-		{
-			bool OnLongClick (View v);
-		}
-
 		public class LongClickEventArgs : EventArgs
 		{
 			public LongClickEventArgs (bool handled)
@@ -69,23 +58,15 @@ namespace Android.Views
 
 		public virtual bool Enabled { get; set; } = true;
 
-		public bool Clickable { get; set; }
-
 		public bool LongClickable { get; set; }
 
-		public bool Focusable { get; set; }
-
 		public bool Selected { get; set; }
-
-		public bool Activated { get; set; }
 
 		public Java.Lang.Object Tag { get; set; }
 
 		public IViewParent Parent { get; internal set; }
 
 		public ViewGroup.LayoutParams LayoutParameters { get; set; }
-
-		public Drawable Background { get; set; }
 
 		/// <summary>android:layout_gravity of the layout (DrawerLayout tells its drawers by it).</summary>
 		public GravityFlags LayoutGravity { get; set; }
@@ -97,55 +78,21 @@ namespace Android.Views
 
 		public event EventHandler<LongClickEventArgs> LongClick;
 
-		IOnClickListener clickListener;
-		IOnLongClickListener longClickListener;
-
-		public void SetOnClickListener (IOnClickListener l)
-		{
-			clickListener = l;
-			Clickable = true;
-		}
-
-		public void SetOnLongClickListener (IOnLongClickListener l)
-		{
-			longClickListener = l;
-			LongClickable = true;
-		}
-
-		public bool HasOnClickListeners {
-			get { return Click != null || clickListener != null; }
-		}
-
 		public virtual bool PerformClick ()
 		{
-			bool handled = false;
-			if (clickListener != null) {
-				clickListener.OnClick (this);
-				handled = true;
-			}
-			if (Click != null) {
-				Click (this, EventArgs.Empty);
-				handled = true;
-			}
-			return handled;
+			if (Click == null)
+				return false;
+			Click (this, EventArgs.Empty);
+			return true;
 		}
 
 		public virtual bool PerformLongClick ()
 		{
-			bool handled = false;
-			if (longClickListener != null)
-				handled = longClickListener.OnLongClick (this);
-			if (LongClick != null) {
-				var e = new LongClickEventArgs (true);
-				LongClick (this, e);
-				handled |= e.Handled;
-			}
-			return handled;
-		}
-
-		public virtual bool OnTouchEvent (MotionEvent e)
-		{
-			return false;
+			if (LongClick == null)
+				return false;
+			var e = new LongClickEventArgs (true);
+			LongClick (this, e);
+			return e.Handled;
 		}
 
 		public View FindViewById (int id)
@@ -158,80 +105,20 @@ namespace Android.Views
 			return (T)FindViewTraversal (id);
 		}
 
-		public View FindViewWithTag (Java.Lang.Object tag)
-		{
-			return FindViewWithTagTraversal (tag);
-		}
-
 		internal virtual View FindViewTraversal (int id)
 		{
 			return id == Id ? this : null;
-		}
-
-		internal virtual View FindViewWithTagTraversal (Java.Lang.Object tag)
-		{
-			return tag != null && tag.Equals (Tag) ? this : null;
-		}
-
-		public View RootView {
-			get {
-				View v = this;
-				while (v.Parent is View p)
-					v = p;
-				return v;
-			}
-		}
-
-		/// <summary>Whether this view and every ancestor is visible.</summary>
-		public bool IsShown {
-			get {
-				for (View v = this; v != null; v = v.Parent as View)
-					if (v.Visibility != ViewStates.Visible)
-						return false;
-				return true;
-			}
-		}
-
-		public void SetBackgroundResource (int resid)
-		{
-			ResourceId = resid;
 		}
 
 		public void SetBackgroundColor (Color color)
 		{
 		}
 
-		public void SetBackgroundDrawable (Drawable d)
-		{
-			Background = d;
-		}
-
 		public void SetPadding (int left, int top, int right, int bottom)
 		{
 		}
 
-		public void SetMinimumHeight (int minHeight)
-		{
-		}
-
-		public void SetMinimumWidth (int minWidth)
-		{
-		}
-
-		public bool RequestFocus ()
-		{
-			return true;
-		}
-
 		public void ClearFocus ()
-		{
-		}
-
-		public void Invalidate ()
-		{
-		}
-
-		public void RequestLayout ()
 		{
 		}
 
@@ -246,8 +133,6 @@ namespace Android.Views
 	{
 		public partial class LayoutParams : Java.Lang.Object
 		{
-			public const int FillParent = -1;
-			public const int MatchParent = -1;
 			public const int WrapContent = -2;
 
 			public LayoutParams (int width, int height)
@@ -264,10 +149,6 @@ namespace Android.Views
 		public partial class MarginLayoutParams : LayoutParams
 		{
 			public MarginLayoutParams (int width, int height) : base (width, height)
-			{
-			}
-
-			public void SetMargins (int left, int top, int right, int bottom)
 			{
 			}
 		}
@@ -288,11 +169,6 @@ namespace Android.Views
 
 		public DescendantFocusability DescendantFocusability { get; set; } = DescendantFocusability.BeforeDescendants;
 
-		public virtual bool OnInterceptTouchEvent (MotionEvent ev)
-		{
-			return false;
-		}
-
 		public int ChildCount {
 			get { return children.Count; }
 		}
@@ -300,11 +176,6 @@ namespace Android.Views
 		public View GetChildAt (int index)
 		{
 			return index >= 0 && index < children.Count ? children [index] : null;
-		}
-
-		public int IndexOfChild (View child)
-		{
-			return children.IndexOf (child);
 		}
 
 		public void AddView (View child)
@@ -316,17 +187,6 @@ namespace Android.Views
 		{
 			child.LayoutParameters = @params;
 			AddView (child, -1);
-		}
-
-		public void AddView (View child, int index, LayoutParams @params)
-		{
-			child.LayoutParameters = @params;
-			AddView (child, index);
-		}
-
-		public void AddView (View child, int width, int height)
-		{
-			AddView (child, new LayoutParams (width, height));
 		}
 
 		public virtual void AddView (View child, int index)
@@ -348,11 +208,6 @@ namespace Android.Views
 				view.Parent = null;
 		}
 
-		public void RemoveViewAt (int index)
-		{
-			RemoveView (GetChildAt (index));
-		}
-
 		public virtual void RemoveAllViews ()
 		{
 			foreach (var c in children)
@@ -371,19 +226,6 @@ namespace Android.Views
 			}
 			return null;
 		}
-
-		internal override View FindViewWithTagTraversal (Java.Lang.Object tag)
-		{
-			var self = base.FindViewWithTagTraversal (tag);
-			if (self != null)
-				return self;
-			foreach (var c in children.ToArray ()) {
-				var v = c.FindViewWithTagTraversal (tag);
-				if (v != null)
-					return v;
-			}
-			return null;
-		}
 	}
 
 	public partial class ContextThemeWrapper : ContextWrapper
@@ -395,10 +237,6 @@ namespace Android.Views
 		public ContextThemeWrapper (Context @base, int themeResId) : base (@base)
 		{
 			ThemeResId = themeResId;
-		}
-
-		protected ContextThemeWrapper (IntPtr javaReference, Android.Runtime.JniHandleOwnership transfer) : base (javaReference, transfer)
-		{
 		}
 	}
 }

@@ -20,6 +20,27 @@ namespace Android.Database
 		{
 		}
 	}
+
+	/// <summary>Runs one action on either change; adapter views and the pager watch their adapters with it.</summary>
+	internal sealed class ChangeObserver : DataSetObserver
+	{
+		readonly Action changed;
+
+		public ChangeObserver (Action changed)
+		{
+			this.changed = changed;
+		}
+
+		public override void OnChanged ()
+		{
+			changed ();
+		}
+
+		public override void OnInvalidated ()
+		{
+			changed ();
+		}
+	}
 }
 
 namespace Android.Runtime
@@ -179,27 +200,16 @@ namespace Android.Widget
 		}
 	}
 
-	public abstract partial class BaseAdapter<T> : BaseAdapter
-	{
-		public abstract T this [int position] { get; }
-	}
-
 	/// <summary>Rows of items shown as text (item.ToString()) in the given layout's TextView.</summary>
 	public partial class ArrayAdapter : BaseAdapter
 	{
 		protected readonly List<object> Items = new List<object> ();
 		readonly int resource;
-		readonly int textViewResourceId;
 
 		public ArrayAdapter (Context context, int textViewResourceId)
 		{
 			Context = context;
 			resource = textViewResourceId;
-		}
-
-		public ArrayAdapter (Context context, int resource, int textViewResourceId) : this (context, resource)
-		{
-			this.textViewResourceId = textViewResourceId;
 		}
 
 		public ArrayAdapter (Context context, int textViewResourceId, IList objects) : this (context, textViewResourceId)
@@ -209,15 +219,9 @@ namespace Android.Widget
 					Items.Add (o);
 		}
 
-		public ArrayAdapter (Context context, int textViewResourceId, Java.Lang.Object[] objects) : this (context, textViewResourceId, (IList)objects)
-		{
-		}
-
 		public Context Context { get; private set; }
 
 		public bool NotifyOnChange { get; set; } = true;
-
-		public int DropDownViewResource { get; private set; }
 
 		public override int Count {
 			get { return Items.Count; }
@@ -233,33 +237,11 @@ namespace Android.Widget
 			return position;
 		}
 
-		public int GetPosition (Java.Lang.Object item)
-		{
-			var value = Android.Runtime.JavaObject.Unwrap (item);
-			return Items.FindIndex (i => Equals (i, value));
-		}
-
-		public void Add (Java.Lang.Object @object)
-		{
-			AddItem (Android.Runtime.JavaObject.Unwrap (@object));
-		}
-
 		public void AddAll (ICollection collection)
 		{
 			foreach (var o in collection)
 				Items.Add (o);
 			Changed ();
-		}
-
-		public void Insert (Java.Lang.Object @object, int index)
-		{
-			Items.Insert (index, Android.Runtime.JavaObject.Unwrap (@object));
-			Changed ();
-		}
-
-		public void Remove (Java.Lang.Object @object)
-		{
-			RemoveItem (Android.Runtime.JavaObject.Unwrap (@object));
 		}
 
 		public void Clear ()
@@ -288,11 +270,6 @@ namespace Android.Widget
 				NotifyDataSetChanged ();
 		}
 
-		public void SetDropDownViewResource (int resource)
-		{
-			DropDownViewResource = resource;
-		}
-
 		public override View GetView (int position, View convertView, ViewGroup parent)
 		{
 			return CreateRow (position, convertView, parent, resource);
@@ -300,13 +277,13 @@ namespace Android.Widget
 
 		public override View GetDropDownView (int position, View convertView, ViewGroup parent)
 		{
-			return CreateRow (position, convertView, parent, DropDownViewResource != 0 ? DropDownViewResource : resource);
+			return CreateRow (position, convertView, parent, resource);
 		}
 
 		View CreateRow (int position, View convertView, ViewGroup parent, int layout)
 		{
 			var view = convertView ?? LayoutInflater.From (Context).Inflate (layout, parent, false);
-			var text = textViewResourceId != 0 ? view.FindViewById<TextView> (textViewResourceId) : view as TextView;
+			var text = view as TextView;
 			if (text == null)
 				throw new InvalidOperationException ("ArrayAdapter requires the resource ID to be a TextView");
 			text.Text = Items [position]?.ToString () ?? "null";
@@ -316,10 +293,6 @@ namespace Android.Widget
 
 	public partial class ArrayAdapter<T> : ArrayAdapter
 	{
-		public ArrayAdapter (Context context, int textViewResourceId) : base (context, textViewResourceId)
-		{
-		}
-
 		public ArrayAdapter (Context context, int textViewResourceId, IList<T> objects) : base (context, textViewResourceId)
 		{
 			if (objects != null)
@@ -329,13 +302,6 @@ namespace Android.Widget
 
 		public ArrayAdapter (Context context, int textViewResourceId, T[] objects) : this (context, textViewResourceId, (IList<T>)objects)
 		{
-		}
-
-		public ArrayAdapter (Context context, int resource, int textViewResourceId, IList<T> objects) : base (context, resource, textViewResourceId)
-		{
-			if (objects != null)
-				foreach (var o in objects)
-					Items.Add (o);
 		}
 
 		public new T GetItem (int position)
@@ -352,17 +318,6 @@ namespace Android.Widget
 		{
 			RemoveItem (@object);
 		}
-
-		public void Insert (T @object, int index)
-		{
-			Items.Insert (index, @object);
-			NotifyDataSetChanged ();
-		}
-
-		public int GetPosition (T item)
-		{
-			return Items.IndexOf (item);
-		}
 	}
 
 	/// <summary>A view whose children are the adapter's rows: GetView runs for each position when the adapter is set or changes.</summary>
@@ -372,104 +327,42 @@ namespace Android.Widget
 
 		public class ItemClickEventArgs : EventArgs
 		{
-			public ItemClickEventArgs (AdapterView parent, View view, int position, long id)
+			public ItemClickEventArgs (int position)
 			{
-				Parent = parent;
-				View = view;
 				Position = position;
-				Id = id;
 			}
 
-			public AdapterView Parent { get; private set; }
-			public View View { get; private set; }
 			public int Position { get; private set; }
-			public long Id { get; private set; }
 		}
 
 		public class ItemLongClickEventArgs : EventArgs
 		{
-			public ItemLongClickEventArgs (bool handled, AdapterView parent, View view, int position, long id)
-			{
-				Handled = handled;
-				Parent = parent;
-				View = view;
-				Position = position;
-				Id = id;
-			}
-
-			public bool Handled { get; set; }
-			public AdapterView Parent { get; private set; }
-			public View View { get; private set; }
-			public int Position { get; private set; }
-			public long Id { get; private set; }
 		}
 
-		public class ItemSelectedEventArgs : EventArgs
+		/// <summary>The selected row's position, as for a click.</summary>
+		public class ItemSelectedEventArgs : ItemClickEventArgs
 		{
-			public ItemSelectedEventArgs (AdapterView parent, View view, int position, long id)
+			public ItemSelectedEventArgs (int position) : base (position)
 			{
-				Parent = parent;
-				View = view;
-				Position = position;
-				Id = id;
-			}
-
-			public AdapterView Parent { get; private set; }
-			public View View { get; private set; }
-			public int Position { get; private set; }
-			public long Id { get; private set; }
-		}
-
-		public class NothingSelectedEventArgs : EventArgs
-		{
-			public NothingSelectedEventArgs (AdapterView parent)
-			{
-				Parent = parent;
-			}
-
-			public AdapterView Parent { get; private set; }
-		}
-
-		class Observer : DataSetObserver
-		{
-			readonly AdapterView owner;
-
-			public Observer (AdapterView owner)
-			{
-				this.owner = owner;
-			}
-
-			public override void OnChanged ()
-			{
-				owner.OnDataChanged ();
-			}
-
-			public override void OnInvalidated ()
-			{
-				owner.OnDataChanged ();
 			}
 		}
 
 		IAdapter adapter;
-		readonly Observer observer;
+		readonly ChangeObserver observer;
 
 		protected AdapterView (Context context) : base (context)
 		{
-			observer = new Observer (this);
+			observer = new ChangeObserver (OnDataChanged);
 		}
 
 		protected AdapterView (Context context, IAttributeSet attrs) : base (context, attrs)
 		{
-			observer = new Observer (this);
+			observer = new ChangeObserver (OnDataChanged);
 		}
 
 		public event EventHandler<ItemClickEventArgs> ItemClick;
 
-		public event EventHandler<ItemLongClickEventArgs> ItemLongClick;
-
 		public event EventHandler<ItemSelectedEventArgs> ItemSelected;
-
-		public event EventHandler<NothingSelectedEventArgs> NothingSelected;
 
 		public IAdapter RawAdapter {
 			get { return adapter; }
@@ -487,42 +380,8 @@ namespace Android.Widget
 
 		public virtual int SelectedItemPosition { get; protected set; } = InvalidPosition;
 
-		public long SelectedItemId {
-			get { return SelectedItemPosition < 0 || adapter == null ? long.MinValue : adapter.GetItemId (SelectedItemPosition); }
-		}
-
 		public Java.Lang.Object SelectedItem {
 			get { return SelectedItemPosition < 0 || adapter == null || SelectedItemPosition >= adapter.Count ? null : adapter.GetItem (SelectedItemPosition); }
-		}
-
-		public View SelectedView {
-			get { return GetChildAt (SelectedItemPosition); }
-		}
-
-		public Java.Lang.Object GetItemAtPosition (int position)
-		{
-			return adapter == null || position < 0 || position >= adapter.Count ? null : adapter.GetItem (position);
-		}
-
-		public long GetItemIdAtPosition (int position)
-		{
-			return adapter == null || position < 0 ? long.MinValue : adapter.GetItemId (position);
-		}
-
-		public int FirstVisiblePosition {
-			get { return 0; }
-		}
-
-		public int LastVisiblePosition {
-			get { return ChildCount - 1; }
-		}
-
-		public int GetPositionForView (View view)
-		{
-			for (View v = view; v != null; v = v.Parent as View)
-				if (v.Parent == this)
-					return IndexOfChild (v);
-			return InvalidPosition;
 		}
 
 		public virtual void SetSelection (int position)
@@ -565,26 +424,14 @@ namespace Android.Widget
 		{
 			if (ItemClick == null)
 				return false;
-			ItemClick (this, new ItemClickEventArgs (this, view, position, id));
+			ItemClick (this, new ItemClickEventArgs (position));
 			return true;
-		}
-
-		/// <summary>A long press on a row: raises ItemLongClick.</summary>
-		public bool PerformItemLongClick (View view, int position, long id)
-		{
-			if (ItemLongClick == null)
-				return false;
-			var e = new ItemLongClickEventArgs (true, this, view, position, id);
-			ItemLongClick (this, e);
-			return e.Handled;
 		}
 
 		protected void RaiseItemSelected (int position)
 		{
-			if (position < 0 || adapter == null || position >= adapter.Count)
-				NothingSelected?.Invoke (this, new NothingSelectedEventArgs (this));
-			else
-				ItemSelected?.Invoke (this, new ItemSelectedEventArgs (this, GetChildAt (position), position, adapter.GetItemId (position)));
+			if (position >= 0 && adapter != null && position < adapter.Count)
+				ItemSelected?.Invoke (this, new ItemSelectedEventArgs (position));
 		}
 	}
 
@@ -627,10 +474,6 @@ namespace Android.Widget
 			get { return ChoiceMode == ChoiceMode.Single && checkedPositions.Count == 1 ? checkedPositions.Min : InvalidPosition; }
 		}
 
-		public int CheckedItemCount {
-			get { return checkedPositions.Count; }
-		}
-
 		public bool IsItemChecked (int position)
 		{
 			return checkedPositions.Contains (position);
@@ -648,11 +491,6 @@ namespace Android.Widget
 				checkedPositions.Remove (position);
 			if (GetChildAt (position) is ICheckable c)
 				c.Checked = value;
-		}
-
-		public void ClearChoices ()
-		{
-			checkedPositions.Clear ();
 		}
 
 		public override void SetSelection (int position)
@@ -680,19 +518,6 @@ namespace Android.Widget
 		public ListView (Context context, IAttributeSet attrs) : base (context, attrs)
 		{
 		}
-	}
-
-	public partial class GridView : AbsListView
-	{
-		public GridView (Context context) : base (context)
-		{
-		}
-
-		public GridView (Context context, IAttributeSet attrs) : base (context, attrs)
-		{
-		}
-
-		public int NumColumns { get; set; }
 	}
 
 	public abstract partial class AbsSpinner : AdapterView<ISpinnerAdapter>
@@ -735,11 +560,6 @@ namespace Android.Widget
 			CheckSelection ();
 		}
 
-		public void SetSelection (int position, bool animate)
-		{
-			SetSelection (position);
-		}
-
 		/// <summary>Keeps a valid selection (first row by default) and, as on Android's next layout pass, reports a changed selection later on the UI thread.</summary>
 		void CheckSelection ()
 		{
@@ -770,7 +590,5 @@ namespace Android.Widget
 		public Spinner (Context context, IAttributeSet attrs) : base (context, attrs)
 		{
 		}
-
-		public string Prompt { get; set; }
 	}
 }

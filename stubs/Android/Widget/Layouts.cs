@@ -1,4 +1,4 @@
-// Stand-in for Android.Widget containers (LinearLayout, RelativeLayout, FrameLayout, ScrollView, TableLayout, RadioGroup): plain view groups.
+// Stand-in for Android.Widget containers (LinearLayout, RelativeLayout, FrameLayout, RadioGroup): plain view groups.
 using System;
 using Android.Content;
 using Android.Util;
@@ -16,18 +16,12 @@ namespace Android.Widget
 	{
 		public new partial class LayoutParams : ViewGroup.MarginLayoutParams
 		{
-			public LayoutParams (int width, int height) : base (width, height)
-			{
-			}
-
 			public LayoutParams (int width, int height, float weight) : base (width, height)
 			{
 				Weight = weight;
 			}
 
 			public float Weight { get; set; }
-
-			public GravityFlags Gravity { get; set; }
 		}
 
 		public LinearLayout (Context context) : base (context)
@@ -61,10 +55,6 @@ namespace Android.Widget
 		public RelativeLayout (Context context, IAttributeSet attrs) : base (context, attrs)
 		{
 		}
-
-		public void SetGravity (GravityFlags gravity)
-		{
-		}
 	}
 
 	public partial class FrameLayout : ViewGroup
@@ -82,63 +72,15 @@ namespace Android.Widget
 		}
 	}
 
-	public partial class ScrollView : FrameLayout
-	{
-		public ScrollView (Context context) : base (context)
-		{
-		}
-
-		public ScrollView (Context context, IAttributeSet attrs) : base (context, attrs)
-		{
-		}
-	}
-
-	public partial class HorizontalScrollView : FrameLayout
-	{
-		public HorizontalScrollView (Context context) : base (context)
-		{
-		}
-
-		public HorizontalScrollView (Context context, IAttributeSet attrs) : base (context, attrs)
-		{
-		}
-	}
-
-	public partial class TableLayout : LinearLayout
-	{
-		public TableLayout (Context context) : base (context)
-		{
-			Orientation = Orientation.Vertical;
-		}
-
-		public TableLayout (Context context, IAttributeSet attrs) : base (context, attrs)
-		{
-		}
-	}
-
-	public partial class TableRow : LinearLayout
-	{
-		public TableRow (Context context) : base (context)
-		{
-		}
-
-		public TableRow (Context context, IAttributeSet attrs) : base (context, attrs)
-		{
-		}
-	}
-
 	/// <summary>Keeps one of its RadioButton children checked; CheckedChange reports the new id.</summary>
 	public partial class RadioGroup : LinearLayout
 	{
 		public class CheckedChangeEventArgs : EventArgs
 		{
-			public CheckedChangeEventArgs (RadioGroup group, int checkedId)
+			public CheckedChangeEventArgs (int checkedId)
 			{
-				Group = group;
 				CheckedId = checkedId;
 			}
-
-			public RadioGroup Group { get; private set; }
 
 			public int CheckedId { get; private set; }
 		}
@@ -198,11 +140,6 @@ namespace Android.Widget
 			SetCheckedId (id);
 		}
 
-		public void ClearCheck ()
-		{
-			SetCheckedId (-1);
-		}
-
 		void SetCheckedId (int id)
 		{
 			updating = true;
@@ -214,7 +151,7 @@ namespace Android.Widget
 				updating = false;
 			}
 			CheckedRadioButtonId = id;
-			CheckedChange?.Invoke (this, new CheckedChangeEventArgs (this, id));
+			CheckedChange?.Invoke (this, new CheckedChangeEventArgs (id));
 		}
 	}
 }

@@ -29,8 +29,6 @@ namespace Android.Widget
 
 		public Drawable IndeterminateDrawable { get; set; } = new Drawable ();
 
-		public Drawable ProgressDrawable { get; set; } = new Drawable ();
-
 		public int Max {
 			get { return max; }
 			set {
@@ -88,16 +86,6 @@ namespace Android.Widget
 			public bool FromUser { get; private set; }
 		}
 
-		public class StartTrackingTouchEventArgs : EventArgs
-		{
-			public StartTrackingTouchEventArgs (SeekBar seekBar)
-			{
-				SeekBar = seekBar;
-			}
-
-			public SeekBar SeekBar { get; private set; }
-		}
-
 		public class StopTrackingTouchEventArgs : EventArgs
 		{
 			public StopTrackingTouchEventArgs (SeekBar seekBar)
@@ -118,8 +106,6 @@ namespace Android.Widget
 
 		public event EventHandler<ProgressChangedEventArgs> ProgressChanged;
 
-		public event EventHandler<StartTrackingTouchEventArgs> StartTrackingTouch;
-
 		public event EventHandler<StopTrackingTouchEventArgs> StopTrackingTouch;
 
 		internal override void OnProgressRefresh (int value, bool fromUser)
@@ -127,10 +113,9 @@ namespace Android.Widget
 			ProgressChanged?.Invoke (this, new ProgressChangedEventArgs (this, value, fromUser));
 		}
 
-		/// <summary>The user drags the thumb to a value: start tracking, progress change (from user), stop tracking.</summary>
+		/// <summary>The user drags the thumb to a value: progress change (from user), then stop tracking.</summary>
 		public void Slide (int progress)
 		{
-			StartTrackingTouch?.Invoke (this, new StartTrackingTouchEventArgs (this));
 			SetProgressInternal (progress, true);
 			StopTrackingTouch?.Invoke (this, new StopTrackingTouchEventArgs (this));
 		}
@@ -140,20 +125,15 @@ namespace Android.Widget
 	{
 		public class ValueChangeEventArgs : EventArgs
 		{
-			public ValueChangeEventArgs (NumberPicker picker, int oldVal, int newVal)
+			public ValueChangeEventArgs (int newVal)
 			{
-				Picker = picker;
-				OldVal = oldVal;
 				NewVal = newVal;
 			}
 
-			public NumberPicker Picker { get; private set; }
-			public int OldVal { get; private set; }
 			public int NewVal { get; private set; }
 		}
 
 		int min, max, value;
-		string[] displayed;
 
 		public NumberPicker (Context context) : base (context)
 		{
@@ -164,8 +144,6 @@ namespace Android.Widget
 		}
 
 		public event EventHandler<ValueChangeEventArgs> ValueChanged;
-
-		public bool WrapSelectorWheel { get; set; } = true;
 
 		public int MinValue {
 			get { return min; }
@@ -201,20 +179,6 @@ namespace Android.Widget
 
 		public void SetDisplayedValues (string[] displayedValues)
 		{
-			displayed = displayedValues;
-		}
-
-		public string[] GetDisplayedValues ()
-		{
-			return displayed;
-		}
-
-		/// <summary>Text shown for the current value (its displayed value when set).</summary>
-		public string DisplayedText {
-			get {
-				int i = value - min;
-				return displayed != null && i >= 0 && i < displayed.Length ? displayed [i] : value.ToString ();
-			}
 		}
 
 		/// <summary>The user turns the wheel to a value: it is clamped and ValueChanged is raised when it moved.</summary>
@@ -223,26 +187,7 @@ namespace Android.Widget
 			int old = value;
 			Value = newValue;
 			if (value != old)
-				ValueChanged?.Invoke (this, new ValueChangeEventArgs (this, old, value));
-		}
-	}
-
-	public partial class TimePicker : FrameLayout
-	{
-		public TimePicker (Context context) : base (context)
-		{
-		}
-
-		public TimePicker (Context context, IAttributeSet attrs) : base (context, attrs)
-		{
-		}
-
-		public Java.Lang.Integer CurrentHour { get; set; } = new Java.Lang.Integer (0);
-
-		public Java.Lang.Integer CurrentMinute { get; set; } = new Java.Lang.Integer (0);
-
-		public void SetIs24HourView (Java.Lang.Boolean is24HourView)
-		{
+				ValueChanged?.Invoke (this, new ValueChangeEventArgs (value));
 		}
 	}
 }

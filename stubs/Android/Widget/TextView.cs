@@ -1,6 +1,5 @@
 // Stand-in for Android.Widget text and button widgets (TextView, EditText, Button, compound buttons, ImageView): state and events, no drawing.
 using System;
-using System.Collections.Generic;
 using Android.Content;
 using Android.Graphics;
 using Android.Graphics.Drawables;
@@ -22,7 +21,6 @@ namespace Android.Widget
 		string text = "";
 		Java.Lang.ICharSequence formatted;
 		IInputFilter[] filters = new IInputFilter[0];
-		readonly List<ITextWatcher> watchers = new List<ITextWatcher> ();
 
 		public TextView (Context context) : base (context)
 		{
@@ -36,11 +34,7 @@ namespace Android.Widget
 		{
 		}
 
-		public event EventHandler<TextChangedEventArgs> BeforeTextChanged;
-
 		public event EventHandler<TextChangedEventArgs> TextChanged;
-
-		public event EventHandler<AfterTextChangedEventArgs> AfterTextChanged;
 
 		/// <summary>The text; setting it runs the input filters and raises TextChanged, as Android's setText does.</summary>
 		public string Text {
@@ -58,16 +52,6 @@ namespace Android.Widget
 			TextFormatted = text;
 		}
 
-		public void SetText (string text, BufferType type)
-		{
-			Text = text;
-		}
-
-		public void SetText (int resid)
-		{
-			Text = Context.Resources.GetString (resid);
-		}
-
 		void SetTextInternal (string value, Java.Lang.ICharSequence f)
 		{
 			value = value ?? "";
@@ -77,43 +61,19 @@ namespace Android.Widget
 					f = null;
 				}
 			string old = text;
-			BeforeTextChanged?.Invoke (this, new TextChangedEventArgs (old, 0, old.Length, value.Length));
-			foreach (var w in watchers.ToArray ())
-				w.BeforeTextChanged (new Java.Lang.String (old), 0, old.Length, value.Length);
 			text = value;
 			formatted = f;
 			OnTextChanged (value, 0, old.Length, value.Length);
-			foreach (var w in watchers.ToArray ())
-				w.OnTextChanged (new Java.Lang.String (value), 0, old.Length, value.Length);
-			TextChanged?.Invoke (this, new TextChangedEventArgs (value, 0, old.Length, value.Length));
-			var editable = new SpannableStringBuilder (value);
-			foreach (var w in watchers.ToArray ())
-				w.AfterTextChanged (editable);
-			AfterTextChanged?.Invoke (this, new AfterTextChangedEventArgs (editable));
+			TextChanged?.Invoke (this, new TextChangedEventArgs (value));
 		}
 
 		protected virtual void OnTextChanged (string text, int start, int lengthBefore, int lengthAfter)
 		{
 		}
 
-		public void AddTextChangedListener (ITextWatcher watcher)
-		{
-			watchers.Add (watcher);
-		}
-
-		public void RemoveTextChangedListener (ITextWatcher watcher)
-		{
-			watchers.Remove (watcher);
-		}
-
 		public void SetFilters (IInputFilter[] filters)
 		{
 			this.filters = filters ?? new IInputFilter[0];
-		}
-
-		public IInputFilter[] GetFilters ()
-		{
-			return filters;
 		}
 
 		public string Hint { get; set; }
@@ -128,30 +88,9 @@ namespace Android.Widget
 
 		public Color CurrentTextColor { get; private set; } = Color.Black;
 
-		public int Length ()
-		{
-			return text.Length;
-		}
-
 		public void SetTextColor (Color color)
 		{
 			CurrentTextColor = color;
-		}
-
-		public void SetSingleLine (bool singleLine)
-		{
-		}
-
-		public void SetLines (int lines)
-		{
-		}
-
-		public void SetMaxLines (int maxLines)
-		{
-		}
-
-		public void SetCompoundDrawablesWithIntrinsicBounds (int left, int top, int right, int bottom)
-		{
 		}
 	}
 
@@ -180,12 +119,6 @@ namespace Android.Widget
 				throw new IndexOutOfRangeException ("setSelection(" + index + ") out of bounds");
 			SelectionStart = SelectionEnd = index;
 		}
-
-		public void SelectAll ()
-		{
-			SelectionStart = 0;
-			SelectionEnd = Text.Length;
-		}
 	}
 
 	public partial class Button : TextView
@@ -206,7 +139,6 @@ namespace Android.Widget
 	public partial interface ICheckable
 	{
 		bool Checked { get; set; }
-		void Toggle ();
 	}
 
 	public partial class CheckedTextView : TextView, ICheckable
@@ -220,11 +152,6 @@ namespace Android.Widget
 		}
 
 		public bool Checked { get; set; }
-
-		public void Toggle ()
-		{
-			Checked = !Checked;
-		}
 	}
 
 	public abstract partial class CompoundButton : Button, ICheckable
@@ -278,17 +205,6 @@ namespace Android.Widget
 		}
 	}
 
-	public partial class CheckBox : CompoundButton
-	{
-		public CheckBox (Context context) : base (context)
-		{
-		}
-
-		public CheckBox (Context context, IAttributeSet attrs) : base (context, attrs)
-		{
-		}
-	}
-
 	public partial class Switch : CompoundButton
 	{
 		public Switch (Context context) : base (context)
@@ -298,25 +214,6 @@ namespace Android.Widget
 		public Switch (Context context, IAttributeSet attrs) : base (context, attrs)
 		{
 		}
-
-		public string TextOn { get; set; }
-
-		public string TextOff { get; set; }
-	}
-
-	public partial class ToggleButton : CompoundButton
-	{
-		public ToggleButton (Context context) : base (context)
-		{
-		}
-
-		public ToggleButton (Context context, IAttributeSet attrs) : base (context, attrs)
-		{
-		}
-
-		public string TextOn { get; set; }
-
-		public string TextOff { get; set; }
 	}
 
 	public partial class RadioButton : CompoundButton
@@ -363,26 +260,6 @@ namespace Android.Widget
 		{
 			Drawable = drawable;
 			ResourceId = drawable?.ResourceId ?? 0;
-		}
-
-		public void SetColorFilter (Color color, PorterDuff.Mode mode)
-		{
-		}
-
-		public void SetScaleType (ScaleType scaleType)
-		{
-		}
-
-		public enum ScaleType
-		{
-			Matrix,
-			FitXy,
-			FitStart,
-			FitCenter,
-			FitEnd,
-			Center,
-			CenterCrop,
-			CenterInside,
 		}
 	}
 

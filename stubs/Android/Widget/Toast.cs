@@ -38,21 +38,6 @@ namespace Android.Widget
 			return new Toast (context) { Text = text, Duration = duration };
 		}
 
-		public static Toast MakeText (Context context, int resId, ToastLength duration)
-		{
-			return MakeText (context, context.Resources.GetString (resId), duration);
-		}
-
-		public static Toast MakeText (Context context, Java.Lang.ICharSequence text, ToastLength duration)
-		{
-			return MakeText (context, text?.ToString (), duration);
-		}
-
-		public void SetText (string s)
-		{
-			Text = s;
-		}
-
 		public void SetGravity (GravityFlags gravity, int xOffset, int yOffset)
 		{
 		}
@@ -64,10 +49,6 @@ namespace Android.Widget
 				Shown.Add (text);
 			Console.WriteLine ("[toast] " + text);
 			ShownToast?.Invoke (text);
-		}
-
-		public void Cancel ()
-		{
 		}
 	}
 
@@ -86,44 +67,17 @@ namespace Android.Widget
 			public IMenuItem Item { get; private set; }
 		}
 
-		public class DismissEventArgs : EventArgs
-		{
-			public DismissEventArgs (PopupMenu menu)
-			{
-				Menu = menu;
-			}
-
-			public PopupMenu Menu { get; private set; }
-		}
-
 		/// <summary>The popup on screen, if any; the host shows its items and picks one with PerformItemClick.</summary>
 		public static PopupMenu Showing { get; private set; }
 
 		public PopupMenu (Context context, View anchor)
 		{
-			Context = context;
-			Anchor = anchor;
 			Menu = new SimpleMenu (context);
 		}
 
-		public Context Context { get; private set; }
-
-		public View Anchor { get; private set; }
-
 		public IMenu Menu { get; private set; }
 
-		public MenuInflater MenuInflater {
-			get { return new MenuInflater (Context); }
-		}
-
 		public event EventHandler<MenuItemClickEventArgs> MenuItemClick;
-
-		public event EventHandler<DismissEventArgs> DismissEvent;
-
-		public void Inflate (int menuRes)
-		{
-			MenuInflater.Inflate (menuRes, Menu);
-		}
 
 		public void Show ()
 		{
@@ -135,7 +89,6 @@ namespace Android.Widget
 			if (Showing != this)
 				return;
 			Showing = null;
-			DismissEvent?.Invoke (this, new DismissEventArgs (this));
 		}
 
 		/// <summary>The user picks an item: the popup closes and MenuItemClick is raised.</summary>

@@ -1,12 +1,11 @@
-// Stand-in for Newict.Xamarin.Android.v17.Widget.NewictViewPager: a ViewPager whose swiping can be switched off.
+// Stand-in for Newict.Xamarin.Android.v17.Widget.NewictViewPager: a ViewPager with a paging switch.
 using Android.Content;
 using Android.Support.V4.View;
 using Android.Util;
-using Android.Views;
 
 namespace Newict.Xamarin.Android.v17.Widget
 {
-    /// <summary>ViewPager that ignores touch (swipes) while IsPagingEnabled is false; pages still change from code.</summary>
+    /// <summary>ViewPager with the switch the app sets (IsPagingEnabled); the host's swipes change pages as code does.</summary>
     public class NewictViewPager : ViewPager
     {
         public bool IsPagingEnabled { get; set; } = true;
@@ -19,16 +18,6 @@ namespace Newict.Xamarin.Android.v17.Widget
         public NewictViewPager(Context context, IAttributeSet attrs)
             : base(context, attrs)
         {
-        }
-
-        public override bool OnTouchEvent(MotionEvent e)
-        {
-            return IsPagingEnabled && base.OnTouchEvent(e);
-        }
-
-        public override bool OnInterceptTouchEvent(MotionEvent ev)
-        {
-            return IsPagingEnabled && base.OnInterceptTouchEvent(ev);
         }
     }
 }

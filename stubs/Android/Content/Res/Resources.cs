@@ -93,11 +93,9 @@ namespace Android.Content.Res
 			return type.StartsWith ("android:") && byName.TryGetValue (type + "/" + Framework (name), out v) ? v : 0;
 		}
 
-		/// <summary>Id for "@+id/name" / "@id/name" / "@android:id/name", made up when the app declares none.</summary>
-		public static int ViewId (string reference)
+		/// <summary>"@+id/name", "@android:layout/name"...: the "android:" prefix (or ""), the type (null without a slash) and the name.</summary>
+		internal static (string Prefix, string Type, string Name) Split (string reference)
 		{
-			if (string.IsNullOrEmpty (reference))
-				return 0;
 			string r = reference.TrimStart ('@').Replace ("+", "");
 			string prefix = "";
 			if (r.StartsWith ("android:")) {
@@ -105,7 +103,15 @@ namespace Android.Content.Res
 				r = r.Substring (8);
 			}
 			int slash = r.IndexOf ('/');
-			string name = slash < 0 ? r : r.Substring (slash + 1);
+			return slash < 0 ? (prefix, null, r) : (prefix, r.Substring (0, slash), r.Substring (slash + 1));
+		}
+
+		/// <summary>Id for "@+id/name" / "@id/name" / "@android:id/name", made up when the app declares none.</summary>
+		public static int ViewId (string reference)
+		{
+			if (string.IsNullOrEmpty (reference))
+				return 0;
+			var (prefix, _, name) = Split (reference);
 			int id = IdOf (prefix + "id", name);
 			if (id != 0)
 				return id;
@@ -214,13 +220,6 @@ namespace Android.Content.Res
 		{
 		}
 
-		static Resources system;
-		public static Resources System {
-			get { return system ?? (system = new Resources ()); }
-		}
-
-		public Configuration Configuration { get; } = new Configuration ();
-
 		public string GetString (int id)
 		{
 			string name = ResourceTable.NameOf (id);
@@ -249,11 +248,6 @@ namespace Android.Content.Res
 		{
 			return ResourceTable.NameOf (resid) ?? throw new NotFoundException ("Resource ID #0x" + resid.ToString ("x"));
 		}
-
-		public global::Android.Graphics.Drawables.Drawable GetDrawable (int id)
-		{
-			return new global::Android.Graphics.Drawables.Drawable { ResourceId = id };
-		}
 	}
 
 	public partial class Configuration : Java.Lang.Object
@@ -268,11 +262,6 @@ namespace Android.Content.Res
 		public TypedArray (object[] values)
 		{
 			this.values = values ?? new object[0];
-		}
-
-		public int Length ()
-		{
-			return values.Length;
 		}
 
 		object At (int index)
@@ -295,10 +284,6 @@ namespace Android.Content.Res
 		{
 			int i;
 			return int.TryParse (GetString (index), global::System.Globalization.NumberStyles.Integer, global::System.Globalization.CultureInfo.InvariantCulture, out i) ? i : defValue;
-		}
-
-		public void Recycle ()
-		{
 		}
 	}
 }
