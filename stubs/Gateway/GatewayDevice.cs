@@ -20,13 +20,13 @@ namespace Gateway
         public const int DiscoveryPort = 7999;
         const string TimeFormat = "yyyy-MM-ddTHH:mm:ss";
 
-        /// <summary>Answered before login; every other command needs a logged-in connection.</summary>
         /// <summary>SetSensorProp names kept in a sensor's TimerLightProps[0] (CalvonexSensorLightSettings).</summary>
         static readonly HashSet<string> LightSettings = new HashSet<string>
         {
             "TimerMode", "AmbientLightThreshold", "DarkAmbientLightThreshold", "BrightAmbientLightThreshold", "SamplingInterval"
         };
 
+        /// <summary>Answered before login; every other command needs a logged-in connection.</summary>
         static readonly HashSet<string> OpenCommands = new HashSet<string> { "Ping", "Login", "EnterSetupMode", "ExitSetupMode", "AddUsers" };
 
         readonly List<Connection> connections = new List<Connection>();

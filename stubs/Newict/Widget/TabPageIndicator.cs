@@ -1,96 +1,74 @@
-// Stand-in for Newict.Xamarin.Android.v17.Widget.TabPageIndicator: a row of tabs, one per page of a ViewPager.
+// Stand-in for Newict.Xamarin.Android.v17.Widget.TabPageIndicator, made from what the app does with it:
+// bind a pager, go to a page, and hear the pager's page changes through the indicator.
 using System;
 using Android.Content;
 using Android.Support.V4.View;
 using Android.Util;
-using Android.Views;
 using Android.Widget;
 
 namespace Newict.Xamarin.Android.v17.Widget
 {
     /// <summary>
-    /// Tab strip bound to a ViewPager: one TextView per page, titled by the adapter's ITitleProvider;
-    /// a tap on a tab selects that page. It takes the pager's page-change listener and passes every
-    /// event on to the listener given by SetOnPageChangeListener.
+    /// One TextView per page of the bound pager, named by the adapter when it is an ITitleProvider; the page on
+    /// show is the Selected one. Bound, the indicator listens to the pager itself and hands every page change on
+    /// to the listener the app gave it.
     /// </summary>
     public class TabPageIndicator : LinearLayout, ViewPager.IOnPageChangeListener
     {
-        ViewPager viewPager;
-        ViewPager.IOnPageChangeListener listener;
-        int selectedIndex;
-
-        public TabPageIndicator(Context context)
-            : this(context, null)
-        {
-        }
+        ViewPager pager;
+        ViewPager.IOnPageChangeListener appListener;
 
         public TabPageIndicator(Context context, IAttributeSet attrs)
             : base(context, attrs)
         {
         }
 
-        public int CurrentItem { get { return selectedIndex; } }
-
-        public void SetOnPageChangeListener(ViewPager.IOnPageChangeListener pageChangeListener)
+        public void SetViewPager(ViewPager viewPager)
         {
-            listener = pageChangeListener;
-        }
-
-        /// <summary>Binds the pager (it must have an adapter) and rebuilds the tabs from it.</summary>
-        public void SetViewPager(ViewPager view)
-        {
-            if (view.Adapter == null)
-                throw new InvalidOperationException("ViewPager does not have adapter instance.");
-            if (viewPager != null && viewPager != view)
-                viewPager.SetOnPageChangeListener(null);
-            viewPager = view;
-            view.SetOnPageChangeListener(this);
-            NotifyDataSetChanged();
-        }
-
-        /// <summary>Rebuilds one tab per page of the pager's adapter.</summary>
-        public void NotifyDataSetChanged()
-        {
-            RemoveAllViews();
             var adapter = viewPager.Adapter;
-            var titles = adapter as ITitleProvider;
-            for (int i = 0; i < adapter.Count; i++)
-            {
-                int page = i;
-                var tab = new TextView(Context) { Text = titles != null ? titles.GetTitle(i) ?? string.Empty : string.Empty };
-                tab.Click += (sender, e) => viewPager.CurrentItem = page;
-                AddView(tab);
-            }
-            if (selectedIndex >= adapter.Count)
-                selectedIndex = Math.Max(0, adapter.Count - 1);
+            if (adapter == null)
+                throw new InvalidOperationException("TabPageIndicator: the pager needs its adapter before it is bound.");
+            pager = viewPager;
+            pager.SetOnPageChangeListener(this);
+            RemoveAllViews();
+            var names = adapter as ITitleProvider;
+            for (int page = 0; page < adapter.Count; page++)
+                AddView(new TextView(Context) { Text = names?.GetTitle(page) ?? "" });
+            MarkPage(pager.CurrentItem);
         }
 
-        /// <summary>Selects a page of the bound pager.</summary>
         public void SetCurrentItem(int item)
         {
-            if (viewPager == null)
-                throw new InvalidOperationException("ViewPager has not been bound.");
-            selectedIndex = item;
-            viewPager.CurrentItem = item;
+            if (pager == null)
+                throw new InvalidOperationException("TabPageIndicator: SetViewPager comes first.");
+            pager.CurrentItem = item;
         }
 
-        public void OnPageScrollStateChanged(int state)
+        public void SetOnPageChangeListener(ViewPager.IOnPageChangeListener listener)
         {
-            if (listener != null)
-                listener.OnPageScrollStateChanged(state);
+            appListener = listener;
         }
 
-        public void OnPageScrolled(int position, float positionOffset, int positionOffsetPixels)
+        void MarkPage(int page)
         {
-            if (listener != null)
-                listener.OnPageScrolled(position, positionOffset, positionOffsetPixels);
+            for (int i = 0; i < ChildCount; i++)
+                GetChildAt(i).Selected = i == page;
         }
 
-        public void OnPageSelected(int position)
+        void ViewPager.IOnPageChangeListener.OnPageSelected(int position)
         {
-            selectedIndex = position;
-            if (listener != null)
-                listener.OnPageSelected(position);
+            MarkPage(position);
+            appListener?.OnPageSelected(position);
+        }
+
+        void ViewPager.IOnPageChangeListener.OnPageScrolled(int position, float positionOffset, int positionOffsetPixels)
+        {
+            appListener?.OnPageScrolled(position, positionOffset, positionOffsetPixels);
+        }
+
+        void ViewPager.IOnPageChangeListener.OnPageScrollStateChanged(int state)
+        {
+            appListener?.OnPageScrollStateChanged(state);
         }
     }
 }
