@@ -45,19 +45,11 @@ namespace BraleFen
 				dimmerButton.Text = data.Firelevel >= 0 ? string.Format("{0}%", data.Firelevel) : "-";
 				delayButton.SetImageResource(data.IsDelayEnabled == EBooleanStatus.Yes ? Resource.Drawable.sw_delay_a : Resource.Drawable.sw_delay);
 
-				SetClick(iconView, position, IconViewOnClick);
-				SetClick(dimmerButton, position, DimmerButtonOnClick);
-				SetClick(delayButton, position, DelayButtonOnClick);
+				SSwitchListAdapter.SetClick(iconView, position, IconViewOnClick);
+				SSwitchListAdapter.SetClick(dimmerButton, position, DimmerButtonOnClick);
+				SSwitchListAdapter.SetClick(delayButton, position, DelayButtonOnClick);
 			}
 			return convertView;
-		}
-
-		static void SetClick(View view, int position, System.EventHandler handler)
-		{
-			view.Click -= handler;
-			using (var tag = new Java.Lang.Integer(position))
-				view.Tag = tag;
-			view.Click += handler;
 		}
 
 		/// <summary>
@@ -97,9 +89,7 @@ namespace BraleFen
 
 		SScriptDataItem GetClickedItem(object sender)
 		{
-			var view = sender as View;
-			if (view == null || AndroidModalHandler.HasMultiClick(view)) return null;
-			return items[(int)view.Tag] as SScriptDataItem;
+			return SSwitchListAdapter.ClickedItem<SScriptDataItem>(items, sender);
 		}
 
 		void Refresh()

@@ -158,6 +158,19 @@ namespace BraleFen
         }
 
         /// <summary>
+        /// Every page's script, in page order, which is the order of the states the gateway sent.
+        /// </summary>
+        public List<string> GenerateCommands()
+        {
+            var states = new List<string>();
+            for (var i = 0; i < Count; i++)
+            {
+                states.Add(GenerateCommands(i));
+            }
+            return states;
+        }
+
+        /// <summary>
         /// Only swaps the device reference. Existing pages keep the device they were built with,
         /// and only GetTitle sees the new one.
         /// </summary>

@@ -87,7 +87,11 @@ namespace BraleFen
 			return convertView;
 		}
 
-		static void SetClick(View view, int position, System.EventHandler handler)
+		/// <summary>
+		/// Stores the row position on the control for ClickedItem and subscribes the handler once.
+		/// SCommandListAdapter's rows use it too.
+		/// </summary>
+		internal static void SetClick(View view, int position, System.EventHandler handler)
 		{
 			view.Click -= handler;
 			using (var tag = new Java.Lang.Integer(position))
@@ -117,14 +121,19 @@ namespace BraleFen
 			convertView = null;
 		}
 
+		SSwitchDataItem GetClickedItem(object sender)
+		{
+			return ClickedItem<SSwitchDataItem>(items, sender);
+		}
+
 		/// <summary>
 		/// Reads back the row position stored by SetClick; repeated taps give null.
 		/// </summary>
-		SSwitchDataItem GetClickedItem(object sender)
+		internal static T ClickedItem<T>(IList<IAdvancedListComponent> items, object sender) where T : class
 		{
 			var view = sender as View;
 			if (view == null || AndroidModalHandler.HasMultiClick(view)) return null;
-			return items[(int)view.Tag] as SSwitchDataItem;
+			return items[(int)view.Tag] as T;
 		}
 
 		void ShowDialog(DialogFragment dialog)

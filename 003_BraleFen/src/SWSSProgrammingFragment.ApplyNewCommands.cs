@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using FenbeTra;
 
 namespace BraleFen
@@ -6,8 +5,8 @@ namespace BraleFen
     public partial class SWSSProgrammingFragment
     {
         /// <summary>
-        /// Sends every page's script, in page order, which is the order of the states the gateway
-        /// sent. The same payload is kept in retryCommand for the Retry buttons.
+        /// Sends every page's script (SProgrammingAdapter.GenerateCommands). The same payload is kept
+        /// in retryCommand for the Retry buttons.
         /// </summary>
         private void ApplyNewCommands()
         {
@@ -15,13 +14,7 @@ namespace BraleFen
             if (cachedAdapter == null || cachedAdapter.Count == 0)
                 return;
 
-            var states = new List<string>();
-            for (var i = 0; i < cachedAdapter.Count; i++)
-            {
-                states.Add(cachedAdapter.GenerateCommands(i));
-            }
-
-            retryCommand = CalvonexCommands.SetSensorCommands_Command(WirelessSensor.SerialNo, states);
+            retryCommand = CalvonexCommands.SetSensorCommands_Command(WirelessSensor.SerialNo, cachedAdapter.GenerateCommands());
             CalvonexGlobalComponents.Client.SendCommand(retryCommand, true, -1, 0);
         }
     }
