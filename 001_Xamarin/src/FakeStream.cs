@@ -24,16 +24,18 @@ internal class FakeStream : MemoryStream {
 			var list = new List<byte[]> ();
 			byte[] buffer = new byte[4096];
 			int readBytes = Read (buffer, 0, 4096);
-			// Every chunk is kept at its full 4096 length, whatever Read returned.
+			// Every chunk is trimmed to the number of bytes Read returned.
+			Array.Resize (ref buffer, readBytes);
 			list.Add (buffer);
 			while (readBytes > 0) {
 				buffer = new byte[4096];
 				readBytes = Read (buffer, 0, 4096);
+				Array.Resize (ref buffer, readBytes);
 				list.Add (buffer);
 			}
 
-			// The total is the number of chunks times 4096. For example, 5000 readable bytes give
-			// chunks of 4096, 904 and 0 bytes read, so the buffer is 12288 bytes.
+			// The total is the sum of the bytes read. For example, 5000 readable bytes give
+			// chunks of 4096, 904 and 0 bytes read, so the buffer is 5000 bytes.
 			int bufferLength = list.Sum (p => p.Length);
 			byte[] finalList = new byte[bufferLength];
 			int indx = 0;
