@@ -33,9 +33,8 @@ namespace Xamarin.InsightsCore
 		{
 			appContext = context;
 			hardwareDetector = new HardwareDetector (context);
-			// The subscription forwards to NetworkChanged without a null check, so this throws if
-			// nothing has subscribed when the detector reports a change.
-			hardwareDetector.NetworkStateChanged += (sender, state) => NetworkChanged (this, new FuzzyNetworkChangeEventArgs (state));
+			// The subscription forwards to NetworkChanged, and a change with no subscriber is dropped.
+			hardwareDetector.NetworkStateChanged += (sender, state) => { var handler = NetworkChanged; if (handler != null) handler (this, new FuzzyNetworkChangeEventArgs (state)); };
 			exceptionProcessor = new ExceptionProcessor (context);
 
 			// Activity lifecycle callbacks only exist from API level 14, so below that
@@ -66,9 +65,10 @@ namespace Xamarin.InsightsCore
 			// Any background or foreground transition recreates the detector's state before the
 			// change is passed on.
 			hardwareDetector.Create ();
-			// Invoked without a null check, so a transition with no subscriber throws
-			// NullReferenceException.
-			BackgroundStateChange (this, args);
+			// A transition with no subscriber is not passed on.
+			var handler = BackgroundStateChange;
+			if (handler != null)
+				handler (this, args);
 		}
 
 		void OnBackgroundManagerTerminating (object sender, EventArgs args)
