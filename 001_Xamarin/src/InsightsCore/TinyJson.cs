@@ -69,7 +69,7 @@ namespace Xamarin.InsightsCore
             else if (value is System.Reflection.MethodBase)
                 str = "\"" + (value as System.Reflection.MethodBase).Name + "\""; 
             else if (value is DateTime)
-                str = "\"" + value + "\"";
+                str = "\"" + ((DateTime)value).ToString(CultureInfo.InvariantCulture) + "\"";
             else if (value is byte[])
                 str = "\"" + Convert.ToBase64String(value as byte[]) + "\"";
             else if (value is Enum)
@@ -90,6 +90,8 @@ namespace Xamarin.InsightsCore
                 str = SerializeNumber((float)value);
             else if (value is double)
                 str = SerializeNumber((double)value);
+            else if (value is short || value is byte || value is decimal)
+                str = Convert.ToString(value, CultureInfo.InvariantCulture);
             else if (value is IDictionary)
                 str = SerializeDictionary(value as IDictionary, recursionLevel, indent, debug);
             else if (value is IEnumerable)
@@ -170,19 +172,19 @@ namespace Xamarin.InsightsCore
             bool first = true;
 
             // Each member is wrapped in its own try so a throwing getter only drops that member;
-            // the separator is appended before the value is computed, so a failure after it can
-            // leave a doubled comma.
+            // the separator is appended only after the value is computed.
             foreach (var prop in GetProperties(obj))
             {
                 try
                 {
-                    if (!first)
-                        str += debug == JsonDebug.Disabled ? ",\n" : ",";
-
                     var propName = prop.Name; //cannot be null
                     var propValue = prop.GetValue(obj, null);
                     var serialized = SerializeSomething(propValue, (recursionLevel - 1), indent + 1, debug); //nested
-                    str += Stylize(BuildKeyValue(propName, serialized), indent + 1, debug);
+                    var keyValue = BuildKeyValue(propName, serialized);
+
+                    if (!first)
+                        str += debug == JsonDebug.Disabled ? ",\n" : ",";
+                    str += Stylize(keyValue, indent + 1, debug);
                     first = false;
                 }
                 catch
@@ -198,7 +200,7 @@ namespace Xamarin.InsightsCore
                     var serialized = SerializeSomething(fieldValue, (recursionLevel - 1), indent + 1, debug); //nested
                     var keyValue = BuildKeyValue(fieldName, serialized);
 
-                    // The separator is added only after the field serialized successfully, unlike
+                    // The separator is added only after the field serialized successfully, as in
                     // the property loop.
                     if (!first) 
                         str += debug == JsonDebug.Disabled ? ",\n" : ",";
@@ -350,12 +352,12 @@ namespace Xamarin.InsightsCore
 
         static string SerializeNumber(long number)
         {
-            return ((double)number).ToString("G", System.Globalization.CultureInfo.InvariantCulture);
+            return number.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
 
         static string SerializeNumber(ulong number)
         {
-            return ((double)number).ToString("G", System.Globalization.CultureInfo.InvariantCulture);
+            return number.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
 
         static string SerializeBool(bool value)
