@@ -124,6 +124,11 @@ namespace BraleFen.Tests
             Assert.NotNull(item);
             Assert.Equal("1", Get(item, "data", "gateways"));
             Assert.True(int.Parse(Get(item, "data", "x-Xamarin-Duration")) >= 300);
+
+            // Stopped inside its using block, the handle is sent once and its Dispose does not throw.
+            using (var handle = Insights.TrackTime("Pairing"))
+                handle.Stop();
+            Assert.NotNull(WaitFor("track", i => Get(i, "trackIdentifier") == "Pairing"));
         }
 
         [Fact]

@@ -80,8 +80,9 @@ namespace Xamarin.InsightsCore
 
 		public void Dispose ()
 		{
-			// A handle stopped explicitly and then disposed throws TrackAlreadyFired from Dispose.
-			Stop ();
+			// A handle stopped explicitly and then disposed is not stopped a second time.
+			if (!finished)
+				Stop ();
 		}
 	}
 }
