@@ -53,17 +53,22 @@ namespace Xamarin.InsightsCore
 		}
 		
 		/// <summary>
-		/// Cancellation only suppresses completion; the task then never finishes, and this timer is
-		/// not kept alive by the set.
+		/// Cancellation completes the task as cancelled; the timer is kept alive by the set until it fires.
 		/// </summary>
 		public static Task Delay(int milliseconds, CancellationToken cancellationToken)
 		{
 			var tcs = new TaskCompletionSource<object>();
-			var registration = new System.Threading.Timer(obj => 
+			System.Threading.Timer registration = null;
+			registration = new System.Threading.Timer(obj => 
 			                                              {
 			    if(!cancellationToken.IsCancellationRequested)
 			        tcs.TrySetResult(null);
-			}, null, 0, Timeout.Infinite);
+			    else
+			        tcs.TrySetCanceled();
+			    TimersHashSet.Remove(registration);
+			}, null, Timeout.Infinite, Timeout.Infinite);
+			TimersHashSet.Add(registration);
+			cancellationToken.Register(() => tcs.TrySetCanceled());
 			registration.Change(milliseconds, Timeout.Infinite);
 			return tcs.Task;
 		}
