@@ -84,10 +84,10 @@ namespace Xamarin.InsightsCore
 			// WriteStringToStream.
 			Task<WebResponse> response = Submit (request, json, compressionType);
 			response.Wait();
-			WebResponse rr = response.Result;
-
-			// The response is never disposed here.
-			Device.PlatformServices.LogDebug ("response headers: " + rr.Headers);
+			using (WebResponse rr = response.Result) {
+				// The response is disposed once its headers are logged.
+				Device.PlatformServices.LogDebug ("response headers: " + rr.Headers);
+			}
 		}
 		
 		/// <summary>
@@ -108,13 +108,13 @@ namespace Xamarin.InsightsCore
 				
 				Task<WebResponse> response = Submit (request, "");
 				response.Wait();
-				WebResponse rr = response.Result;
-
-				var dict = new Dictionary<string, string> ();
-				foreach (var key in rr.Headers.AllKeys) {
-					dict [key] = rr.Headers [key];
+				using (WebResponse rr = response.Result) {
+					var dict = new Dictionary<string, string> ();
+					foreach (var key in rr.Headers.AllKeys) {
+						dict [key] = rr.Headers [key];
+					}
+					return dict;
 				}
-				return dict;
 			}
 			catch (WebException)
 			{
