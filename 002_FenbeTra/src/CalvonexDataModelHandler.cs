@@ -761,7 +761,7 @@ namespace FenbeTra
         public static CalvonexWirelessAlarm FindWirelessAlarmBySerialNo(string serialNo)
         {
             CalvonexWirelessAlarm alarm = CalvonexGlobalComponents.SmartDataHandler.AlarmData;
-            if (alarm.SerialNo == serialNo)
+            if (alarm != null && alarm.SerialNo == serialNo)
             {
                 return alarm;
             }
