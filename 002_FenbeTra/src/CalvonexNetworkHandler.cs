@@ -136,6 +136,7 @@ namespace FenbeTra
 			private readonly AutoResetEvent sendCommandQueueController;
 			private readonly AutoResetEvent receiveCommandQueueController;
 			private sendPairCommand sendPair;
+			private readonly object sendQueueLock = new object();
         #endregion
         #endregion
 
@@ -596,8 +597,20 @@ namespace FenbeTra
             }
             catch (Exception e)
             {
-                subnetMask = IsEmulator ? platformSubnetMask.GetSubnetMask(startIPAllocation) : IPAddress.Parse(IPAddressHelper.GetSubnetMask1(startIPAllocation.ToString()));
-                if (subnetMask == null) throw;
+                try
+                {
+                    subnetMask = IsEmulator ? platformSubnetMask.GetSubnetMask(startIPAllocation) : IPAddress.Parse(IPAddressHelper.GetSubnetMask1(startIPAllocation.ToString()));
+                }
+                catch (Exception)
+                {
+                    subnetMask = null;
+                }
+                if (subnetMask == null)
+                {
+                    OnLogToast(new LogToastHandlerArgs("Exception: " + e.Message));
+                    udpClient.Close();
+                    return;
+                }
             }
             catch
             {
@@ -963,7 +976,8 @@ namespace FenbeTra
 					}
 					else
 					{
-						var pair = SendQueueCommand.Dequeue();
+						sendPairCommand pair;
+						lock (sendQueueLock) pair = SendQueueCommand.Dequeue();
 						CalvonexCommands.CurrentSendCommand = pair.command;
 						CalvonexCommands.RequiresPairing = pair.needsPairing;
 						SendData = pair.command;
@@ -1056,10 +1070,13 @@ namespace FenbeTra
 				progressStopwatch.Start ();
 				OnStartCommandProgressDialog (new StartCommandProgressDialogHandlerArgs ("Sending Command", "Sending"));
 			}
-			sendPair.command = command;
-			sendPair.needsPairing = showProgress;
-			this.timeoutThreshold = timeoutThreshold;
-			SendQueueCommand.Enqueue (sendPair);
+			lock (sendQueueLock)
+			{
+				sendPair.command = command;
+				sendPair.needsPairing = showProgress;
+				this.timeoutThreshold = timeoutThreshold;
+				SendQueueCommand.Enqueue (sendPair);
+			}
 			sendCommandQueueController.Set();
 		}
 		public void ClearQueueCommands(){
@@ -1086,7 +1103,7 @@ namespace FenbeTra
 					}
 					else
                     {
-                        ExecuteData = ReceiveQueueCommand.Dequeue();
+                        lock (ReceiveQueueCommand) ExecuteData = ReceiveQueueCommand.Dequeue();
 						if (!string.IsNullOrEmpty(ExecuteData))
                         {
                             if (isUsingCloudServer)
@@ -1094,10 +1111,17 @@ namespace FenbeTra
 								if(ExecuteData == "ServerPong"){
 									continue;
                                 }
-                                ExecuteData = ExecuteData.Substring(ExecuteData.IndexOf('{'));
+                                if (ExecuteData.IndexOf('{') >= 0) ExecuteData = ExecuteData.Substring(ExecuteData.IndexOf('{'));
                             }
 
-							DecodeData(ExecuteData);
+							try
+							{
+								DecodeData(ExecuteData);
+							}
+							catch (Exception ex)
+							{
+								OnLogException(new LogExceptionHandlerArgs(ex, typeof (CalvonexNetworkHandler).FullName));
+							}
 						}
 					}
 				}
@@ -1200,7 +1224,7 @@ namespace FenbeTra
 							bytesReceived += Encoding.UTF8.GetBytes (ReceivedData).Length;
 							OnReceivingProgress (new ReceiveProgressHandlerArgs (bytesReceived, totalReceivedbytes));
 								if (!string.IsNullOrEmpty(ReceivedData)) {
-									ReceiveQueueCommand.Enqueue(ReceivedData);					
+									lock (ReceiveQueueCommand) ReceiveQueueCommand.Enqueue(ReceivedData);
 								}
 								receiveCommandQueueController.Set();
 							if (!string.IsNullOrEmpty(RawData))
