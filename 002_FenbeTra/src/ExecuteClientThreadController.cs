@@ -61,8 +61,11 @@ namespace FenbeTra
                                     {
                                         continue;
                                     }
-                                    HeaderData = ExecuteData.Substring(0, ExecuteData.IndexOf('{'));
-                                    ExecuteData = ExecuteData.Substring(ExecuteData.IndexOf('{'));
+                                    int braceIndex = ExecuteData.IndexOf('{');
+                                    if (braceIndex < 0)
+                                        braceIndex = ExecuteData.Length;
+                                    HeaderData = ExecuteData.Substring(0, braceIndex);
+                                    ExecuteData = ExecuteData.Substring(braceIndex);
                                     DecodeData(HeaderData, ExecuteData);
                                 }
                                 else
