@@ -878,6 +878,11 @@ namespace BraleFen
                     return;
                 }
 
+                if (DetectedDeviceData.Count <= 0)
+                {
+                    return;
+                }
+
                 Index = 0;
 
                 // Index is reset to zero so that registration always begins with the first
