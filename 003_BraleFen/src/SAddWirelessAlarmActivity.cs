@@ -673,8 +673,9 @@ namespace BraleFen
 		#region Click Events
 
 		/// <summary>
-		/// Receives the full list of detected devices on each event, not just the new one. The list
-		/// is rebuilt from scratch each time, which keeps duplicates out of DetectedDeviceData.
+		/// The library sends its whole DeviceInfoList, but this screen empties that list after each
+		/// event (CloseRetrieveCommunicationDialog), so an event holds only the devices reported
+		/// since then. New devices are appended; devices already listed are skipped.
 		/// </summary>
 		private void ClientOnDeviceDetected(object sender, DeviceDetectedHandlerArgs args)
 		{
@@ -746,9 +747,12 @@ namespace BraleFen
 
 				if (this.isDetecting)
 				{
-					DetectedDeviceData.Clear();
 					foreach (CalvonexDeviceInfo info in args.DeviceInfo)
 					{
+						if (DetectedDeviceData.Exists(d => IsSameDevice(d, info)))
+						{
+							continue;
+						}
 						var item = SDetectSmartSwitchDataItem.Create(info);
 						DetectedDeviceData.Add(item);
 					}
@@ -779,6 +783,12 @@ namespace BraleFen
 					this.InvalidateOptionsMenu();
 				}
 			});
+		}
+
+		private static bool IsSameDevice(IAdvancedListComponent component, CalvonexDeviceInfo info)
+		{
+			var item = component as SDetectSmartSwitchDataItem;
+			return item != null && item.DeviceInfo != null && Equals(item.DeviceInfo.SerialNo, info.SerialNo);
 		}
 
 		private void ClientOnDeviceTimedOut(object sender, DeviceTimedOutHandlerArgs args)
@@ -1160,7 +1170,12 @@ namespace BraleFen
 				isGatewayInSetupMode = true;
 
 				// Index is expected to be 0 here from the last sequence start. An empty
-				// DetectedDeviceData would throw at this indexer.
+				// DetectedDeviceData has nothing to add.
+				if (DetectedDeviceData.Count <= 0)
+				{
+					return;
+				}
+
 				if (!(DetectedDeviceData[Index] is SDetectSmartSwitchDataItem))
 				{
 					return;

@@ -232,8 +232,12 @@ namespace BraleFen.Tests
                 Assert.Equal("AlarmInterface", app.Gateway.Detecting);
                 app.Gateway.DeviceAppears("90A00002");
                 app.WaitScreen("DetectSmartSwitchSteps_DetectedTextView TextView \"Wireless Alarm Interface (WA-000002)\"");
+                // A second interface in range is listed beside the first, and taken off the list before the add.
+                app.Gateway.DeviceAppears("90A00003", 144);
+                app.WaitScreen("DetectSmartSwitchSteps_DetectedCountTextView TextView \"2\"");
                 AndroidHost.Click("DetectSmartSwitchSteps_DetectedButton");
                 DetectionStopped(app);
+                AndroidHost.Click("RemoveListButton#1");
                 AndroidHost.Click("DetectSmartSwitchActivity_AddDevicesButton");
                 app.WaitScreen("Device Successfully Added");
                 lock (app.Gateway.Sync)
