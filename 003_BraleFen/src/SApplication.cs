@@ -49,7 +49,8 @@ namespace BraleFen
         {
             this.WasInBackground = true;
 
-            this.handler();
+            var callback = this.handler;
+            callback?.Invoke();
 
             // The handler is used once; a new one must be passed with each
             // StartActivityTransitionTimer.
