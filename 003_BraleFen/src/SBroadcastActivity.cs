@@ -591,6 +591,7 @@ namespace BraleFen
 			CalvonexGlobalComponents.Client.EventManager.StartCommandProgressDialog -= ClientOnStartCommandProgressDialog;
 			CalvonexGlobalComponents.Client.EventManager.StopCommandProgressDialog -= ClientOnStopCommandProgressDialog;
 			CalvonexGlobalComponents.Client.EventManager.LogToast -= ClientOnLogToast;
+			CalvonexGlobalComponents.Client.EventManager.DeviceTimedOut -= ClientOnDeviceTimedOut;
 		}
 
 		public void AddNetworkEvents()
@@ -611,6 +612,7 @@ namespace BraleFen
 			CalvonexGlobalComponents.Client.EventManager.StartCommandProgressDialog += ClientOnStartCommandProgressDialog;
 			CalvonexGlobalComponents.Client.EventManager.StopCommandProgressDialog += ClientOnStopCommandProgressDialog;
 			CalvonexGlobalComponents.Client.EventManager.LogToast += ClientOnLogToast;
+			CalvonexGlobalComponents.Client.EventManager.DeviceTimedOut += ClientOnDeviceTimedOut;
 		}
 
 		private void ClientOnLogToast(object sender, LogToastHandlerArgs args)
