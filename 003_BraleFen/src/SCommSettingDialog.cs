@@ -1314,7 +1314,7 @@ namespace BraleFen
             CheckFirmwareUpdates();
         }
 
-        private void CheckFirmwareUpdates()
+        private async void CheckFirmwareUpdates()
         {
             if (CurrentActiveDialog != null)
             {
@@ -1355,7 +1355,7 @@ namespace BraleFen
                 try
                 {
                     var webClient = new System.Net.WebClient();
-                    string result = webClient.DownloadString(url);
+                    string result = await webClient.DownloadStringTaskAsync(url);
 
                     if (!String.IsNullOrEmpty(result))
                     {
@@ -1411,6 +1411,9 @@ namespace BraleFen
                 builder.SetPositiveButton("OK", (EventHandler<DialogClickEventArgs>) null);
             }
 
+            // The download is awaited, so the dialog may have been closed meanwhile.
+            if (Activity == null)
+                return;
 
             builder.SetCancelable(false);
             CurrentActiveDialog = builder.Create();
