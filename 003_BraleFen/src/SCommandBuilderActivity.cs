@@ -427,11 +427,15 @@ namespace BraleFen
 
             if (reply )
             {
-                // A null status is treated like success, so no title or message is set for it.
+                // A null status is treated like success, so no dialog is shown for it.
                 if (status != null && status == false)
                 {
                     alert.SetTitle(@"ERROR FROM GATEWAY");
 					alert.SetMessage(message);
+                }
+                else
+                {
+                    return;
                 }
             }
             else
@@ -445,7 +449,7 @@ namespace BraleFen
         }
 
         /// <summary>
-        /// Same rules as ClientOnErrorStatus, only with a plain "ERROR" title.
+        /// Same messages as ClientOnErrorStatus, only with a plain "ERROR" title.
         /// </summary>
         private void ClientOnMaxOutQueueReached(bool reply, bool? status, string message)
         {
