@@ -161,6 +161,7 @@ namespace BraleFen
         private List<CalvonexProgrammingMode> GetSwitchCommandList(CalvonexSmartSwitch smartSwitch)
         {
             var switchCommandList = new List<CalvonexProgrammingMode>();
+            if (commandList == null) return switchCommandList;
                         
             foreach (var commandMode in commandList)
             {
