@@ -238,9 +238,9 @@ namespace BraleFen
             if (progressDialog != null && progressDialog.IsShowing)
                 return;
 
-            // The using block disposes the managed wrapper once Show returns. The dialog stays on
-            // screen and the field still refers to it.
-            using (progressDialog = new ProgressDialog(context))
+            // The field keeps the live dialog; CancelLoadingDialog disposes it and clears the
+            // field.
+            progressDialog = new ProgressDialog(context);
             {
                 progressDialog.SetTitle(title);
                 progressDialog.SetMessage(message);
