@@ -20,6 +20,10 @@ namespace BraleFen
     {
         private Preference FloorPreference { get; set; }
 
+        public SFloorDialog()
+        {
+        }
+
         public SFloorDialog(Preference floorPreference)
         {
             FloorPreference = floorPreference;
@@ -45,9 +49,9 @@ namespace BraleFen
 
         private View SetupCustomTitle()
         {
-            using (var linearLayout = new LinearLayout(Activity))
+            var linearLayout = new LinearLayout(Activity);
+            var imgBtnPlus = new ImageButton(Activity, null, 16843567);
             using (var txtDialogTitle = new TextView(Activity))
-            using (var imgBtnPlus = new ImageButton(Activity, null, 16843567))
             using (var layoutParams = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent, 1f))
             {
                 linearLayout.Orientation = Orientation.Horizontal;
