@@ -30,8 +30,8 @@ namespace BraleFen
 
 		public static SGatewayContainerFragment NewInstance (int position)
 		{
-			// RetainInstance keeps this fragment, with its position and views, across activity
-			// recreation.
+			// RetainInstance keeps this fragment and its position across activity recreation; its
+			// views are rebuilt, and OnDestroyView drops the old ones.
 			var f = new SGatewayContainerFragment { RetainInstance = true,  position = position };
 			return f;
 		}
@@ -45,6 +45,12 @@ namespace BraleFen
 		
 		ViewPager pager;
 		TabPageIndicator indicator;
+		public override void OnDestroyView ()
+		{
+			pager = null;
+			indicator = null;
+			base.OnDestroyView ();
+		}
 		public override void OnStart ()
 		{
 			base.OnStart ();			
