@@ -71,9 +71,9 @@ namespace BraleFen
             // max is read from the android namespace, while min, enableMultiway, prefix and suffix
             // come from the app namespace. A layout must declare each attribute under the matching
             // namespace, or the default is used.
-            MaxValue = attrs.GetAttributeIntValue(Androidns, "max", DefaultMaxValue);
-            MinValue = attrs.GetAttributeIntValue(Applicationns, "min", DefaultMinValue);
-            EnableMultiway = attrs.GetAttributeBooleanValue(Applicationns, "enableMultiway", false);
+            MaxValue = attrs?.GetAttributeIntValue(Androidns, "max", DefaultMaxValue) ?? DefaultMaxValue;
+            MinValue = attrs?.GetAttributeIntValue(Applicationns, "min", DefaultMinValue) ?? DefaultMinValue;
+            EnableMultiway = attrs?.GetAttributeBooleanValue(Applicationns, "enableMultiway", false) ?? false;
 
             Prefix = GetAttributeStringValue(attrs, Applicationns, "prefix", "");
             Suffix = GetAttributeStringValue(attrs, Applicationns, "suffix", "");
@@ -83,7 +83,7 @@ namespace BraleFen
         {
             // A missing attribute returns null. The default replaces it so the summary never shows
             // "null".
-            string temp = attrs.GetAttributeValue(Namespace, Name);
+            string temp = attrs?.GetAttributeValue(Namespace, Name);
             if (temp == null)
                 temp = DefaultValue;
 
