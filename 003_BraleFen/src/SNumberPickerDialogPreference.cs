@@ -75,8 +75,8 @@ namespace BraleFen
             // "max" is read from the android namespace but "min", "prefix" and "suffix" from the
             // application namespace, so the layout XML must declare them that way or the defaults
             // 0 and 100 apply.
-            MaxValue = attrs.GetAttributeIntValue(Androidns, "max", DefaultMaxValue);
-            MinValue = attrs.GetAttributeIntValue(Applicationns, "min", DefaultMinValue);
+            MaxValue = attrs?.GetAttributeIntValue(Androidns, "max", DefaultMaxValue) ?? DefaultMaxValue;
+            MinValue = attrs?.GetAttributeIntValue(Applicationns, "min", DefaultMinValue) ?? DefaultMinValue;
             // A missing prefix or suffix becomes an empty string, never null.
             Prefix = GetAttributeStringValue(attrs, Applicationns, "prefix", "");
             Suffix = GetAttributeStringValue(attrs, Applicationns, "suffix", "");
@@ -84,7 +84,7 @@ namespace BraleFen
 
         private string GetAttributeStringValue(IAttributeSet attrs, string Namespace, string name, string defaultValue)
         {
-            string stringValue = attrs.GetAttributeValue(Namespace, name);
+            string stringValue = attrs?.GetAttributeValue(Namespace, name);
             if (stringValue == null)
                 stringValue = defaultValue;
             return stringValue;
@@ -153,7 +153,7 @@ namespace BraleFen
                     }
                     // Displayed values are set after the range so the array length matches
                     // MaxValue - MinValue + 1 when the list covers the full range.
-                    NumberPicker.SetDisplayedValues(DisplayedValues.ToArray());
+                    NumberPicker.SetDisplayedValues(DisplayedValues.Skip(MinValue).ToArray());
                     NumberPicker.Value = Value;
                 }
                 else
