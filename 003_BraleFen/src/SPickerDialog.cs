@@ -119,7 +119,7 @@ namespace BraleFen
                 numberPicker.MaxValue = maxValue;
                 numberPicker.Value = value;
             }
-            else if (displayedCallback != null)
+            else if (displayedCallback != null && displayedValues.Count > 0)
             {
                 // Displayed values are set before the range, which matches NumberPicker's rule
                 // that the value count must cover the range.
