@@ -269,20 +269,18 @@ namespace BraleFen
                     break;
 
                 case Resource.Id.RadioDelaySet:
+                    // A delay of 0 h 0 min is refused and the dialog stays open.
+                    if (HourSelected * 60 + MinuteSelected <= 0)
+                    {
+                        SDialogHandler.ShowAlertDialog(Activity, "Error", "Please select the hours or minutes");
+                        return;
+                    }
                     menuItem.IsDelayEnabled = EBooleanStatus.Yes;
                     menuItem.DelayOnOff = HasOnSelected;
-                    // For example 1 h 30 min gives 90. A zero total is rejected below, but
-                    // menuItem has already been overwritten by then.
+                    // For example 1 h 30 min gives 90. A zero total is rejected above, before
+                    // menuItem is changed.
                     menuItem.TotalMinutes = HourSelected * 60 + MinuteSelected;
                     break;
-            }
-
-            // Only the Set option carries TotalMinutes, so this check applies only to a delay with
-            // 0 h 0 min; the dialog stays open.
-            if (menuItem.TotalMinutes != null && menuItem.TotalMinutes <= 0)
-            {
-                SDialogHandler.ShowAlertDialog(Activity, "Error", "Please select the hours or minutes");
-                return;
             }
 
             //Refresh all related data in UI

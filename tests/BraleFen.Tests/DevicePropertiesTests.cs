@@ -161,6 +161,15 @@ namespace BraleFen.Tests
                 AndroidHost.Click("DimmerButton");
                 AndroidHost.Text("DimmerDialogSeekBar", "59");
                 AndroidHost.Button("Close");
+                // A delay of 0 h 0 min is refused and its row keeps no delay.
+                AndroidHost.Click("DelayButton#0");
+                AndroidHost.Click("RadioDelaySet");
+                AndroidHost.Text("ScriptDelayInHour", "0");
+                AndroidHost.Text("ScriptDelayInMinute", "0");
+                AndroidHost.Button("OK");
+                app.WaitScreen("Please select the hours or minutes");
+                AndroidHost.Button("OK");
+                AndroidHost.Button("Close");
                 // Wall: OFF after 1 h 30 min (the picker suggests OFF for a switch the script turns on).
                 AndroidHost.Click("DelayButton#1");
                 AndroidHost.Click("RadioDelaySet");
