@@ -230,7 +230,8 @@ namespace BraleFen
         private void ClientOnUpdateStatus(object sender, UpdateStatusHandlerArgs args)
         {
             try { Activity.RunOnUiThread(() => {
-                WirelessSensor =  args.SmartData.SensorList.Find(sensor => sensor.Name == WirelessSensor.Name && sensor.SerialNo == WirelessSensor.SerialNo);
+                var found = args.SmartData.SensorList.Find(sensor => sensor.Name == WirelessSensor.Name && sensor.SerialNo == WirelessSensor.SerialNo);
+                if (found != null) WirelessSensor = found;
             });}
             catch{}
         }
