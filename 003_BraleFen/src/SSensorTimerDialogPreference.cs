@@ -260,15 +260,14 @@ namespace BraleFen
 			if (CallChangeListener(value))
 			{
 				CurrentLightSettings = NewLightSettings;
-				// Each enabled timer here has .Value read on its start and stop times, so a timer
-				// saved as enabled needs both times set. The sublabel, by contrast, falls back to
-				// "Disabled" when either time is missing.
+				// An enabled timer shows its start and stop times here only when both are set.
+				// Like the sublabel, it falls back to "Disabled" when either time is missing.
 				Summary = String.Format (
 					"Ambient 1:{0} | Ambient 2:{1} | Normal 1:{2} | Normal 2:{3}",
-					CurrentLightSettings.AmbientTimer1Enable ? String.Format("Enabled. {0} to {1}",CurrentLightSettings.AmbientTimer1Start.Value.ToString("t"),CurrentLightSettings.AmbientTimer1Stop.Value.ToString("t")) : "Disabled"
-					,CurrentLightSettings.AmbientTimer2Enable ? String.Format("Enabled. {0} to {1}",CurrentLightSettings.AmbientTimer2Start.Value.ToString("t"),CurrentLightSettings.AmbientTimer2Stop.Value.ToString("t")) : "Disabled"
-					,CurrentLightSettings.Timer1Enable ? String.Format("Enabled. {0} to {1}",CurrentLightSettings.Timer1Start.Value.ToString("t"),CurrentLightSettings.Timer1Stop.Value.ToString("t")) : "Disabled"
-					,CurrentLightSettings.Timer2Enable ? String.Format("Enabled. {0} to {1}",CurrentLightSettings.Timer2Start.Value.ToString("t"),CurrentLightSettings.Timer2Stop.Value.ToString("t")) : "Disabled"
+					CurrentLightSettings.AmbientTimer1Enable && CurrentLightSettings.AmbientTimer1Start.HasValue && CurrentLightSettings.AmbientTimer1Stop.HasValue ? String.Format("Enabled. {0} to {1}",CurrentLightSettings.AmbientTimer1Start.Value.ToString("t"),CurrentLightSettings.AmbientTimer1Stop.Value.ToString("t")) : "Disabled"
+					,CurrentLightSettings.AmbientTimer2Enable && CurrentLightSettings.AmbientTimer2Start.HasValue && CurrentLightSettings.AmbientTimer2Stop.HasValue ? String.Format("Enabled. {0} to {1}",CurrentLightSettings.AmbientTimer2Start.Value.ToString("t"),CurrentLightSettings.AmbientTimer2Stop.Value.ToString("t")) : "Disabled"
+					,CurrentLightSettings.Timer1Enable && CurrentLightSettings.Timer1Start.HasValue && CurrentLightSettings.Timer1Stop.HasValue ? String.Format("Enabled. {0} to {1}",CurrentLightSettings.Timer1Start.Value.ToString("t"),CurrentLightSettings.Timer1Stop.Value.ToString("t")) : "Disabled"
+					,CurrentLightSettings.Timer2Enable && CurrentLightSettings.Timer2Start.HasValue && CurrentLightSettings.Timer2Stop.HasValue ? String.Format("Enabled. {0} to {1}",CurrentLightSettings.Timer2Start.Value.ToString("t"),CurrentLightSettings.Timer2Stop.Value.ToString("t")) : "Disabled"
 				);
 			}
 			else
