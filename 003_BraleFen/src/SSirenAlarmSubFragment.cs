@@ -341,6 +341,9 @@ namespace BraleFen
 
 			try
 			{
+				// The device is taken when the menu opens, so a list update while the menu or a
+				// confirmation is open cannot change which device is deleted.
+				var device = SirenAlarmDevice;
 				var popupMenu = new PopupMenu(Activity, button);
 				popupMenu.Menu.Add("Commands");
 				popupMenu.Menu.Add("Properties");
@@ -405,7 +408,7 @@ namespace BraleFen
 									// must be in setup mode before the pending delete is sent.
 									CalvonexCommands.IsDeleteCommand = true;
 									CalvonexCommands.PendingDeleteCommand =
-										CalvonexCommands.DeleteDeviceCommand(SirenAlarmDevice.SerialNo);
+										CalvonexCommands.DeleteDeviceCommand(device.SerialNo);
 									CalvonexGlobalComponents.Client.SendCommand(CalvonexCommands.EnterSetupModeCommand(),
 										true);
 								});
@@ -425,7 +428,7 @@ namespace BraleFen
 									// stored as pending and setup mode is entered first.
 									CalvonexCommands.IsDeleteCommand = true;
 									CalvonexCommands.PendingDeleteCommand =
-										CalvonexCommands.DeleteDeviceCommand(SirenAlarmDevice.SerialNo);
+										CalvonexCommands.DeleteDeviceCommand(device.SerialNo);
 									CalvonexGlobalComponents.Client.SendCommand(CalvonexCommands.EnterSetupModeCommand(),
 										true);
 								});
