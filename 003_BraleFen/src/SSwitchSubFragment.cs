@@ -158,10 +158,10 @@ namespace BraleFen {
             Activity.RunOnUiThread (() => {
                 if (SwitchList == null)
                     return;
-                if (SwitchList.Adapter == null)
-                    return;
                 if (SwitchData == null)
                     return;
+                if (SwitchList.Adapter == null)
+                    SwitchList.Adapter = new SSwitchListAdapter (Activity, SwitchData);
                 // An empty update shows a toast and returns before SwitchData is cleared, so the
                 // previous rows stay shown.
                 if (args.SmartData.SmartSwitchList.Count <= 0) {
@@ -179,6 +179,8 @@ namespace BraleFen {
                     }
                 }
 
+                SwitchList.Visibility = ViewStates.Visible;
+                NoSwitchLayout.Visibility = ViewStates.Gone;
                 ((SSwitchListAdapter)SwitchList.Adapter).UpdateData (SwitchData);
                 ((SSwitchListAdapter)SwitchList.Adapter).NotifyDataSetInvalidated ();
                 ((BaseAdapter)((SSwitchListAdapter)SwitchList.Adapter)).NotifyDataSetChanged ();
