@@ -108,12 +108,14 @@ namespace BraleFen {
                     networkStateReceiver.Dispose();
                     networkStateReceiver = null;
                 }
-                // base.OnDestroy is inside the try, after cleanup, so a failure in the base call
-                // is reported through the fail-safe dialog as well.
-                base.OnDestroy();
             }
             catch (Exception ex) {
                 FailSafeHandler.OpenFailSafeDialog(this, ex);
+            }
+            finally {
+                // base.OnDestroy is in finally, after cleanup, so it is called even when cleanup
+                // fails.
+                base.OnDestroy();
             }
         }
 
