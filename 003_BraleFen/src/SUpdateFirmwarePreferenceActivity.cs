@@ -30,6 +30,7 @@ namespace BraleFen
         #region Variables
 
         private NetworkStateReceiver networkStateReceiver;
+        private Preference bootloaderVersionInfoPref;
 
         #endregion
 
@@ -252,15 +253,17 @@ namespace BraleFen
             if (CalvonexGlobalComponents.GatewayInfoHandler.EIDevBootloaderVersion == null)
             {
                 if (BootloaderVersionInfo != null)
-                    CalvonexGatewayCategory.RemovePreference(BootloaderVersionInfo);
+                {
+                    bootloaderVersionInfoPref = BootloaderVersionInfo;
+                    CalvonexGatewayCategory.RemovePreference(bootloaderVersionInfoPref);
+                }
             }
             else
             {
-                // This branch runs only when FindPreference returned null, so AddPreference
-                // receives null here; the row cannot be re-added after it was removed.
-                if (BootloaderVersionInfo == null)
-                    CalvonexGatewayCategory.AddPreference(BootloaderVersionInfo);
-                else
+                // A row removed earlier is added back from the reference kept at removal.
+                if (BootloaderVersionInfo == null && bootloaderVersionInfoPref != null)
+                    CalvonexGatewayCategory.AddPreference(bootloaderVersionInfoPref);
+                if (BootloaderVersionInfo != null)
                 {
                     BootloaderVersionInfo.Summary =
                         $"Firmware version: {CalvonexGlobalComponents.GatewayInfoHandler.EIDevBootloaderVersion.Value.ToString("f")}";
@@ -1090,7 +1093,7 @@ namespace BraleFen
             if (preference == null)
                 return;
 
-            // Repeated taps are filtered so that one tap leads to one blocking web request and one
+            // Repeated taps are filtered so that one tap leads to one web request and one
             // dialog.
             if (AndroidModalHandler.HasMultiClick(preference))
                 return;
@@ -1098,6 +1101,7 @@ namespace BraleFen
             var contextThemeWrapper = new ContextThemeWrapper(this, Android.Resource.Style.ThemeHoloLightDialog);
             var builder = new AlertDialog.Builder(contextThemeWrapper);
 
+            new Thread(() =>
             {
                 // A server check is made only while connected to the gateway, since the update
                 // command must be sent to it.
@@ -1106,9 +1110,8 @@ namespace BraleFen
                     try
                     {
                         var request = new WebClient();
-                        // DownloadString is synchronous and runs on the UI thread inside the click
-                        // handler, so the dialog appears only after the server answers or the
-                        // request fails.
+                        // DownloadString is synchronous and runs on a worker thread, so the dialog
+                        // appears only after the server answers or the request fails.
                         var reply = request.DownloadString(TargetFirmwareUrl);
 
                         // An empty or null reply sets no title, message or buttons, so the dialog
@@ -1175,11 +1178,16 @@ namespace BraleFen
                     builder.SetMessage("No connection detected. please reconnect.");
                     builder.SetPositiveButton("OK", (EventHandler<DialogClickEventArgs>)null);
                 }
-            }
+                RunOnUiThread(() =>
+                {
+                    if (IsFinishing)
+                        return;
 
-            // Dialogs from these checks can be closed only with their buttons.
-            builder.SetCancelable(false);
-            builder.Show();
+                    // Dialogs from these checks can be closed only with their buttons.
+                    builder.SetCancelable(false);
+                    builder.Show();
+                });
+            }) { IsBackground = true }.Start();
         }
 
         private void AllFirmwareVersionsPrefOnPreferenceClick(object sender,

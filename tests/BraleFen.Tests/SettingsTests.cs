@@ -133,9 +133,20 @@ namespace BraleFen.Tests
             using (var app = new AppSession())
             {
                 site.Start();
-                OpenSettings(app, "update_firmware");
+                app.LogIn();
+                AndroidHost.Menu("home");
+                AndroidHost.Wait(500);
+                AndroidHost.Item("DrawerListView", 1);
+                app.WaitScreen("pref update_firmware");
+                // Opened while no bootloader version is known, the screen takes its row away and puts it back when the
+                // gateway's reply brings the version.
+                AndroidHost.Wait(500);
+                AndroidHost.Invoke(() => FenbeTra.CalvonexGlobalComponents.GatewayInfoHandler.EIDevBootloaderVersion = null);
+                AndroidHost.Pref("update_firmware", null);
                 app.WaitActivity<SUpdateFirmwarePreferenceActivity>();
                 app.WaitScreen("Firmware version: 2.10");
+                app.WaitScreen("Firmware version: 1.20");
+                Assert.Empty(AndroidHost.Errors);
                 AndroidHost.Pref("check_update_software_gateway", null);
                 app.WaitScreen("UP TO DATE");
                 AndroidHost.Button("OK");
