@@ -45,15 +45,15 @@ namespace BraleFen
 			{
 				convertView = inflater.Inflate(Resource.Layout.CalvonexWASensorListItem, parent, false);
 			}
-			// The Java peers found here are disposed at the end of this block, so the holder is
-			// only valid inside it.
+			// The Java peers found here, except the zone button, are disposed at the end of this
+			// block, so the holder is only valid inside it.
 			using (var iconView = convertView.FindViewById<ImageView>(Resource.Id.IconView))
 			using (var labelView = convertView.FindViewById<TextView>(Resource.Id.LabelView))
 			using (var sublabelView = convertView.FindViewById<TextView>(Resource.Id.SublabelView))
 			using (var sublabel2View = convertView.FindViewById<TextView>(Resource.Id.SublabelView2))
-			using (var zoneButton = convertView.FindViewById<Button>(Resource.Id.ZoneButton))
 
 			{
+				var zoneButton = convertView.FindViewById<Button>(Resource.Id.ZoneButton);
 				var holder = new SWASensorListItemHolder
 				{
 					IconView = iconView,
