@@ -293,9 +293,10 @@ namespace BraleFen
                         // An existing adapter is disposed and replaced rather than notified, so
                         // every page is rebuilt from the reloaded commands. currentPageItem is
                         // kept, so the same tab is reselected.
-                        Pager.Adapter.Dispose();
+                        var oldAdapter = Pager.Adapter;
                         cachedAdapter = new SProgrammingAdapter(this, FragmentManager, WirelessSensor);
                         Pager.Adapter = cachedAdapter;
+                        oldAdapter.Dispose();
                     }
                     Indicator.SetViewPager(Pager);
                     Indicator.SetCurrentItem(Pager.CurrentItem);
