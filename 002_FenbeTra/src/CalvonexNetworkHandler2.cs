@@ -648,9 +648,9 @@ namespace FenbeTra
                 // threshold when it wakes.
                 TimeoutThreshold = timeoutThreshold;
 
-                // Queue<T> is not thread-safe. Enqueue is guarded by mylockObject here, while the
-                // send thread signalled by the event below dequeues.
-                SendQueueCommand.Enqueue(newCommand);
+                // Queue<T> is not thread-safe. Enqueue and the send thread's Dequeue, signalled by
+                // the event below, both lock the queue.
+                lock (SendQueueCommand) SendQueueCommand.Enqueue(newCommand);
                 SendCommandQueueController.Set();
             }
             finally

@@ -49,7 +49,7 @@ namespace FenbeTra
                         else
                         {
                             CalvonexLog.WriteLog(this, String.Format("<< {0} :: ( ... ) ReceiveQueueCommand.Dequeue()", clientThread.Name), ELogType.Normal);
-                            ExecuteData = NetworkComponent.ReceiveQueueCommand.Dequeue();
+                            lock (NetworkComponent.ReceiveQueueCommand) ExecuteData = NetworkComponent.ReceiveQueueCommand.Dequeue();
 
                             CalvonexLog.WriteLog(this, String.Format("<< {0} :: ( ? ) ExecuteData? {1}", clientThread.Name, ExecuteData.Length > 200 ? ExecuteData.Substring(0, 200) : ExecuteData), ELogType.Normal);
                             if (!String.IsNullOrEmpty(ExecuteData))

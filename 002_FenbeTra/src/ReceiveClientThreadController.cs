@@ -133,7 +133,7 @@ namespace FenbeTra
 								// Back-to-back terminators give an empty command, which is
 								// dropped, but the queue event is still signalled.
 								if (!string.IsNullOrEmpty(this.ReceivedData))
-									this.NetworkComponent.ReceiveQueueCommand.Enqueue(this.ReceivedData);
+									lock (this.NetworkComponent.ReceiveQueueCommand) this.NetworkComponent.ReceiveQueueCommand.Enqueue(this.ReceivedData);
 								this.NetworkComponent.ReceiveCommandQueueController.Set();
 								if (!string.IsNullOrEmpty(this.RawData))
 									this.RawData = this.RawData.Substring(this.RawData.IndexOf(CommandTerminator, StringComparison.Ordinal) + CommandTerminator.Length);

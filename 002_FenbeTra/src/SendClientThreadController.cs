@@ -68,7 +68,8 @@ namespace FenbeTra
 						{
 							Console.WriteLine("<< Dequeing Send Command");
 							CalvonexLog.WriteLog((object)this, string.Format("<< {0} :: ( ... ) SendQueueCommand.Dequeue()", (object)this.clientThread.Name), ELogType.Normal);
-							CalvonexNetworkHandler2.SendPairCommand commandPair = this.NetworkComponent.SendQueueCommand.Dequeue();
+							CalvonexNetworkHandler2.SendPairCommand commandPair;
+							lock (this.NetworkComponent.SendQueueCommand) commandPair = this.NetworkComponent.SendQueueCommand.Dequeue();
 							CalvonexCommands.CurrentSendCommand = commandPair.command;
 							CalvonexCommands.RequiresPairing = commandPair.needsPairing;
 							this.SendData = commandPair.command;
