@@ -378,6 +378,7 @@ namespace BraleFen
 
 			try
 			{
+				var remote = CurrentPocketRemote;
 				var popup = new PopupMenu(Activity, button);
 				popup.Menu.Add("Commands");
 				popup.Menu.Add("Properties");
@@ -400,10 +401,9 @@ namespace BraleFen
 							dialog.SetPositiveButton("Yes", (sender1, clickEventArgs) =>
 							{
 								CalvonexCommands.IsDeleteCommand = true;
-								// CurrentPocketRemote is read when the user confirms, not when the
-								// menu opened, so a selection change in between changes which
-								// remote is deleted.
-								CalvonexCommands.PendingDeleteCommand = CalvonexCommands.DeleteDeviceCommand(CurrentPocketRemote.SerialNo, false);
+								// The remote is taken when the menu opened, so a list update or a
+								// selection change in between cannot change which remote is deleted.
+								CalvonexCommands.PendingDeleteCommand = CalvonexCommands.DeleteDeviceCommand(remote.SerialNo, false);
 								CalvonexGlobalComponents.Client.SendCommand(CalvonexCommands.EnterSetupModeCommand(false), true, 15000);
 							});
 							// A null handler means "No" only dismisses the dialog. With
