@@ -105,13 +105,16 @@ namespace BraleFen
                     networkStateReceiver.Dispose();
                     networkStateReceiver = null;
                 }
-
-                // base.OnDestroy runs last, after the receiver and the client events are released.
-                base.OnDestroy();
             }
             catch (Exception ex)
             {
                 FailSafeHandler.OpenFailSafeDialog(this, ex);
+            }
+            finally
+            {
+                // base.OnDestroy is in finally, after cleanup, so it is called even when cleanup
+                // fails.
+                base.OnDestroy();
             }
         }
 

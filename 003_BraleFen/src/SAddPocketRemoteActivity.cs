@@ -232,12 +232,14 @@ namespace BraleFen
                     networkStateReceiver.Dispose();
                     networkStateReceiver = null;
                 }
-
-                base.OnDestroy();
             }
             catch (Exception exception)
             {
                 FailSafeHandler.OpenFailSafeDialog(this, exception);
+            }
+            finally
+            {
+                base.OnDestroy();
             }
         }
 

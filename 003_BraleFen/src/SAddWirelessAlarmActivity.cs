@@ -314,12 +314,14 @@ namespace BraleFen
 					this.networkStateReceiver.Dispose();
 					this.networkStateReceiver = null;
 				}
-
-				base.OnDestroy();
 			}
 			catch (Exception ex)
 			{
 				FailSafeHandler.OpenFailSafeDialog(this,ex);
+			}
+			finally
+			{
+				base.OnDestroy();
 			}
 
 		}

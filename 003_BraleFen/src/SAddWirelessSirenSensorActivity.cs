@@ -181,12 +181,16 @@ namespace BraleFen
                     networkStateReceiver.Dispose();
                     networkStateReceiver = null;
                 }
-                // base.OnDestroy runs last and only if the cleanup above did not throw.
-                base.OnDestroy();
             }
             catch (Exception ex)
             {
                 FailSafeHandler.OpenFailSafeDialog(this, ex);
+            }
+            finally
+            {
+                // base.OnDestroy is in finally, after cleanup, so it is called even when cleanup
+                // fails.
+                base.OnDestroy();
             }
         }
 

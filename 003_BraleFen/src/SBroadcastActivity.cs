@@ -310,13 +310,16 @@ namespace BraleFen
 					networkStateReceiver.Dispose ();
 					networkStateReceiver = null;
 				}
-				// base.OnDestroy runs last, after the dialog and receiver are released, and inside
-				// the try block.
-				base.OnDestroy ();
 			} 
 			catch (Exception e) 
 			{
 				FailSafeHandler.OpenFailSafeDialog (this, e);
+			}
+			finally
+			{
+				// base.OnDestroy is in finally, after cleanup, so it is called even when cleanup
+				// fails.
+				base.OnDestroy ();
 			}
 		}
 

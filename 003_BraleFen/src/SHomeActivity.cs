@@ -474,14 +474,16 @@ namespace BraleFen
                     this.networkStateReceiver.Dispose();
                     this.networkStateReceiver = null;
                 }
-
-                // base.OnDestroy runs last, after cleanup, and inside the try, so an exception
-                // during cleanup skips it and opens the fail-safe dialog instead.
-                base.OnDestroy();
             }
             catch (Exception ex)
             {
                 FailSafeHandler.OpenFailSafeDialog(this, ex);
+            }
+            finally
+            {
+                // base.OnDestroy is in finally, after cleanup, so it is called even when cleanup
+                // fails.
+                base.OnDestroy();
             }
         }
 

@@ -167,12 +167,16 @@ namespace BraleFen
                     networkStateReceiver.Dispose();
                     networkStateReceiver = null;
                 }
-                // base.OnDestroy is called only if the steps before it do not throw.
-                base.OnDestroy();
             }
             catch (Exception e)
             {
                 FailSafeHandler.OpenFailSafeDialog(this, e);
+            }
+            finally
+            {
+                // base.OnDestroy is in finally, after cleanup, so it is called even when cleanup
+                // fails.
+                base.OnDestroy();
             }
         }
 

@@ -169,12 +169,14 @@ namespace BraleFen
                     networkStateReceiver.Dispose();
                     networkStateReceiver = null;
                 }
-
-                base.OnDestroy();
             }
             catch (Exception e)
             {
                 FailSafeHandler.OpenFailSafeDialog(this, e);
+            }
+            finally
+            {
+                base.OnDestroy();
             }
         }
 

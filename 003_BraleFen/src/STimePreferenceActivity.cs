@@ -132,14 +132,16 @@ namespace BraleFen
                     networkStateReceiver.Dispose();
                     networkStateReceiver = null;
                 }
-
-                // base.OnDestroy runs last, after every subscription to the global client has been
-                // removed, so the client keeps no reference to this activity.
-                base.OnDestroy();
             }
             catch (Exception e)
             {
                 FailSafeHandler.OpenFailSafeDialog(this, e);
+            }
+            finally
+            {
+                // base.OnDestroy is in finally, after cleanup, so it is called even when cleanup
+                // fails.
+                base.OnDestroy();
             }
         }
 

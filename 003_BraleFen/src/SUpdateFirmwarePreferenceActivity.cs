@@ -198,14 +198,16 @@ namespace BraleFen
                     networkStateReceiver.Dispose();
                     networkStateReceiver = null;
                 }
-
-                // base.OnDestroy is called only when every earlier step succeeds; an exception
-                // above skips it and goes to the fail-safe dialog instead.
-                base.OnDestroy();
             }
             catch (Exception ex)
             {
                 FailSafeHandler.OpenFailSafeDialog(this, ex);
+            }
+            finally
+            {
+                // base.OnDestroy is in finally, after cleanup, so it is called even when cleanup
+                // fails.
+                base.OnDestroy();
             }
         }
 

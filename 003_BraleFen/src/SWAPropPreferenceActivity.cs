@@ -256,13 +256,15 @@ namespace BraleFen
                     networkStateReceiver.Dispose();
                     networkStateReceiver = null;
                 }
-
-                // Clean ups
-                base.OnDestroy();
             }
             catch (Exception ex)
             {
                 FailSafeHandler.OpenFailSafeDialog(this, ex);
+            }
+            finally
+            {
+                // Clean ups
+                base.OnDestroy();
             }
         }
 

@@ -131,14 +131,16 @@ namespace BraleFen
 					networkStateReceiver.Dispose();
 					networkStateReceiver = null;
 				}
-
-				// The base call sits inside the try, so if cleanup throws it is skipped and the
-				// fail-safe dialog opens instead.
-				base.OnDestroy ();
 			}
 			catch (Exception ex)
 			{
 				FailSafeHandler.OpenFailSafeDialog(this,ex);
+			}
+			finally
+			{
+				// base.OnDestroy is in finally, after cleanup, so it is called even when cleanup
+				// fails.
+				base.OnDestroy ();
 			}
 		}
 		
