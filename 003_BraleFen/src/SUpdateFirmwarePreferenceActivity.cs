@@ -1192,7 +1192,7 @@ namespace BraleFen
             }) { IsBackground = true }.Start();
         }
 
-        private void AllFirmwareVersionsPrefOnPreferenceClick(object sender,
+        private async void AllFirmwareVersionsPrefOnPreferenceClick(object sender,
             Preference.PreferenceClickEventArgs preferenceClickEventArgs)
         {
             var preference = sender as Preference;
@@ -1211,7 +1211,9 @@ namespace BraleFen
                     try
                     {
                         var request = new WebClient();
-                        var reply = request.DownloadString(TargetFirmwareListUrl);
+                        var reply = await request.DownloadStringTaskAsync(TargetFirmwareListUrl);
+                        if (IsFinishing)
+                            return;
 
                         // Same empty-reply case as the firmware check: nothing is set on the
                         // builder, and an empty dialog that cannot be dismissed is shown.
@@ -1262,7 +1264,7 @@ namespace BraleFen
             builder.Show();
         }
 
-        private void AllSoftwareVersionsPrefOnPreferenceClick(object sender,
+        private async void AllSoftwareVersionsPrefOnPreferenceClick(object sender,
             Preference.PreferenceClickEventArgs preferenceClickEventArgs)
         {
             var preference = sender as Preference;
@@ -1281,7 +1283,9 @@ namespace BraleFen
                     try
                     {
                         var request = new WebClient();
-                        var reply = request.DownloadString(TargetSoftwareListUrl);
+                        var reply = await request.DownloadStringTaskAsync(TargetSoftwareListUrl);
+                        if (IsFinishing)
+                            return;
 
                         if (!string.IsNullOrEmpty(reply))
                         {
@@ -1321,7 +1325,7 @@ namespace BraleFen
             builder.Show();
         }
 
-        private void UpdateGatewaySoftwarePrefOnPreferenceClick(object sender, Preference.PreferenceClickEventArgs preferenceClickEventArgs)
+        private async void UpdateGatewaySoftwarePrefOnPreferenceClick(object sender, Preference.PreferenceClickEventArgs preferenceClickEventArgs)
         {
             var preference = sender as Preference;
             if (preference == null)
@@ -1339,7 +1343,9 @@ namespace BraleFen
                     try
                     {
                         var request = new WebClient();
-                        var reply = request.DownloadString(TargetSoftwareUrl);
+                        var reply = await request.DownloadStringTaskAsync(TargetSoftwareUrl);
+                        if (IsFinishing)
+                            return;
 
                         if (!string.IsNullOrEmpty(reply))
                         {
