@@ -30,12 +30,12 @@ namespace BraleFen
 			{
 				convertView = inflater.Inflate(Resource.Layout.CommandListItem, parent, false);
 			}
-			using (var iconView = convertView.FindViewById<ImageButton>(Resource.Id.IconView))
 			using (var labelView = convertView.FindViewById<TextView>(Resource.Id.LabelView))
 			using (var sublabelView = convertView.FindViewById<TextView>(Resource.Id.SublabelView))
-			using (var dimmerButton = convertView.FindViewById<Button>(Resource.Id.DimmerButton))
-			using (var delayButton = convertView.FindViewById<ImageButton>(Resource.Id.DelayButton))
 			{
+				var iconView = convertView.FindViewById<ImageButton>(Resource.Id.IconView);
+				var dimmerButton = convertView.FindViewById<Button>(Resource.Id.DimmerButton);
+				var delayButton = convertView.FindViewById<ImageButton>(Resource.Id.DelayButton);
 				iconView.SetImageResource(data.Icon);
 				labelView.Text = data.Label;
 				sublabelView.Text = GetSummary(data);

@@ -36,8 +36,8 @@ namespace BraleFen
 			}
 			using (var labelView = convertView.FindViewById<TextView>(Resource.Id.LabelView))
 			using (var sublabelView = convertView.FindViewById<TextView>(Resource.Id.SublabelView))
-			using (var removeButton = convertView.FindViewById<ImageButton>(Resource.Id.RemoveListButton))
 			{
+				var removeButton = convertView.FindViewById<ImageButton>(Resource.Id.RemoveListButton);
 				var holder = new SDetectDeviceListItemHolder
 				{
 					LabelView = labelView,

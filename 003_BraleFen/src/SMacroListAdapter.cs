@@ -37,8 +37,8 @@ namespace BraleFen
 				convertView = inflater.Inflate(Resource.Layout.MacroListItem, parent, false);
 			}
 			using (var labelView = convertView.FindViewById<TextView>(Resource.Id.LabelView))
-			using (var activateButton = convertView.FindViewById<Button>(Resource.Id.ActivateMacroButton))
 			{
+				var activateButton = convertView.FindViewById<Button>(Resource.Id.ActivateMacroButton);
 				var holder = new SMacroListItemHolder
 				{
 					LabelView = labelView,

@@ -43,8 +43,8 @@ namespace BraleFen
 			using (var tamperImageView = convertView.FindViewById<ImageView>(Resource.Id.TamperImageView))
 			using (var batteryImageView = convertView.FindViewById<ImageView>(Resource.Id.BatteryImageView))
 			using (var noReportImageView = convertView.FindViewById<ImageView>(Resource.Id.NoReportImageView))
-			using (var moreButton = convertView.FindViewById<ImageButton>(Resource.Id.MoreOverflowButton))
 			{
+				var moreButton = convertView.FindViewById<ImageButton>(Resource.Id.MoreOverflowButton);
 				var holder = new SSensorListItemHolder
 				{
 					LabelView = labelView,

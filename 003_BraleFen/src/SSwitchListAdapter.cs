@@ -41,16 +41,16 @@ namespace BraleFen
 			{
 				convertView = inflater.Inflate(Resource.Layout.SwitchListItem, parent, false);
 			}
-			using (var iconView = convertView.FindViewById<ImageButton>(Resource.Id.IconView))
 			using (var labelView = convertView.FindViewById<TextView>(Resource.Id.LabelView))
 			using (var serialNoView = convertView.FindViewById<TextView>(Resource.Id.SwitchSerialNo))
 			using (var multiwayLabel = convertView.FindViewById<TextView>(Resource.Id.MultiwayLabel))
 			using (var lockImageView = convertView.FindViewById<ImageView>(Resource.Id.LockImageView))
-			using (var dimmerButton = convertView.FindViewById<Button>(Resource.Id.DimmerButton))
-			using (var h24Button = convertView.FindViewById<ImageButton>(Resource.Id.H24Button))
-			using (var delayButton = convertView.FindViewById<ImageButton>(Resource.Id.DelayButton))
-			using (var moreButton = convertView.FindViewById<ImageButton>(Resource.Id.MoreOverflowButton))
 			{
+				var iconView = convertView.FindViewById<ImageButton>(Resource.Id.IconView);
+				var dimmerButton = convertView.FindViewById<Button>(Resource.Id.DimmerButton);
+				var h24Button = convertView.FindViewById<ImageButton>(Resource.Id.H24Button);
+				var delayButton = convertView.FindViewById<ImageButton>(Resource.Id.DelayButton);
+				var moreButton = convertView.FindViewById<ImageButton>(Resource.Id.MoreOverflowButton);
 				var holder = new SSwitchListItemHolder
 				{
 					IconView = iconView,
