@@ -139,15 +139,16 @@ namespace BraleFen
             }
             
             
-            // A new list adapter is created every time; any previous one is disposed first.
+            // A new list adapter is created every time; an old one is detached, then disposed.
             if (CommandListView.Adapter == null)
             {
                 commandListAdapter = new SCommandListAdapter(Activity, device, scriptData);
             }
             else
             {
-                CommandListView.Adapter.Dispose();
+                var oldAdapter = CommandListView.Adapter;
                 CommandListView.Adapter = null;
+                oldAdapter.Dispose();
                 commandListAdapter = new SCommandListAdapter(Activity, device, scriptData);
             }
 

@@ -332,10 +332,11 @@ namespace BraleFen
                     {
                         // The adapter is rebuilt rather than refreshed so every page is recreated
                         // from the newly loaded commands.
-                        Pager.Adapter.Dispose();
+                        var oldAdapter = Pager.Adapter;
                         cachedAdapter = new SPRProgrammingAdapter(this, FragmentManager, PocketRemote,
                                                                   ButtonSpinner.SelectedItemPosition);
                         Pager.Adapter = cachedAdapter;
+                        oldAdapter.Dispose();
                     }
 
                     Indicator.SetViewPager(Pager);
@@ -532,9 +533,10 @@ namespace BraleFen
                 cachedAdapter.UpdateDevice(PocketRemote, itemSelectedEventArgs.Position);
                 // The old adapter is disposed and replaced so the pager rebuilds its pages for the
                 // newly selected button.
-                Pager.Adapter.Dispose();
+                var oldAdapter = Pager.Adapter;
                 cachedAdapter = new SPRProgrammingAdapter(this, FragmentManager, PocketRemote, itemSelectedEventArgs.Position);
                 Pager.Adapter = cachedAdapter;
+                oldAdapter.Dispose();
             }
 
             Indicator.SetViewPager(Pager);

@@ -320,12 +320,13 @@ namespace BraleFen
                 }
                 else
                 {
-                    // -- Free current adapter
-                    Pager.Adapter.Dispose();
+                    // -- Keep current adapter, it is freed after the new one is attached
+                    var oldAdapter = Pager.Adapter;
 
                     // -- Always create new pager adapter, the cache fail when re-switch from sTrigger
                     cachedAdapter = new SProgrammingAdapter(this, FragmentManager, WirelessAlarm);
                     Pager.Adapter = cachedAdapter;
+                    oldAdapter.Dispose();
                 }
 
                 // Rebinding is required because the pager may now hold a new adapter.

@@ -184,12 +184,13 @@ namespace BraleFen
                 }
                 else
                 {
-                    // -- Free current adapter
-                    Pager.Adapter.Dispose();
+                    // -- Keep current adapter, it is freed after the new one is attached
+                    var oldAdapter = Pager.Adapter;
 
                     // -- Always create new pager adapter, the cache fail when re-switch from sTrigger
                     cachedAdapter = new SProgrammingAdapter(this, FragmentManager, WirelessSensor);
                     Pager.Adapter = cachedAdapter;
+                    oldAdapter.Dispose();
                 }
 
                 // The indicator has to be rebound because the pager may now hold a different
