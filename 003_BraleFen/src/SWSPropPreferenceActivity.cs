@@ -813,25 +813,25 @@ namespace BraleFen
             TimerSettingsPref.SetValueIndex(WirelessSensor.TimerLightProps[0].TimerMode);
             TimerSettingsPref.Summary = TimerSettingsPref.Value;
 
-            // Each timer shows its start and stop in the short "t" time format. The Start and Stop
-            // values of an enabled timer must be non-null, or .Value throws.
+            // Each timer shows its start and stop in the short "t" time format. An enabled timer
+            // missing either time shows "Disabled", as the dialog's sublabel does.
             var extractedInfo = string.Format("Ambient 1:{0} | Ambient 2:{1} | Normal 1:{2} | Normal 2:{3}",
-            WirelessSensor.TimerLightProps[0].AmbientTimer1Enable
+            WirelessSensor.TimerLightProps[0].AmbientTimer1Enable && WirelessSensor.TimerLightProps[0].AmbientTimer1Start.HasValue && WirelessSensor.TimerLightProps[0].AmbientTimer1Stop.HasValue
                 ? "Enabled. " + WirelessSensor.TimerLightProps[0].AmbientTimer1Start.Value.ToString("t") + " to " +
                   WirelessSensor.TimerLightProps[0].AmbientTimer1Stop.Value.ToString("t")
                 : "Disabled",
 
-            WirelessSensor.TimerLightProps[0].AmbientTimer2Enable
+            WirelessSensor.TimerLightProps[0].AmbientTimer2Enable && WirelessSensor.TimerLightProps[0].AmbientTimer2Start.HasValue && WirelessSensor.TimerLightProps[0].AmbientTimer2Stop.HasValue
                 ? "Enabled. " + WirelessSensor.TimerLightProps[0].AmbientTimer2Start.Value.ToString("t") + " to " +
                   WirelessSensor.TimerLightProps[0].AmbientTimer2Stop.Value.ToString("t")
                 : "Disabled",
 
-            WirelessSensor.TimerLightProps[0].Timer1Enable
+            WirelessSensor.TimerLightProps[0].Timer1Enable && WirelessSensor.TimerLightProps[0].Timer1Start.HasValue && WirelessSensor.TimerLightProps[0].Timer1Stop.HasValue
                 ? "Enabled. " + WirelessSensor.TimerLightProps[0].Timer1Start.Value.ToString("t") + " to " +
                   WirelessSensor.TimerLightProps[0].Timer1Stop.Value.ToString("t")
                 : "Disabled",
 
-            WirelessSensor.TimerLightProps[0].Timer2Enable
+            WirelessSensor.TimerLightProps[0].Timer2Enable && WirelessSensor.TimerLightProps[0].Timer2Start.HasValue && WirelessSensor.TimerLightProps[0].Timer2Stop.HasValue
                 ? "Enabled. " + WirelessSensor.TimerLightProps[0].Timer2Start.Value.ToString("t") + " to " +
                   WirelessSensor.TimerLightProps[0].Timer2Stop.Value.ToString("t")
                 : "Disabled"
