@@ -66,11 +66,11 @@ namespace FenbeTra
 			{
 				try
 				{
-					CalvonexLog.WriteLog((object)this, string.Format("{0} - Receive Ready to start", (object)this.clientThread.Name), ELogType.Normal);
+					CalvonexLog.WriteLog(this, string.Format("{0} - Receive Ready to start", this.clientThread.Name), ELogType.Normal);
 					this.IsRunning = false;
 					this.threadResetEvent.WaitOne();
 					this.IsRunning = true;
-					CalvonexLog.WriteLog((object)this, string.Format("<< {0} :: NetworkComponent.IsSocketShutDown? {1}", (object)this.clientThread.Name, (object)this.NetworkComponent.IsSocketShutDown), ELogType.Normal);
+					CalvonexLog.WriteLog(this, string.Format("<< {0} :: NetworkComponent.IsSocketShutDown? {1}", this.clientThread.Name, this.NetworkComponent.IsSocketShutDown), ELogType.Normal);
 					while (!this.NetworkComponent.IsSocketShutDown)
 					{
 						SocketError errorCode;
@@ -82,13 +82,13 @@ namespace FenbeTra
 								this.asyncWaitEvent.Reset();
 								// Woken by ResetThread before the read ends, the last read's count must not be taken again.
 								this.ReceiveByteCount = 0;
-								this.NetworkComponent.ClientStream.BeginRead(this.ReceiveBuffer, 0, this.ReceiveBuffer.Length, (AsyncCallback)(ar =>
+								this.NetworkComponent.ClientStream.BeginRead(this.ReceiveBuffer, 0, this.ReceiveBuffer.Length, ar =>
 								{
 									// A read ended by StopConnect (stream closed or cleared) counts as 0 bytes; thrown here it would end the process.
 									try { this.ReceiveByteCount = this.NetworkComponent.ClientStream.EndRead(ar); }
 									catch (Exception) { this.ReceiveByteCount = 0; }
 									this.asyncWaitEvent.Set();
-								}), (object)null);
+								}, null);
 								// BeginRead completes on another thread; blocking here keeps TLS
 								// reads one at a time, the same as the synchronous TCP path.
 								this.asyncWaitEvent.WaitOne();
@@ -96,8 +96,8 @@ namespace FenbeTra
 							}
 							catch (Exception ex)
 							{
-								CalvonexLog.WriteLog((object)this, string.Format("{0}: Error SSL Receive: {1}", (object)this.clientThread.Name, (object)ex.Message), ELogType.Normal);
-								CalvonexLog.WriteLog((object)this, string.Format("{0}: Error SSL Receive: {1}", (object)this.clientThread.Name, (object)(ex.InnerException != null ? ex.InnerException.Message : string.Empty)), ELogType.Normal);
+								CalvonexLog.WriteLog(this, string.Format("{0}: Error SSL Receive: {1}", this.clientThread.Name, ex.Message), ELogType.Normal);
+								CalvonexLog.WriteLog(this, string.Format("{0}: Error SSL Receive: {1}", this.clientThread.Name, (ex.InnerException != null ? ex.InnerException.Message : string.Empty)), ELogType.Normal);
 								this.ReceiveByteCount = 0;
 								errorCode = SocketError.Interrupted;
 								throw;
@@ -111,14 +111,14 @@ namespace FenbeTra
 							}
 							catch (Exception ex)
 							{
-								CalvonexLog.WriteLog((object)this, string.Format("{0}: Error TCP Receive: {1}", (object)this.clientThread.Name, (object)ex.Message), ELogType.Normal);
-								CalvonexLog.WriteLog((object)this, string.Format("{0}: Error TCP Receive: {1}", (object)this.clientThread.Name, (object)(ex.InnerException != null ? ex.InnerException.Message : string.Empty)), ELogType.Normal);
+								CalvonexLog.WriteLog(this, string.Format("{0}: Error TCP Receive: {1}", this.clientThread.Name, ex.Message), ELogType.Normal);
+								CalvonexLog.WriteLog(this, string.Format("{0}: Error TCP Receive: {1}", this.clientThread.Name, (ex.InnerException != null ? ex.InnerException.Message : string.Empty)), ELogType.Normal);
 								errorCode = SocketError.Interrupted;
 								this.ReceiveByteCount = 0;
 								throw;
 							}
 						}
-						Console.WriteLine("Encoding.UTF8.GetString ( ReceiveBuffer , 0 , ReceiveByteCount )? {0}", (object)Encoding.UTF8.GetString(this.ReceiveBuffer, 0, this.ReceiveByteCount));
+						Console.WriteLine("Encoding.UTF8.GetString ( ReceiveBuffer , 0 , ReceiveByteCount )? {0}", Encoding.UTF8.GetString(this.ReceiveBuffer, 0, this.ReceiveByteCount));
 						// Bytes are decoded per read, so a multi-byte UTF-8 character split across
 						// two reads is decoded wrongly at the boundary.
 						this.RawData += Encoding.UTF8.GetString(this.ReceiveBuffer, 0, this.ReceiveByteCount);
@@ -151,7 +151,7 @@ namespace FenbeTra
 						}
 						else if (errorCode != SocketError.NotConnected && errorCode != SocketError.Success && errorCode == SocketError.TimedOut)
 						{
-							Console.WriteLine("Error Code? " + (object)errorCode);
+							Console.WriteLine("Error Code? " + errorCode);
 							if (!this.NetworkComponent.SocketIsStillConnected())
 								this.NetworkComponent.StopConnect();
 						}
@@ -170,11 +170,11 @@ namespace FenbeTra
 					this.RawData = string.Empty;
 					this.ReceiveByteCount = 0;
 					num = 0;
-					CalvonexLog.WriteLog((object)this, string.Format("{0}: ReceiveClientThread Exception: {1}", (object)DateTime.Now.ToString("T"), (object)ex.Message), ELogType.Normal);
+					CalvonexLog.WriteLog(this, string.Format("{0}: ReceiveClientThread Exception: {1}", DateTime.Now.ToString("T"), ex.Message), ELogType.Normal);
 				}
 				try
 				{
-					CalvonexLog.WriteLog((object)this, string.Format(" (( {0} )) : Thread lifecycle has ended", (object)this.clientThread.Name), ELogType.Normal);
+					CalvonexLog.WriteLog(this, string.Format(" (( {0} )) : Thread lifecycle has ended", this.clientThread.Name), ELogType.Normal);
 				}
 				catch
 				{

@@ -50,37 +50,37 @@ namespace FenbeTra
 			{
 				try
 				{
-					CalvonexLog.WriteLog((object)this, string.Format("{0} - Send Ready to start", (object)this.clientThread.Name), ELogType.Normal);
+					CalvonexLog.WriteLog(this, string.Format("{0} - Send Ready to start", this.clientThread.Name), ELogType.Normal);
 					this.IsRunning = false;
 					this.threadResetEvent.WaitOne();
 					this.IsRunning = true;
-					CalvonexLog.WriteLog((object)this, string.Format("<< {0} :: ( ? ) IsSocketShutDown? {1}", (object)this.clientThread.Name, (object)this.NetworkComponent.IsSocketShutDown), ELogType.Normal);
+					CalvonexLog.WriteLog(this, string.Format("<< {0} :: ( ? ) IsSocketShutDown? {1}", this.clientThread.Name, this.NetworkComponent.IsSocketShutDown), ELogType.Normal);
 					while (!this.NetworkComponent.IsSocketShutDown)
 					{
-						CalvonexLog.WriteLog((object)this, string.Format("<< {0} :: ( ? ) NetworkComponent.SendQueueCommand.Count? {1}", (object)this.clientThread.Name, (object)this.NetworkComponent.SendQueueCommand.Count), ELogType.Normal);
+						CalvonexLog.WriteLog(this, string.Format("<< {0} :: ( ? ) NetworkComponent.SendQueueCommand.Count? {1}", this.clientThread.Name, this.NetworkComponent.SendQueueCommand.Count), ELogType.Normal);
 						if (this.NetworkComponent.SendQueueCommand.Count <= 0)
 						{
 							this.SendData = string.Empty;
-							CalvonexLog.WriteLog((object)this, string.Format("<< {0} :: ( ... ) SendCommandQueueController.WaitOne()", (object)this.clientThread.Name), ELogType.Normal);
+							CalvonexLog.WriteLog(this, string.Format("<< {0} :: ( ... ) SendCommandQueueController.WaitOne()", this.clientThread.Name), ELogType.Normal);
 							this.NetworkComponent.SendCommandQueueController.WaitOne();
 						}
 						else
 						{
 							Console.WriteLine("<< Dequeing Send Command");
-							CalvonexLog.WriteLog((object)this, string.Format("<< {0} :: ( ... ) SendQueueCommand.Dequeue()", (object)this.clientThread.Name), ELogType.Normal);
+							CalvonexLog.WriteLog(this, string.Format("<< {0} :: ( ... ) SendQueueCommand.Dequeue()", this.clientThread.Name), ELogType.Normal);
 							CalvonexNetworkHandler2.SendPairCommand commandPair;
 							lock (this.NetworkComponent.SendQueueCommand) commandPair = this.NetworkComponent.SendQueueCommand.Dequeue();
 							CalvonexCommands.CurrentSendCommand = commandPair.command;
 							CalvonexCommands.RequiresPairing = commandPair.needsPairing;
 							this.SendData = commandPair.command;
-							CalvonexLog.WriteLog((object)this, string.Format("<< {0} :: ( ? ) SendData? {1}", (object)this.clientThread.Name, (object)this.SendData), ELogType.Normal);
+							CalvonexLog.WriteLog(this, string.Format("<< {0} :: ( ? ) SendData? {1}", this.clientThread.Name, this.SendData), ELogType.Normal);
 							if (this.SendData != null)
 							{
 								// Outgoing commands end with "\r\n", which differs from the
 								// terminator expected on incoming data.
-								this.SendBuffer = new List<byte>((IEnumerable<byte>)Encoding.UTF8.GetBytes(this.SendData + "\r\n"));
-								CalvonexLog.WriteLog((object)this, string.Format("<< {0} :: ( ... ) SendBuffer.count? {1}", (object)this.clientThread.Name, (object)this.SendBuffer.Count), ELogType.Normal);
-								CalvonexLog.WriteLog((object)this, string.Format("<< {0} :: ( ? ) NetworkComponent.IsUsingCloudServer? {1} ? NetworkComponent.ConnectionType? {2}", (object)this.clientThread.Name, (object)this.NetworkComponent.IsUsingCloudServer, (object)this.NetworkComponent.ConnectionType), ELogType.Normal);
+								this.SendBuffer = new List<byte>(Encoding.UTF8.GetBytes(this.SendData + "\r\n"));
+								CalvonexLog.WriteLog(this, string.Format("<< {0} :: ( ... ) SendBuffer.count? {1}", this.clientThread.Name, this.SendBuffer.Count), ELogType.Normal);
+								CalvonexLog.WriteLog(this, string.Format("<< {0} :: ( ? ) NetworkComponent.IsUsingCloudServer? {1} ? NetworkComponent.ConnectionType? {2}", this.clientThread.Name, this.NetworkComponent.IsUsingCloudServer, this.NetworkComponent.ConnectionType), ELogType.Normal);
 								SocketError errorCode;
 								// The reply event is cleared just before the send: a signal left over
 								// from an earlier reply cannot end this wait early, and a fast reply
@@ -93,12 +93,12 @@ namespace FenbeTra
 								{
 									try
 									{
-										CalvonexLog.WriteLog((object)this, string.Format("<< {0} :: ( ... ) ClientStream.BeginWrite()", (object)this.clientThread.Name), ELogType.Normal);
-										this.NetworkComponent.ClientStream.BeginWrite(this.SendBuffer.ToArray(), 0, this.SendBuffer.Count, (AsyncCallback)(ar =>
+										CalvonexLog.WriteLog(this, string.Format("<< {0} :: ( ... ) ClientStream.BeginWrite()", this.clientThread.Name), ELogType.Normal);
+										this.NetworkComponent.ClientStream.BeginWrite(this.SendBuffer.ToArray(), 0, this.SendBuffer.Count, ar =>
 										{
 											this.NetworkComponent.ClientStream.EndWrite(ar);
 											this.asyncWaitEvent.Set();
-										}), (object)null);
+										}, null);
 										this.asyncWaitEvent.WaitOne();
 									}
 									catch (Exception)
@@ -109,13 +109,13 @@ namespace FenbeTra
 										continue;
 									}
 									errorCode = SocketError.Success;
-									CalvonexLog.WriteLog((object)this, string.Format(">> SENDING >> {0}", (object)this.SendData), ELogType.Normal);
+									CalvonexLog.WriteLog(this, string.Format(">> SENDING >> {0}", this.SendData), ELogType.Normal);
 								}
 								else
 								{
 									try
 									{
-										CalvonexLog.WriteLog((object)this, string.Format("<< {0} :: ( ... ) AppClient.Client.Send()", (object)this.clientThread.Name), ELogType.Normal);
+										CalvonexLog.WriteLog(this, string.Format("<< {0} :: ( ... ) AppClient.Client.Send()", this.clientThread.Name), ELogType.Normal);
 										this.NetworkComponent.AppClient.Client.Send(this.SendBuffer.ToArray(), 0, this.SendBuffer.Count, SocketFlags.None, out errorCode);
 										errorCode = SocketError.Success;
 									}
@@ -124,29 +124,29 @@ namespace FenbeTra
 										continue;
 									}
 								}
-								CalvonexLog.WriteLog((object)this, string.Format("<< {0} :: ( ? ) commandPair.needsPairing? {1}", (object)this.clientThread.Name, (object)commandPair.needsPairing), ELogType.Normal);
+								CalvonexLog.WriteLog(this, string.Format("<< {0} :: ( ? ) commandPair.needsPairing? {1}", this.clientThread.Name, commandPair.needsPairing), ELogType.Normal);
 								if (commandPair.needsPairing)
 								{
-									CalvonexLog.WriteLog((object)this, string.Format("<< {0} :: ( ? ) NetworkComponent.TimeoutThreshold? {1}", (object)this.clientThread.Name, (object)this.NetworkComponent.TimeoutThreshold), ELogType.Normal);
+									CalvonexLog.WriteLog(this, string.Format("<< {0} :: ( ? ) NetworkComponent.TimeoutThreshold? {1}", this.clientThread.Name, this.NetworkComponent.TimeoutThreshold), ELogType.Normal);
 									// A threshold of -1 means WaitOne waits forever; the stopwatch
 									// records how long the reply took instead.
 									if (this.NetworkComponent.TimeoutThreshold == -1)
 									{
 										if (this.NetworkComponent.TimeoutStopwatch == null)
 											this.NetworkComponent.TimeoutStopwatch = new Stopwatch();
-										CalvonexLog.WriteLog((object)this, string.Format("<< {0} :: ( ... ) TimeoutStopwatch.Start()", (object)this.clientThread.Name), ELogType.Normal);
+										CalvonexLog.WriteLog(this, string.Format("<< {0} :: ( ... ) TimeoutStopwatch.Start()", this.clientThread.Name), ELogType.Normal);
 										this.NetworkComponent.TimeoutStopwatch.Start();
 									}
 									// When WaitOne returns false, no reply came within
 									// TimeoutThreshold milliseconds.
 									if (!this.NetworkComponent.TimeoutThreadController.WaitOne(this.NetworkComponent.TimeoutThreshold, true))
 									{
-										CalvonexLog.WriteLog((object)this, string.Format("<< {0} :: ( ... ) HandleTimeout()", (object)this.clientThread.Name), ELogType.Normal);
+										CalvonexLog.WriteLog(this, string.Format("<< {0} :: ( ... ) HandleTimeout()", this.clientThread.Name), ELogType.Normal);
 										this.HandleTimeout(commandPair.command);
 									}
 									else
 									{
-										CalvonexLog.WriteLog((object)this, string.Format("<< {0} :: ( ? ) NetworkComponent.TimeoutThreshold? {1}", (object)this.clientThread.Name, (object)this.NetworkComponent.TimeoutThreshold), ELogType.Normal);
+										CalvonexLog.WriteLog(this, string.Format("<< {0} :: ( ? ) NetworkComponent.TimeoutThreshold? {1}", this.clientThread.Name, this.NetworkComponent.TimeoutThreshold), ELogType.Normal);
 										if (this.NetworkComponent.TimeoutThreshold == -1 && this.NetworkComponent.TimeoutStopwatch != null)
 										{
 											this.NetworkComponent.TimeoutStopwatch.Stop();
@@ -176,11 +176,11 @@ namespace FenbeTra
 				}
 				catch (Exception ex)
 				{
-					CalvonexLog.WriteLog((object)this, string.Format("{0}: SendClientThread Exception: {1}", (object)DateTime.Now.ToString("T"), (object)ex.Message), ELogType.Normal);
+					CalvonexLog.WriteLog(this, string.Format("{0}: SendClientThread Exception: {1}", DateTime.Now.ToString("T"), ex.Message), ELogType.Normal);
 				}
 				try
 				{
-					CalvonexLog.WriteLog((object)this, string.Format(" (( {0} )) : Thread lifecycle has ended", (object)this.clientThread.Name), ELogType.Normal);
+					CalvonexLog.WriteLog(this, string.Format(" (( {0} )) : Thread lifecycle has ended", this.clientThread.Name), ELogType.Normal);
 				}
 				catch
 				{
