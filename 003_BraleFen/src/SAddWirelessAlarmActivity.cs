@@ -778,8 +778,8 @@ namespace BraleFen
 					var adapter = (SDetectedDeviceListAdapter) this.DeviceDetectList.Adapter;
 					adapter.UpdateData(this.DetectedDeviceData);
 
-					((BaseAdapter) (SDetectedDeviceListAdapter) this.DeviceDetectList.Adapter).NotifyDataSetInvalidated();
-					((BaseAdapter) (SDetectedDeviceListAdapter) this.DeviceDetectList.Adapter).NotifyDataSetChanged();
+					((SDetectedDeviceListAdapter) this.DeviceDetectList.Adapter).NotifyDataSetInvalidated();
+					((SDetectedDeviceListAdapter) this.DeviceDetectList.Adapter).NotifyDataSetChanged();
 
 					this.ClearListButton.Enabled = true;
 					this.InvalidateOptionsMenu();

@@ -111,7 +111,7 @@ namespace BraleFen {
                 }
                 ((SSensorListAdapter)SensorList.Adapter).UpdateData (SensorData);
                 ((SSensorListAdapter)SensorList.Adapter).NotifyDataSetInvalidated ();
-                ((BaseAdapter)((SSensorListAdapter)SensorList.Adapter)).NotifyDataSetChanged ();
+                ((SSensorListAdapter)SensorList.Adapter).NotifyDataSetChanged ();
             });
         }
 
@@ -142,8 +142,8 @@ namespace BraleFen {
                 }
 
                 ((SSensorListAdapter)SensorList.Adapter).UpdateData (SensorData);
-                ((BaseAdapter)((SSensorListAdapter)SensorList.Adapter)).NotifyDataSetInvalidated ();
-                ((BaseAdapter)((SSensorListAdapter)SensorList.Adapter)).NotifyDataSetChanged ();
+                ((SSensorListAdapter)SensorList.Adapter).NotifyDataSetInvalidated ();
+                ((SSensorListAdapter)SensorList.Adapter).NotifyDataSetChanged ();
             });
         }
 
@@ -179,8 +179,8 @@ namespace BraleFen {
                 SensorList.Adapter = new SSensorListAdapter (Activity, SensorData);
             else {
                 ((SSensorListAdapter)SensorList.Adapter).UpdateData (SensorData);
-                ((BaseAdapter)((SSensorListAdapter)SensorList.Adapter)).NotifyDataSetInvalidated ();
-                ((BaseAdapter)((SSensorListAdapter)SensorList.Adapter)).NotifyDataSetChanged ();
+                ((SSensorListAdapter)SensorList.Adapter).NotifyDataSetInvalidated ();
+                ((SSensorListAdapter)SensorList.Adapter).NotifyDataSetChanged ();
             }
         }
 

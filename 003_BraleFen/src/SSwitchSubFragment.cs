@@ -114,7 +114,7 @@ namespace BraleFen {
                 }
                 ((SSwitchListAdapter)SwitchList.Adapter).UpdateData (SwitchData);
                 ((SSwitchListAdapter)SwitchList.Adapter).NotifyDataSetInvalidated ();
-                ((BaseAdapter)((SSwitchListAdapter)SwitchList.Adapter)).NotifyDataSetChanged ();
+                ((SSwitchListAdapter)SwitchList.Adapter).NotifyDataSetChanged ();
             });
         }
 
@@ -150,7 +150,7 @@ namespace BraleFen {
                 }
                 ((SSwitchListAdapter)SwitchList.Adapter).UpdateData (SwitchData);
                 ((SSwitchListAdapter)SwitchList.Adapter).NotifyDataSetInvalidated ();
-                ((BaseAdapter)((SSwitchListAdapter)SwitchList.Adapter)).NotifyDataSetChanged ();
+                ((SSwitchListAdapter)SwitchList.Adapter).NotifyDataSetChanged ();
             });
         }
 
@@ -183,7 +183,7 @@ namespace BraleFen {
                 NoSwitchLayout.Visibility = ViewStates.Gone;
                 ((SSwitchListAdapter)SwitchList.Adapter).UpdateData (SwitchData);
                 ((SSwitchListAdapter)SwitchList.Adapter).NotifyDataSetInvalidated ();
-                ((BaseAdapter)((SSwitchListAdapter)SwitchList.Adapter)).NotifyDataSetChanged ();
+                ((SSwitchListAdapter)SwitchList.Adapter).NotifyDataSetChanged ();
 
                 // Saves the latest list so the timeout handler can rebuild the rows from it later.
                 AndroidFileWriter.SetFilepath ("SmartSwitch", "json");
@@ -225,7 +225,7 @@ namespace BraleFen {
             else {
                 ((SSwitchListAdapter)SwitchList.Adapter).UpdateData (SwitchData);
                 ((SSwitchListAdapter)SwitchList.Adapter).NotifyDataSetInvalidated ();
-                ((BaseAdapter)((SSwitchListAdapter)SwitchList.Adapter)).NotifyDataSetChanged ();
+                ((SSwitchListAdapter)SwitchList.Adapter).NotifyDataSetChanged ();
             }
             // SetFilepath must come before SaveFile, because FileWriter writes to the last path
             // set.
