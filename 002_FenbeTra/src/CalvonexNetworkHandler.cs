@@ -93,6 +93,8 @@ namespace FenbeTra
 		private string ErrorMessage { get; set; }
         private byte[] ReceiveBuffer { get; set; }
         private string RawData { get; set; }
+        // Keeps the bytes of a character split between two reads until the rest arrives.
+        private readonly Decoder utf8Decoder = Encoding.UTF8.GetDecoder();
         private int ReceiveByteCount { get; set; }
         private string ReceivedData { get; set; }
         private List<byte> SendBuffer { get; set; }
@@ -516,6 +518,7 @@ namespace FenbeTra
 			ReceiveByteCount = 0;
 			ReceivedData = string.Empty;
 			RawData = string.Empty;
+			utf8Decoder.Reset();
 			SendData = string.Empty;
 			ExecuteData = string.Empty;
 			if (SendBuffer != null) {
@@ -1212,7 +1215,8 @@ namespace FenbeTra
 								receivingCommands = true;
 							}
 							totalReceivedbytes += ReceiveByteCount;
-							RawData += Encoding.UTF8.GetString(ReceiveBuffer, 0, ReceiveByteCount);
+							char[] chars = new char[Encoding.UTF8.GetMaxCharCount(ReceiveByteCount)];
+							RawData += new string(chars, 0, utf8Decoder.GetChars(ReceiveBuffer, 0, ReceiveByteCount, chars, 0));
 						if (ReceiveByteCount > 0 && socketError == SocketError.Success)
 						{
 							while (RawData.Contains(CommandTerminator))
@@ -1242,6 +1246,7 @@ namespace FenbeTra
 							if (socketError == SocketError.ConnectionAborted)
 							{
 								RawData = string.Empty;
+								utf8Decoder.Reset();
 								ReceiveByteCount = 0;
 								bytesReceived = 0;
 								totalReceivedbytes = 0;

@@ -79,10 +79,9 @@ namespace FenbeTra
                 {
                     try
                     {
-                        // Cleared before waiting so that only RunThread, which sets it back to
-                        // true before signalling, leads to a send. A wake from ResetThread makes
+                        // Only RunThread, which sets BroadcastIsRunning before signalling, leads
+                        // to a send; Close clears it after each pass. A wake from ResetThread makes
                         // SendBroadcastSignals return at once and goes straight to Close.
-                        this.BroadcastIsRunning = false;
                         CalvonexLog.WriteLog(this, string.Format("{0} - Broadcast Ready to start", clientThread.Name), ELogType.Normal);
                         this.IsRunning = false;
                         // AutoResetEvent releases one waiting thread and then resets itself, so

@@ -15,6 +15,9 @@ namespace FenbeTra
 
 		private AutoResetEvent asyncWaitEvent;
 
+		// Keeps the bytes of a character split between two reads until the rest arrives.
+		private readonly Decoder utf8Decoder = Encoding.UTF8.GetDecoder();
+
 		protected byte[] ReceiveBuffer { get; set; }
 
 		protected string ReceivedData { get; set; }
@@ -38,6 +41,7 @@ namespace FenbeTra
 			this.ReceiveByteCount = 0;
 			this.ReceivedData = string.Empty;
 			this.RawData = string.Empty;
+			this.utf8Decoder.Reset();
 			if (this.ReceiveBuffer != null)
 			{
 				this.ReceiveBuffer = (byte[])null;
@@ -119,9 +123,9 @@ namespace FenbeTra
 							}
 						}
 						Console.WriteLine("Encoding.UTF8.GetString ( ReceiveBuffer , 0 , ReceiveByteCount )? {0}", Encoding.UTF8.GetString(this.ReceiveBuffer, 0, this.ReceiveByteCount));
-						// Bytes are decoded per read, so a multi-byte UTF-8 character split across
-						// two reads is decoded wrongly at the boundary.
-						this.RawData += Encoding.UTF8.GetString(this.ReceiveBuffer, 0, this.ReceiveByteCount);
+						// A multi-byte UTF-8 character split across two reads is completed by the next one.
+						char[] chars = new char[Encoding.UTF8.GetMaxCharCount(this.ReceiveByteCount)];
+						this.RawData += new string(chars, 0, this.utf8Decoder.GetChars(this.ReceiveBuffer, 0, this.ReceiveByteCount, chars, 0));
 						if (this.ReceiveByteCount > 0 && errorCode == SocketError.Success)
 						{
 							while (this.RawData.Contains(CommandTerminator) && !this.NetworkComponent.IsSocketShutDown)
@@ -146,6 +150,7 @@ namespace FenbeTra
 							// An interrupted read throws away any partial command, so it cannot
 							// be joined to data from a later connection.
 							this.RawData = string.Empty;
+							this.utf8Decoder.Reset();
 							this.ReceiveByteCount = 0;
 							num = 0;
 						}
@@ -160,6 +165,7 @@ namespace FenbeTra
 							// Any other read without data (zero bytes, a reset) means the gateway
 							// closed the connection: it is stopped and reported.
 							this.RawData = string.Empty;
+							this.utf8Decoder.Reset();
 							this.NetworkComponent.StopConnect();
 							this.NetworkComponent.EventManager.OnDisconnected(new DisconnectedHandlerArgs("Disconnection-type: " + errorCode));
 						}
@@ -168,6 +174,7 @@ namespace FenbeTra
 				catch (Exception ex)
 				{
 					this.RawData = string.Empty;
+					this.utf8Decoder.Reset();
 					this.ReceiveByteCount = 0;
 					num = 0;
 					CalvonexLog.WriteLog(this, string.Format("{0}: ReceiveClientThread Exception: {1}", DateTime.Now.ToString("T"), ex.Message), ELogType.Normal);

@@ -484,10 +484,10 @@ namespace BraleFen
 				if (DeviceDetectList == null) { return; }
                 if (DeviceDetectList.Adapter == null) { return; }
                 if (DetectedDeviceData == null) { return; }
-                if (args.DeviceInfo.Count <= 0) { return; }
 				// Entries with ModelNo 130 are dropped before rebuilding, so they are never listed
 				// or sent to AddDevice.
 				if(args.DeviceInfo.Exists(device => device.ModelNo == 130)) {args.DeviceInfo.RemoveAll (device => device.ModelNo == 130); };
+                if (args.DeviceInfo.Count <= 0) { return; }
 
 				DetectedDeviceData.Clear();
 

@@ -183,21 +183,30 @@ namespace BraleFen
             if (button == null || AndroidModalHandler.HasMultiClick(button))
                 return;
 
-            // Each field must hold decimal digits. int.Parse throws on empty or non-numeric text,
-            // which ends the click before anything is sent.
-            var ID = new int[] 
+            // Each field must hold decimal digits and each group 0–255. Empty, non-numeric or
+            // out-of-range text ends the click before anything is sent.
+            int[] ID;
+            try
             {
-                int.Parse(ChangeRFIDGroup1EditText.Text),
-                int.Parse(ChangeRFIDGroup2EditText.Text),
-                int.Parse(ChangeRFIDGroup3EditText.Text),
-                int.Parse(ChangeRFIDGroup4EditText.Text)
-            };
+                ID = new int[] 
+                {
+                    int.Parse(ChangeRFIDGroup1EditText.Text),
+                    int.Parse(ChangeRFIDGroup2EditText.Text),
+                    int.Parse(ChangeRFIDGroup3EditText.Text),
+                    int.Parse(ChangeRFIDGroup4EditText.Text)
+                };
+                RFChannel = int.Parse(ChangeRFChannelEditText.Text);
+            }
+            catch (Exception)
+            {
+                return;
+            }
+            if (Array.Exists(ID, group => group < 0 || group > 255))
+                return;
 
-            // X2 gives at least two uppercase hex digits per group, e.g. 10, 200, 3, 255 becomes
-            // "0AC803FF". The result is eight characters only while every group is within 0–255;
-            // 256 would add a digit ("100").
+            // X2 gives two uppercase hex digits per group, e.g. 10, 200, 3, 255 becomes
+            // "0AC803FF".
             HexedRFID = string.Format("{0}{1}{2}{3}", ID[0].ToString("X2"), ID[1].ToString("X2"), ID[2].ToString("X2"), ID[3].ToString("X2"));
-            RFChannel = int.Parse(ChangeRFChannelEditText.Text);
 
             if (HasWirelessAlarm){
                 CalvonexGlobalComponents.Client.SendCommand(CalvonexCommands.SetIOInterfaceRHCCommand(HexedRFID, RFChannel), true, 60000, 0);
@@ -1127,6 +1136,7 @@ namespace BraleFen
             // The upper bound is exclusive, so draws are 2–15. After the remap below, 6 comes up
             // for 3 of the 14 possible draws instead of 1.
             int num;
+            int currentChannel;
             do
             {
                 num = randomizer.Next(2, 16);
@@ -1135,9 +1145,9 @@ namespace BraleFen
                 if (num == 4 || num == 5)
                     num = 6;
 
-                // The current text must parse as an integer. Redrawing until the value differs
-                // guarantees the channel visibly changes.
-            } while (int.Parse(ChangeRFChannelEditText.Text) == num);
+                // Redrawing until the value differs from the current one guarantees the channel
+                // visibly changes; text that is not a number is simply replaced.
+            } while (int.TryParse(ChangeRFChannelEditText.Text, out currentChannel) && currentChannel == num);
 
             ChangeRFChannelEditText.Text = num.ToString();
         }

@@ -877,6 +877,9 @@ namespace BraleFen
                 var wifiManager = (WifiManager) GetSystemService(WifiService);
                 // Profiles are matched to replies by SerialNo. The SSID is overwritten with the
                 // current Wi-Fi SSID, so the next SSID filter includes the refreshed profiles.
+                // With no saved profile there is nothing to match.
+                if (ProfileClients == null)
+                    return;
                 foreach (CalvonexProfileClient profileClient in ProfileClients)
                 {
                     foreach (var broadcastClient in args.ClientList)

@@ -379,6 +379,8 @@ namespace BraleFen
 			try
 			{
 				var remote = CurrentPocketRemote;
+				if (remote == null)
+					return;
 				var popup = new PopupMenu(Activity, button);
 				popup.Menu.Add("Commands");
 				popup.Menu.Add("Properties");
@@ -439,8 +441,8 @@ namespace BraleFen
 
 		/// <summary>
 		/// Short press sends PressPocketRemoteButtonCommand with true, and long press sends it with
-		/// false, for the same button number, with a 15000 ms timeout. The spinner check does not
-		/// cover CurrentPocketRemote being null when the list is empty.
+		/// false, for the same button number, with a 15000 ms timeout. Nothing is sent while no
+		/// remote is shown (an empty list).
 		/// </summary>
 		private void OnPocketRemoteButton1Click(object sender, EventArgs eventArgs)
 		{
@@ -451,7 +453,7 @@ namespace BraleFen
 				return;
 			}
 
-			if (PocketRemoteSpinner == null)
+			if (PocketRemoteSpinner == null || CurrentPocketRemote == null)
 			{
 				return;
 			}
@@ -472,7 +474,7 @@ namespace BraleFen
 				return;
 			}
 
-			if (PocketRemoteSpinner == null)
+			if (PocketRemoteSpinner == null || CurrentPocketRemote == null)
 			{
 				return;
 			}
@@ -489,7 +491,7 @@ namespace BraleFen
 				return;
 			}
 
-			if (PocketRemoteSpinner == null)
+			if (PocketRemoteSpinner == null || CurrentPocketRemote == null)
 			{
 				return;
 			}
@@ -506,7 +508,7 @@ namespace BraleFen
 				return;
 			}
 
-			if (PocketRemoteSpinner == null)
+			if (PocketRemoteSpinner == null || CurrentPocketRemote == null)
 			{
 				return;
 			}
@@ -523,7 +525,7 @@ namespace BraleFen
 				return;
 			}
 
-			if (PocketRemoteSpinner == null)
+			if (PocketRemoteSpinner == null || CurrentPocketRemote == null)
 			{
 				return;
 			}
@@ -540,7 +542,7 @@ namespace BraleFen
 				return;
 			}
 
-			if (PocketRemoteSpinner == null)
+			if (PocketRemoteSpinner == null || CurrentPocketRemote == null)
 			{
 				return;
 			}
@@ -557,7 +559,7 @@ namespace BraleFen
 				return;
 			}
 
-			if (PocketRemoteSpinner == null)
+			if (PocketRemoteSpinner == null || CurrentPocketRemote == null)
 			{
 				return;
 			}
@@ -574,7 +576,7 @@ namespace BraleFen
 				return;
 			}
 
-			if (PocketRemoteSpinner == null)
+			if (PocketRemoteSpinner == null || CurrentPocketRemote == null)
 			{
 				return;
 			}
@@ -591,7 +593,7 @@ namespace BraleFen
 				return;
 			}
 
-			if (PocketRemoteSpinner == null)
+			if (PocketRemoteSpinner == null || CurrentPocketRemote == null)
 			{
 				return;
 			}
@@ -608,7 +610,7 @@ namespace BraleFen
 				return;
 			}
 
-			if (PocketRemoteSpinner == null)
+			if (PocketRemoteSpinner == null || CurrentPocketRemote == null)
 			{
 				return;
 			}

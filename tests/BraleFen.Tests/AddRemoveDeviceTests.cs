@@ -1,5 +1,6 @@
 using System.Linq;
 using Android.Host;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace BraleFen.Tests
@@ -143,10 +144,13 @@ namespace BraleFen.Tests
                 AndroidHost.Click("StartDetectButton");
                 app.WaitScreen("Press the tamper switch 4 times");
                 Assert.Equal("Sensor", app.Gateway.Detecting);
+                // A siren (model 130) reported alone is not listed.
+                app.Gateway.Push(JObject.Parse("{\"Command\":\"DeviceDetect\",\"SerialNo\":\"82A00003\",\"UserSerialNo\":\"WS-000003\",\"ModelNo\":130}"), true);
                 // "Detect New Devices" is off: a sensor already added is reported too.
                 app.Gateway.DeviceAppears("84A00005");
                 app.Gateway.DeviceAppears("81A00001");
                 Assert.Contains("DeviceNoUserTextView2 TextView \"Front Door (WS-000001)\"", app.WaitScreen("DeviceNoUserTextView1 TextView \"2\""));
+                Assert.Empty(AndroidHost.Errors);
                 AndroidHost.Click("OKButton");
                 DetectionStopped(app);
 

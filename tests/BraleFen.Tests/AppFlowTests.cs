@@ -33,6 +33,17 @@ namespace BraleFen.Tests
                 Assert.Contains("LabelView TextView \"Home Gateway\"", app.WaitScreen("127.0.0.1:8000"));
                 AndroidHost.Click("BroadcastClearButton");
                 Assert.DoesNotContain("Home Gateway", AndroidHost.Screen());
+
+                // A broadcast reply (the library's reconnect search) reaching the login screen with no saved profile changes nothing.
+                AndroidHost.Back();
+                app.WaitActivity<SStartActivity>();
+                AndroidHost.Click("startLoginButton");
+                app.WaitActivity<SLoginActivity>();
+                CalvonexGlobalComponents.Client.StartBroadCasting();
+                Assert.True(AndroidHost.WaitFor(() => CalvonexGlobalComponents.BroadcastClientHandler.Count > 0));
+                AndroidHost.WaitIdle();
+                CalvonexGlobalComponents.Client.StopBroadcasting();
+                Assert.Empty(AndroidHost.Errors);
             }
         }
 
@@ -140,11 +151,13 @@ namespace BraleFen.Tests
                         Assert.True(screen.Contains(text), text + " missing on page " + page + "\n" + screen);
                 }
 
-                // The siren page fills on the next device list; the siren goes before the alarm interface.
+                // The siren page fills on the next device list; the siren goes before the alarm interface. A long name of
+                // multi-byte characters spans several reads of that reply.
+                var sirenName = "Hall Siren " + new string('\u20AC', 6000);
                 lock (app.Gateway.Sync)
-                    app.Gateway.State.SensorList.Find(sensor => sensor.Model == 130).Name = "Hall Siren";
+                    app.Gateway.State.SensorList.Find(sensor => sensor.Model == 130).Name = sirenName;
                 AndroidHost.Menu("Refresh Device List");
-                app.WaitScreen("Hall Siren");
+                app.WaitScreen(sirenName);
 
                 AndroidHost.Menu("Refresh Gateway");
                 AndroidHost.Button("OK");

@@ -183,6 +183,15 @@ namespace BraleFen.Tests
                 }
                 Assert.Equal(new[] { "1 short", "2 short", "3 short", "4 short", "5 short", "1 long", "2 long", "3 long", "4 long", "5 long" },
                     Stored(app, s => s.PocketRemoteList[0].Presses.ToArray()));
+
+                // With no remote left on the gateway, the buttons and the overflow menu have nothing to act on.
+                lock (app.Gateway.Sync)
+                    app.Gateway.State.PocketRemoteList.Clear();
+                AndroidHost.Menu("Refresh Device List");
+                Assert.True(AndroidHost.WaitFor(() => !AndroidHost.Screen().Contains("Text1 TextView \"Remote\"")), AndroidHost.Screen());
+                AndroidHost.Click("FragSubPocketRemoteButton1");
+                AndroidHost.Click("FragSubPocketRemoteOverflowButton");
+                Assert.DoesNotContain("Delete Pocket Remote", AndroidHost.Screen());
             }
         }
 

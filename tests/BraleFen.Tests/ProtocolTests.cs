@@ -8,7 +8,7 @@ using Xunit;
 namespace BraleFen.Tests
 {
     /// <summary>
-    /// Gateway replies through CalvonexCommands.Parse into the app's client, and scripts through the parser.
+    /// Gateway replies through CalvonexCommands.Parse into the app's client, the search thread, and scripts through the parser.
     /// </summary>
     public class ProtocolTests
     {
@@ -116,6 +116,33 @@ namespace BraleFen.Tests
             Assert.Equal("Server side error occurred", error.Message);
             Assert.Contains("-UNKNOWN COMMAND-", toast);
             Assert.Contains("NoSuchThing", toast);
+        }
+
+        [Fact]
+        public void SearchStartedAsTheLastOneFinishesRuns()
+        {
+            int finishes = 0;
+            var rerunFinished = new System.Threading.ManualResetEventSlim();
+            EventHandler again = (s, a) =>
+            {
+                if (System.Threading.Interlocked.Increment(ref finishes) == 1)
+                    Client.StartBroadCasting();
+                else
+                    rerunFinished.Set();
+            };
+            Client.EventManager.FinishBroadcasting += again;
+            try
+            {
+                Client.StartBroadCasting();
+                Assert.True(Android.Host.AndroidHost.WaitFor(() => finishes > 0, 20000));
+                Assert.False(rerunFinished.Wait(2000));
+                Assert.True(Client.IsBroadcasting());
+            }
+            finally
+            {
+                Client.EventManager.FinishBroadcasting -= again;
+                Client.StopBroadcasting();
+            }
         }
 
         [Fact]

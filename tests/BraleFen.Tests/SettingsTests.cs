@@ -87,6 +87,16 @@ namespace BraleFen.Tests
                 AndroidHost.Text("ChangeRFChannelEditText", "6");
                 AndroidHost.Click("GenerateRandomRFChannelButton");
                 Assert.DoesNotContain("ChangeRFChannelEditText EditText \"6\"", AndroidHost.Screen());
+                // A group past 255 or a field that holds no number sends nothing; an empty channel is simply redrawn.
+                AndroidHost.Text("ChangeRFIDGroup1EditText", "256");
+                AndroidHost.Button("OK");
+                AndroidHost.Wait(1000);
+                AndroidHost.Text("ChangeRFIDGroup1EditText", "");
+                AndroidHost.Text("ChangeRFChannelEditText", "");
+                AndroidHost.Button("OK");
+                AndroidHost.Click("GenerateRandomRFChannelButton");
+                Assert.DoesNotContain("\"Command\":\"SetIOInterfaceRHC\"", app.GatewayLog);
+                AndroidHost.Wait(1000);
                 foreach (var (id, value) in new[] { ("Group1", "18"), ("Group2", "52"), ("Group3", "86"), ("Group4", "120") })
                     AndroidHost.Text("ChangeRFID" + id + "EditText", value);
                 AndroidHost.Text("ChangeRFChannelEditText", "9");
